@@ -271,3 +271,5 @@ public static class AbilityContent
     /// </summary>
     public static readonly string[] RosterEffects=["cleanse-poison","cleanse-stun","cleanse-efficiency","urgent-heal","quick-response","taunt-group","stun-resistance","companion-bulwark","shelter","release-companion","companion-tenacity","covering-bond","mana-efficiency","frost-bonus","repair-efficiency"];
 }
+public record AbilityDefinition(string Id,string JobId,string Name,string Kind,string Effect,double Power,string Resource,int Cost,long CooldownTicks,long DurationTicks,int Range,string? RequiredTool,bool Basic,int ActionTicks,decimal MedicalCost,double SecondaryPower,bool Supported,string? DeferredReason,string Trigger);
+public record JobCurriculum(string JobId,string Discipline,int Rank,string BasicActiveId,string BasicPassiveId,double RequiredExperience);

@@ -71,5 +71,3 @@ public static class CompanionContent
         return problems;
     }
 }
-
-public record SummonDefinition(string Id,string AbilityId,string Name,double Health,double Damage,int Range,double AttackSeconds,long DurationTicks,string CasterDeath,int[] AllowedRanks,int PreferredRank,string Disclosure);

@@ -271,3 +271,4 @@ public static class EnemyContent
         if (spawns.Select(s => Roles[s.TemplateId].Faction).Distinct().Count() != 1) yield return "Mixed factions: " + where;
     }
 }
+public enum EnemySlot { Light, Heavy, Ranged, Support, Disruptor }

@@ -7,7 +7,7 @@ namespace TowerDefense.Domain;
 
 public static class AbilityIntegration
 {
-    public static (CompanyState Company, TroopState Troop) Owner(WorldState world, CompanyState field, TroopState actor)
+    public static (CompanyState Company, TroopState Worker) Owner(WorldState world, CompanyState field, TroopState actor)
     {
         // If a lookup yields null, this falls back to the given company and actor.
         var company = world.Companies.GetValueOrDefault(actor.OwnerCompanyId) ?? field;

@@ -58,3 +58,33 @@ public class CraftOrder
     public decimal TimberSavings { get; set; }
     public decimal IronSavings { get; set; }
 }
+/// <summary>
+/// A timed repair order; the item is back at the home depot at CompletesTick.
+/// </summary>
+public class RepairOrder
+{
+    public string ItemId { get; set; } = ""; public long CompletesTick { get; set; }
+}
+/// <summary>
+/// One runner carrying one item, out by ArrivalTick and home again by ReturnTick.
+/// </summary>
+public class GearDelivery
+{
+    public string RunnerId { get; set; } = ""; public string ItemId { get; set; } = ""; public string? TroopId { get; set; } public string? Slot { get; set; }
+    public string Purpose { get; set; } = "";
+    public long ArrivalTick { get; set; }
+    public long ReturnTick { get; set; }
+    public bool Delivered { get; set; }
+    public bool StrandedAtExchange { get; set; }
+    public string? ReturningItemId { get; set; }
+}
+/// <summary>
+/// A rolled affix: an EquipmentContent.Affixes id and its value.
+/// </summary>
+public class EquipmentAffix
+{
+    public string Id { get; set; } = ""; public double Value { get; set; }
+    public EquipmentAffix Copy() => new() { Id = Id, Value = Value };
+    public static bool Same(IReadOnlyList<EquipmentAffix> a, IReadOnlyList<EquipmentAffix> b) =>
+        a.Count == b.Count && a.Zip(b).All(p => p.First.Id == p.Second.Id && p.First.Value == p.Second.Value);
+}

@@ -473,3 +473,9 @@ public static class EquipmentSystem {
     private static void Spend(CompanyState c, string resource, decimal amount) { c.Depot[resource] = c.Depot.GetValueOrDefault(resource) - amount; if (c.RecoveryProtected.TryGetValue(resource, out var old)) c.RecoveryProtected[resource] = Math.Max(0, old - amount); }
     private static void Refund(CompanyState c, string resource, decimal amount, decimal protectedAmount) { c.Depot[resource] = c.Depot.GetValueOrDefault(resource) + amount; c.RecoveryProtected[resource] = c.RecoveryProtected.GetValueOrDefault(resource) + protectedAmount; }
 }
+
+/// <summary>
+/// What a troop's worn, functional gear adds. HasTool is a main-hand item that is neither a
+/// weapon nor a starter item.
+/// </summary>
+public record EquipmentBonuses(double DamageBonus, double FlatArmor, double ProductionMultiplier, bool HasWeapon, bool HasTool, double WeaponRange);

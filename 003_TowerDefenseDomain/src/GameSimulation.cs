@@ -594,7 +594,7 @@ public static partial class GameSimulation
                     }
                 }
                 var enemies = EnemyContent.ComposeSector(n.Frontier, n.EventsScheduled, battle.Sectors.Count, NationalSystem.OpposedCount(level, participants.Length), 73421);
-                for (var i = 0; i < enemies.Count; i++) sector.Combat.Enemies.Add(EnemyBehaviorSystem.Spawn($"national-enemy-{w.NextEntityId++}", enemies[i], n.Frontier, 92f + i * 2.5f));
+                for (var i = 0; i < enemies.Count; i++) sector.Combat.Enemies.Add(EnemyBehaviorSystem.Spawn($"national-enemy-{w.NextEntityId++}", enemies[i], n.Frontier, 92f + i * 2.5f, false, null));
                 NationalSystem.PrepareSector(w, sector);
                 battle.Sectors.Add(sector);
             }
@@ -663,7 +663,7 @@ public static partial class GameSimulation
                 {
                     var source = w.Companies[participant.CompanyId];
                     var troop = Troop(source, participant.TroopId);
-                    EquipmentSystem.SettleNational(source, source.Equipment, participant.TroopId, sector.Won);
+                    EquipmentSystem.SettleNational(source, source.Equipment, [participant.TroopId], sector.Won);
                     // Each participant is refunded at most what it brought, taken from the
                     // remaining pool in participant order, so later participants may receive less.
                     var medical = Math.Min(participant.Medical, poolMedical);
@@ -1026,6 +1026,43 @@ public static partial class GameSimulation
         c.Construction.Projects.Clear();
         EventLog.Log(w, c, "The rear boundary was breached. Home and stationed personnel were lost; traveling runners escape to exchange custody with undelivered cargo.", "Loss", EventSubject.Zone(0));
         c.Revision++;
+    }
+
+    /// <summary>
+    /// One tick (0.1 s) of upkeep and gathering. Each gatherer needs its worksite built and its
+    /// job's tool worn and functional; it fills the home depot at its hourly rate, scaled by its
+    /// supply, tool, work techniques and the company's valor production multiplier.
+    /// </summary>
+    static void Economy(WorldState w, CompanyState c)
+    {
+        var profile = SimulationProfiler.Start();
+        SupplySystem.Upkeep(w, c, 1m / TicksPerSecond);
+        SimulationProfiler.Stop(SimulationProfiler.Section.EconomyUpkeep, profile);
+        profile = SimulationProfiler.Start();
+        var producers = ProducerScratch ??= [];
+        producers.Clear();
+        foreach (var t in c.Troops)
+            if (t.Alive && t.Assignment is "food" or "timber" or "iron" && t.Cell < 0 && t.TourUntilTick == 0 && t.TrainingJobId is null && !AbilityIntegration.Busy(t)) producers.Add(t);
+        var valor = ValorSystem.ProductionMultiplier(c, w.ElapsedTicks);
+        foreach (var t in producers)
+        {
+            var (facility, perHour) = t.Assignment switch
+            {
+                "food" => ("food-plot", BalanceContent.FarmerFoodPerHour),
+                "timber" => ("timber-worksite", BalanceContent.LumberjackTimberPerHour),
+                _ => ("iron-worksite", BalanceContent.MinerIronPerHour)
+            };
+            var tool = EquipmentContent.StarterTemplate(t.JobId);
+            if (!c.Facilities.Contains(facility) || !c.Equipment.Items.Any(i => i.OwnerId == c.Id && i.Location == "Troop" && i.TroopId == t.Id && i.Slot == "main-hand" && i.TemplateId == tool && i.Functional)) continue;
+            var rate = AbilityIntegration.WorkRate(w, c, t) * (double)SupplySystem.ProductionMultiplier(t) * EquipmentSystem.GetBonuses(c.Equipment, t.Id).ProductionMultiplier;
+            if (!double.IsFinite(rate) || rate <= 0) continue;
+            Add(c.Depot, t.Assignment, perHour / 3600 / TicksPerSecond * (decimal)rate * valor);
+            EquipmentSystem.RecordUse(c.Equipment, t.Id, .1, false, c, w.ElapsedTicks);
+            AbilityIntegration.Worked(w, t, rate);
+        }
+        producers.Clear();
+        RepairWorkSystem.Tick(w, c);
+        SimulationProfiler.Stop(SimulationProfiler.Section.EconomyProduction, profile);
     }
 
     static TroopState Troop(CompanyState c, string id) => SimulationIndexes.FindTroop(c, id)

@@ -67,3 +67,4 @@ public class ReportState
 }
 
 public record ReportDanger(string Severity, string Category, string Text, string? Subject = null);
+public record ReportGroup(string Category, long Count, IReadOnlyList<GameEvent> Lines);
