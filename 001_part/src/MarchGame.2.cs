@@ -226,7 +226,7 @@ internal sealed partial class MarchGame : Xna.Game
 
     // One soft ground shadow, then the supplied true-side sprite centred on its
     // foot. Facing is a horizontal mirror, never a 45-degree frame.
-    private bool UnitSprite(string path, Xna.Vector2 foot, int height, bool faceRight, Xna.Color? tint = null)
+    private bool UnitSprite(string path, Xna.Vector2 foot, int height, bool faceRight = false, Xna.Color? tint = null)
     {
         // The shadow is drawn even when the art is missing, so a fallback shape still stands on
         // one.

@@ -98,7 +98,7 @@ sealed partial class MarchGame : Game
         canvas.Text("IDLE SMITH REQUIRED. WEAPONSMITH: WEAPONS / ARMORSMITH: ARMOR, SHIELDS. SUPPLIER USES EXCHANGE GOLD.",353,713,Muted,1,155);
         var orders=gear.Crafts.Select(o=>$"CRAFT {EquipmentContent.Templates[o.TemplateId].Name.ToUpperInvariant()} / {Remaining(o.CompletesTick)}")
             .Concat(gear.Repairs.Select(o=>$"REPAIR {(gear.Items.FirstOrDefault(i=>i.Id==o.ItemId)is {} ri?EquipmentContent.Templates[ri.TemplateId].Name.ToUpperInvariant():o.ItemId.ToUpperInvariant())} / {Remaining(o.CompletesTick)}"))
-            .Concat(gear.Deliveries.Select(d=>$"DELIVERY {(gear.Items.FirstOrDefault(i=>i.Id==d.ItemId)is {} di?EquipmentContent.Templates[di.TemplateId].Name.ToUpperInvariant():d.ItemId.ToUpperInvariant())} TO {d.DepotId.ToUpperInvariant()} / {Remaining(d.ArrivesTick)}"))
+            .Concat(gear.Deliveries.Select(new GearDrawContext{Game=this,Company=c,gear=gear,troop=troop!}.DescribeGearDelivery))
             .Take(3).ToArray();
         int noteY=738;foreach(var note in orders){canvas.Text(note,353,noteY,Green,1,155);noteY+=18;}if(noteY==738)canvas.Text("NO EQUIPMENT WORK OR DELIVERIES IN PROGRESS",353,noteY,Muted);
     }

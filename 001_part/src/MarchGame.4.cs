@@ -311,6 +311,7 @@ internal sealed partial class MarchGame : Game
     private void DrawWithdrawalOrders(CompanyState state, int x, int y)
     {
         var order = state.Withdrawal;
+        var view = new WithdrawalView { Company = state, state = order };
         var active = state.Phase != "Defeated";
         var nextMode = order.Mode == "Staged" ? "simultaneous" : "staged";
 
@@ -373,7 +374,7 @@ internal sealed partial class MarchGame : Game
                 44);
 
             canvas.Text(
-                $"COVER {order.Count("Covering")} / DISENGAGE {order.Count("Disengaging")} / ROAD {order.Count("Traveling")} / SAFE {order.Count("Arrived")}",
+                $"COVER {view.CountTroopsAtStage("Covering")} / DISENGAGE {view.CountTroopsAtStage("Disengaging")} / ROAD {view.CountTroopsAtStage("Traveling")} / SAFE {view.CountTroopsAtStage("Arrived")}",
                 x + 4,
                 y + 128,
                 Gold,
@@ -478,5 +479,5 @@ internal sealed partial class MarchGame : Game
     }
 
     private sealed record Scenery(string Path, Vector2 Foot, int Height);
-    private sealed record Session(string CompanyId, string Token);
+    private sealed record Session(string CompanyId = "", string Token = "");
 }

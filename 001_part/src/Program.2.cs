@@ -37,6 +37,7 @@ sealed partial class MarchGame : Game
         // with an empty destination list counts as not fallen here. If none match, the default
         // tuple has a null Id, which the check below relies on.
         var fallen = nations.FirstOrDefault(n => n.Destinations.Length > 0);
+        string NationDisplayName(string id) => new EvacuationBoard { nations = [.. nations] }.NationDisplayName(id);
         var e = c.Evacuation;
         int y = 286;
         // Falls back to the first listed nation's name, or to the fixed label when the nation list

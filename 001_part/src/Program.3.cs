@@ -161,7 +161,7 @@ internal sealed partial class MarchGame : Game
                 if(occupant!=null)
                 {
                     var foot=new Vector2(x+10,y+22);
-                    occupants.Add((foot.Y,()=>Fighter(foot,15,13,occupant.Alive,CompanionSystem.IsAlly(occupant))));
+                    occupants.Add((foot.Y,()=>LaneUnit(occupant,foot)));
                     overlays.Add(()=>Banner(foot.X,foot.Y,occupant,false));
                 }
                 var order=occupant?.Withdrawal;
@@ -179,7 +179,7 @@ internal sealed partial class MarchGame : Game
                     Command("deploy",movingTroop.Id,$"{row}:{column}:{cell}");
             }
         }
-        foreach(var enemy in c.Enemies.Where(e=>e.Alive&&!e.Reaching))
+        foreach(var enemy in c.Enemies.Where(e=>e.Health>0&&e.Position>0))
         {
             var point=EnemyPoint(enemy);int x=(int)point.X,y=(int)point.Y;
             if(x<350||x>993||y<265||y>630)continue;
@@ -188,12 +188,13 @@ internal sealed partial class MarchGame : Game
             // Sprite height depends on the template: blightling is 30, ironhide and husk-guard are
             // 52, and all others are 44.
             int height=enemy.TemplateId=="blightling"?30:enemy.TemplateId is "ironhide" or "husk-guard"?52:44;
-            occupants.Add((foot.Y,()=>Fighter(foot,height,7,enemy.Hp>0,role?.Tier=="Legend",role?.Facing,role?.Sprite)));
+            var figure=new EnemyDrawArgs{Context=new(){Owner=this},enemy=enemy,foot=foot,height=height,role=role,BodyX=x,BodyY=y+2};
+            occupants.Add((foot.Y,figure.DrawBody));overlays.Add(figure.DrawOverlay);
             overlays.Add(()=>{
-                MapText(enemy.Name,x-5,y+20,enemy.Order=="Sally"?Gold:Red);
+                MapText(GameContent.Enemies[enemy.TemplateId].Name,x-5,y+20,enemy.IsFinalAssault?Gold:Red);
                 // The health bar width is 36 times the current HP over max HP.
-                canvas.Rectangle(x,y-45,36,5,new(76,25,25));canvas.Rectangle(x,y-45,(int)(36*enemy.Hp/enemy.MaxHp),5,Green);
-                MapText($"{enemy.Hp:0}/{enemy.MaxHp:0}",x-8,y-52,Muted);
+                canvas.Rectangle(x,y-45,36,5,new(76,25,25));canvas.Rectangle(x,y-45,(int)(36*enemy.Health/enemy.MaxHealth),5,Green);
+                MapText($"{enemy.Health:0}/{enemy.MaxHealth:0}",x-8,y-52,Muted);
             });
         }
         // Occupants are drawn in ascending foot Y, so a figure lower on screen is painted over one
@@ -219,9 +220,9 @@ internal sealed partial class MarchGame : Game
                 else canvas.Text("+",(int)attackerPoint.X+5,(int)attackerPoint.Y-16,Green,2);
                 continue;
             }
-            // The target is the live, non-neutralized enemy with the lowest LaneBehind value for
-            // its progress; with none, no attack effect is drawn.
-            var target=c.Enemies.Where(e=>e.Alive&&e.Order!="Neutralized").MinBy(e=>LaneBehind(e.Progress,lane));
+            // The target is the live enemy with the lowest LaneBehind value for its position; with
+            // none, no attack effect is drawn.
+            var target=c.Enemies.Where(e=>e.Health>0).MinBy(e=>LaneBehind(e.Position,lane));
             if(target==null)continue;
             var targetPoint=EnemyPoint(target)+new Vector2(8,4);
             if(targetPoint.X<350||targetPoint.X>1005||targetPoint.Y<270||targetPoint.Y>630)continue;
@@ -262,7 +263,7 @@ internal sealed partial class MarchGame : Game
         if(Btn("ADVANCE",1046,397,278,c.Qualified))Command("advance",null,null);
         if(Btn("FALL BACK",1046,444,278,c.Zone>0,forceAccent:true))Command("retreat",null,null);
         if(c.Phase=="Defeated"&&Btn("FOUND SUCCESSOR",1046,491,278,true))Command("restart",null,null);
-        bool laneClear=!c.Enemies.Any(enemy=>enemy.Alive&&enemy.Reaching);
+        bool laneClear=!c.Enemies.Any(enemy=>enemy.Health>0&&enemy.Position<=EnemyBehaviorSystem.ContactBand);
         // This shares its slot with FOUND SUCCESSOR, which is shown only when the company is
         // Defeated. Moving off the lane also requires that no enemy is currently reaching.
         if(c.Phase!="Defeated"&&Btn("MOVE OFF LANE",1046,491,278,Selected is {Alive:true} and {Cell:>=0}&&laneClear))Command("deploy",Selected!.Id,"-1");

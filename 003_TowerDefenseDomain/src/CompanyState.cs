@@ -8,7 +8,7 @@ public class CompanyState
     public string Name { get; set; } = "";
     public long Revision { get; set; }
     public int Generation { get; set; }
-    public string Phase { get; set; } = "OpeningLine";
+    public string Phase { get; set; } = "Preparation";
     public int Zone { get; set; } = 1;
     public int Wave { get; set; } = 1;
     public bool Qualified { get; set; }
