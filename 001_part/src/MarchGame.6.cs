@@ -27,6 +27,7 @@ internal sealed partial class MarchGame : Game
     private readonly Dictionary<int, List<Scenery>> sceneryByZone = new();
     private readonly Camera camera = new();
     private int lastWheel;
+    private GameCommand? sentCommand;
 
     public MarchGame(string[] args)
     {
@@ -176,6 +177,7 @@ internal sealed partial class MarchGame : Game
         {
             if (pending is { } command)
             {
+                sentCommand = command;
                 var sent = await http.SendAsync(Request(HttpMethod.Post, $"companies/{session.CompanyId}/commands", JsonContent.Create(command, options: json)));
                 if (sent.StatusCode == HttpStatusCode.Unauthorized) { credentialsRejected = true; return; }
                 var result = await sent.Content.ReadFromJsonAsync<CommandResult>(json);
@@ -222,8 +224,10 @@ internal sealed partial class MarchGame : Game
     private void Receive()
     {
         network = null;
-        pending = null;
-        pollAt = seconds + 1;
+        // An order given while a routine poll was already under way goes out with the next poll.
+        if (sentCommand is not null && ReferenceEquals(sentCommand, pending)) pending = null;
+        sentCommand = null;
+        pollAt = pending is null ? seconds + 1 : 0;
         if (receivedStatus is not null) { status = receivedStatus; receivedStatus = null; }
         if (credentialsRejected) { Logout("THE SERVER DID NOT RECOGNISE THE SAVED SESSION. FOUND A COMPANY TO PLAY."); return; }
         connected = !networkFailed && session.Token.Length > 0;
@@ -256,9 +260,9 @@ internal sealed partial class MarchGame : Game
 
     private void Command(string type, string? targetId, string? value = null)
     {
-        if (company is null || network is not null || pending is not null || !connected) return;
+        if (company is null || pending is not null || !connected) return;
         pending = new GameCommand(Guid.NewGuid().ToString("N"), company.Revision, type, targetId, value);
-        network = Poll();
+        network ??= Poll();
         status = "SENDING " + type.ToUpperInvariant() + "...";
     }
 
@@ -266,7 +270,7 @@ internal sealed partial class MarchGame : Game
     /// A button for a server order: disabled while an order is pending or the connection is down.
     /// </summary>
     private bool Btn(string text, int x, int y, int width, bool enabled = true, bool selected = false, bool forceAccent = false) =>
-        canvas!.Button(text, x, y, width, 36, enabled && pending is null && network is null && connected, selected, forceAccent);
+        canvas!.Button(text, x, y, width, 36, enabled && pending is null && connected, selected, forceAccent);
 
     /// <summary>
     /// How far behind the contact line an enemy stands, in screen pixels across the lane.

@@ -174,12 +174,12 @@ public static class CompanionSystem
     }
 
     /// <summary>
-    /// Blocks deploy and train-companion orders aimed at any non-person troop; other orders and
-    /// untargeted ones pass.
+    /// Blocks orders aimed at any non-person troop, except deploy and train-companion, which
+    /// companions take; untargeted orders pass.
     /// </summary>
     public static string? RejectsNonPerson(CompanyState company, GameCommand command)
     {
-        if (command.TargetId is null || command.Type is not ("deploy" or "train-companion")) return null;
+        if (command.TargetId is null || command.Type is "deploy" or "train-companion") return null;
         foreach (var troop in company.Troops) if (troop.Id == command.TargetId) return troop.Kind == "Person"
             ? null : "Companions and summons cannot take person-only orders such as training, work, instruction, loadouts or national service.";
         return null;

@@ -29,7 +29,8 @@ public static partial class GameSimulation
             Id = id,
             Name = name.Trim(),
             Depot = new(BalanceContent.StarterDepot),
-            Exchange = Resources.ToDictionary(x => x, _ => 0m)
+            Exchange = Resources.ToDictionary(x => x, _ => 0m),
+            Facilities = ["depot", "training-area"]
         };
         var names = new[] { "Mara", "Osric", "Bryn", "Elin", "Tomas", "Nessa", "Garrick", "Fenna", "Hale", "Wren" };
         for (var i = 0; i < 10; i++)
