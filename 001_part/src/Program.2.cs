@@ -118,8 +118,8 @@ sealed partial class MarchGame : Game
             var (people, stock, items, exchangeStock, exchangeItems, onRoad) = EvacuationSystem.AtRisk(c);
             canvas.Text(!e.Relocated ? "AT RISK IN THE FALLEN NATION:" : e.OldCamp != null ? $"STILL AT THE OLD CAMP (ZONE {e.OldCamp.Zone}, {e.OldCamp.Enemies.Count(x => x.Health > 0)} ENEMIES ON ITS ROAD, NO NEW SPAWNS):" : "OLD CAMP CLOSED (" + e.OldCampOutcome.ToUpperInvariant() + ").", 353, y, Gold);
             // Red whenever anything besides on-road personnel is still exposed. Green only when
-            // people, items, stock and exchange stock are all zero.
-            canvas.Text($"PERSONNEL {people} / STOCK {stock:0.##} / STORED ITEMS {items}\nEXCHANGE HOLDINGS {exchangeStock:0.##} GOODS, {exchangeItems} ITEMS (COLLECT PHYSICALLY OR LOSE THEM)\nON THE ROAD {onRoad} PERSONNEL", 353, y + 20, people + items > 0 || stock + exchangeStock > 0 ? Red : Green);
+            // people, items, stock, exchange stock and exchange items are all zero.
+            canvas.Text($"PERSONNEL {people} / STOCK {stock:0.##} / STORED ITEMS {items}\nEXCHANGE HOLDINGS {exchangeStock:0.##} GOODS, {exchangeItems} ITEMS (COLLECT PHYSICALLY OR LOSE THEM)\nON THE ROAD {onRoad} PERSONNEL", 353, y + 20, people + items + exchangeItems > 0 || stock + exchangeStock > 0 ? Red : Green);
             canvas.Text("AT THE DEADLINE EVERYTHING STILL IN THE FALLEN NATION IS LOST. A RELOCATED COMPANY THEN RECEIVES MODEST HOME-USE RESETTLEMENT SUPPLIES, NO PERSONNEL.", 353, y + 76, Muted);
             y += 104;
         }

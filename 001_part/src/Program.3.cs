@@ -208,7 +208,7 @@ internal sealed partial class MarchGame : Game
         {
             // Only the first 6 ticks after an attack starts are animated: with AttackSeconds 2 the
             // ready tick is 20 ahead, and the effect shows while 15 to 20 ticks remain.
-            if(!GameContent.Jobs.TryGetValue(troop.JobId,out var attack)||troop.AttackReadyTick-ticks<attack.AttackSeconds*10-6)continue;
+            if(!GameContent.Jobs.TryGetValue(troop.JobId,out var attack)||troop.AttackReadyTick-ticks<=attack.AttackSeconds*10-6)continue;
             var attackerPoint=SquadCellPoint(troop.Squad,troop.Cell,zone.RoadWidth)+new Vector2(10,4);
             if(attackerPoint.X<350||attackerPoint.X>985||attackerPoint.Y<270||attackerPoint.Y>630)continue;
             // Progress runs 0 to 1 over those 6 ticks; 3 ticks elapsed gives 0.5.

@@ -30,9 +30,9 @@ public static class NationalContent
     public const long ReturnMarchTicks = 600L;
     /// <summary>
     /// The tour is the muster march, battle window and return march together: 300 + 12000 + 600 =
-    /// 12600 ticks. Validate only checks that it outlasts the window.
+    /// 12900 ticks. Validate checks that sum and that it outlasts the window.
     /// </summary>
-    public const long TourTicks = 12600L;
+    public const long TourTicks = 12900L;
 
     public const string Frontline = "frontline";
     public const string Support = "support";
@@ -174,6 +174,8 @@ public static class NationalContent
             hospitalDosesPerHealth = HospitalDosesPerHealth;
         if (tourTicks <= windowTicks || marchTicks <= 0 || returnTicks <= 0)
             problems.Add("National tour must outlast its battle window.");
+        if (tourTicks != marchTicks + windowTicks + returnTicks)
+            problems.Add("National tour must be its muster march, battle window and return march.");
         if (prepaidFood <= 0m || prepaidGold <= 0m || prepaidMedicalCap <= 0m)
             problems.Add("Invalid national prepaid supplies.");
         // The hospital minimum of 5 doses must stay below the prepaid medical cap of 20.

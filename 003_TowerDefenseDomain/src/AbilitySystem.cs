@@ -379,7 +379,7 @@ public static class AbilitySystem
                     // effect instead of stacking.
                     target.AbilityEffects.Add(new AbilityBuff { AbilityId = ability.Id, Effect = effect, Power = ability.Effect.StartsWith("damage-") ? ability.SecondaryPower : ability.Power, UntilTick = world.ElapsedTicks + Math.Max(1, ability.DurationTicks) });
                 }
-                if (effect == "guard") owner.Abilities.Buffs.Add(new AbilityBuff { AbilityId = ability.Id, Effect = "guard", Power = ability.SecondaryPower, UntilTick = world.ElapsedTicks + Math.Max(1, ability.DurationTicks) });
+                if (effect == "guard") { RemoveFrom(owner.Abilities.Buffs, ability.Id); owner.Abilities.Buffs.Add(new AbilityBuff { AbilityId = ability.Id, Effect = "guard", Power = ability.SecondaryPower, UntilTick = world.ElapsedTicks + Math.Max(1, ability.DurationTicks) }); }
             }
             else if (!CompanionContent.IsCompanionEffect(ability.Effect) || !CompanionSystem.TryAbility(world, fieldCompany, field, ownerCompany, owner, ability, enemies.Count)) continue;
             // This must be computed before Spend, because Spend overwrites LastActivityTick. A

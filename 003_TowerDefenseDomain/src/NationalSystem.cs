@@ -611,15 +611,15 @@ public static class NationalSystem
     }).ToList();
 
     /// <summary>
-    /// The full amount leaves the depot, and any part of it that was protected also leaves
-    /// RecoveryProtected. Returns the part that was protected, which is 0 when nothing was
-    /// reserved.
+    /// The full amount leaves the depot, unprotected stock first; only the part that the
+    /// unprotected stock cannot cover also leaves RecoveryProtected. Returns that protected part,
+    /// which is 0 when nothing was reserved.
     /// </summary>
     static decimal Take(CompanyState c, string resource, decimal amount)
     {
         c.Depot[resource] = c.Depot.GetValueOrDefault(resource) - amount;
         if (!c.RecoveryProtected.TryGetValue(resource, out var reserved)) return 0m;
-        var protect = Math.Min(reserved, amount);
+        var protect = Math.Min(reserved, Math.Max(0m, reserved - c.Depot[resource]));
         c.RecoveryProtected[resource] = reserved - protect;
         return protect;
     }

@@ -776,11 +776,11 @@ public static class TransportSystem
                 return Medical.Amount * GameContent.ResourceWeights[TransportSystem.MedicalKind];
             }
             var weight = 0m;
-            foreach (var id in new[] { Gear!.ItemId, Gear.ReturningItemId })
+            foreach (var id in new[] { Gear!.ItemId, Gear.ReturningItemId }.Distinct())
             {
                 var item = company.Equipment.Items.FirstOrDefault(i => i.Id == id);
                 // Only items still in transit count toward the weight; the outbound item and any
-                // item being brought back are both considered.
+                // item being brought back are both considered, an item that is both only once.
                 if (item != null && item.Location == "Transit" &&
                     EquipmentContent.Templates.TryGetValue(item.TemplateId, out var template))
                 {
