@@ -40,7 +40,7 @@ public sealed class ClientEndToEndTests : IClassFixture<ClientEndToEndTests.Desk
         public Process Client(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(Root, "001_part", Build, "TowerDefenseClient.dll"));
+            start.ArgumentList.Add(Path.Combine(Root, "TowerDefenseClient", Build, "TowerDefenseClient.dll"));
             foreach (var arg in new[] { "--server", Server }.Concat(args)) start.ArgumentList.Add(arg);
             start.Environment["DISPLAY"] = ":91";
             return Process.Start(start)!;
