@@ -44,9 +44,9 @@ public static class EnemyContent
     /// Depths 0 to 12 are precomputed. Any other depth, negative included, falls back to the same
     /// formula, so results do not change at the table edge.
     /// </summary>
-    private static readonly double[] HealthByDepth = Enumerable.Range(0, 13)
+    private static readonly double[] HealthByDepth = Enumerable.Range(0, GameContent.MaxZone + 1)
         .Select(d => Growth(d, HealthGrowthPerDepth, DeepHealthStartDepth, DeepHealthGrowth)).ToArray();
-    private static readonly double[] DamageByDepth = Enumerable.Range(0, 13)
+    private static readonly double[] DamageByDepth = Enumerable.Range(0, GameContent.MaxZone + 1)
         .Select(d => Growth(d, DamageGrowthPerDepth, DeepDamageStartDepth, DeepDamageGrowth)).ToArray();
 
     /// <summary>Linear health growth per depth, with an added quadratic term past the deep start depth.</summary>
@@ -63,7 +63,7 @@ public static class EnemyContent
     /// never below the real depth. For example, depth 5 gives 8, depth 11 gives 12, and depth 13
     /// stays 13.
     /// </summary>
-    public static int GrowthDepth(int depth, bool finalAssault) => !finalAssault || depth < DeepGrowthStartDepth ? depth : Math.Max(depth, Math.Min(depth + FinalAssaultLookahead, 12));
+    public static int GrowthDepth(int depth, bool finalAssault) => !finalAssault || depth < DeepGrowthStartDepth ? depth : Math.Max(depth, Math.Min(depth + FinalAssaultLookahead, GameContent.MaxZone));
 
     public static readonly EnemyDefinition[] AdditionalEnemies =
     [
@@ -171,7 +171,7 @@ public static class EnemyContent
 
     private static Dictionary<EnemySlot, (int Count, int Elites)> FinalCounts(int depth)
     {
-        var total = Math.Min(7 + depth, MaxFinalCount);
+        var total = Math.Min(BaseFinalCount + depth, MaxFinalCount);
         // For example, depth 6 gives 1 + 1 = 2 elites, the cap. Depth 0 has none.
         var elites = depth == 0 ? 0 : Math.Min(1 + depth / 6, MaxElitesPerWave);
         // There is at least one heavy, at least as many heavies as elites, plus one from depth 4,
@@ -242,8 +242,8 @@ public static class EnemyContent
         foreach (var (faction, roles) in Factions) if (roles.Count != Enum.GetValues<EnemySlot>().Length) errors.Add("Faction lacks five roles: " + faction);
         // Only the default nation seed is checked. Waves 4, 8 and 12 exercise the final-assault
         // counts.
-        for (var d = 0; d <= 12; ++d) for (var wave = 1; wave <= 12; ++wave) errors.AddRange(CheckCaps(d, wave, Compose(d, wave)));
-        for (var d = 0; d <= 12; ++d) for (var participants = 1; participants <= 7; ++participants)
+        for (var d = 0; d <= GameContent.MaxZone; ++d) for (var wave = 1; wave <= 12; ++wave) errors.AddRange(CheckCaps(d, wave, Compose(d, wave)));
+        for (var d = 0; d <= GameContent.MaxZone; ++d) for (var participants = 1; participants <= 7; ++participants)
         {
             // Event 0 is used with the participant count as the sector index, so each iteration
             // reads a distinct stream.
