@@ -73,7 +73,7 @@ public static class AbilitySystem
             double stamina = regenerates ? Value(company, t, "stamina-regen", tick) : 0, mana = regenerates ? Value(company, t, "mana-regen", tick) : 0;
             // A full troop with non-negative regeneration is skipped. With a negative value it
             // still runs, so the clamp can pull the pools down.
-            if (s.Stamina == 100 && s.Mana == 100 && stamina >= 0 && mana >= 0) continue;
+            if (s.Stamina == MaxStamina && s.Mana == MaxMana && stamina >= 0 && mana >= 0) continue;
             bool resting = RecoverySystem.IsResting(tick, company, t);
             s.Stamina = Math.Clamp(s.Stamina + (resting ? .3 : .1) + stamina * .1, 0, MaxStamina);
             s.Mana = Math.Clamp(s.Mana + (resting ? .2 : .05) + mana * .1, 0, MaxMana);
@@ -182,7 +182,7 @@ public static class AbilitySystem
     {
         // The mana-efficiency discount applies only to mana abilities costing 10 or less, capped
         // at 50%. For example, cost 8 with 0.25 efficiency becomes 6.
-        if (a.Resource != "Mana" || a.Cost > 10) return a.Cost;
+        if (a.Resource != "Mana" || a.Cost > AbilityContent.LowCostMana) return a.Cost;
         double discount = Math.Clamp(Value(owner, "mana-efficiency", tick), 0, .5);
         return discount > 0 ? a.Cost * (1 - discount) : a.Cost;
     }
@@ -211,8 +211,8 @@ public static class AbilitySystem
         var enemies = Scratch<EnemyState>.Rent();
         try
         {
-            if (fieldAllies is List<TroopState> allyList) foreach (var victim in allyList) { if (victim.Alive && victim.Cell >= 0) allies.Add(victim); }
-            else foreach (var victim in fieldAllies) if (victim.Alive && victim.Cell >= 0) allies.Add(victim);
+            if (fieldAllies is List<TroopState> allyList) foreach (var ally in allyList) { if (ally.Alive && ally.Cell >= 0) allies.Add(ally); }
+            else foreach (var ally in fieldAllies) if (ally.Alive && ally.Cell >= 0) allies.Add(ally);
             bool result = TryCombatAction(world, fieldCompany, field, ownerCompany, owner, reachableEnemies, allies, Ordered(owner, ordered), enemies);
             if (guaranteedSkip && result) throw new InvalidOperationException($"Combat technique skip mismatch for '{owner.Id}'.");
             return result;
@@ -235,7 +235,7 @@ public static class AbilitySystem
             if (ability.Effect is not "guard" and not "taunt" and not "interpose" and not "taunt-group" and not "damage-slow" and not "damage-stun" and not "damage" and not "slow" and not "stun" and not "damage-guard") return false;
             // Reach grows by 8 per range step beyond 1. For example, Range 3 gives 32 + 2 × 8 =
             // 48, and the troop's formation depth must also be below Range.
-            if (anyEnemy && nearest <= 32 + Math.Max(0, ability.Range - 1) * 8 && depth < ability.Range) return false;
+            if (anyEnemy && nearest <= EnemyBehaviorSystem.ContactBand + Math.Max(0, ability.Range - 1) * EnemyBehaviorSystem.RankDepth && depth < ability.Range) return false;
         }
         return true;
     }
@@ -252,13 +252,13 @@ public static class AbilitySystem
                 {
                     // This uses the same reach rule as NoTechniqueCanAct. The two must stay in
                     // step or the CrossCheck mismatch throws.
-                    if (enemy.Health > 0 && enemy.Position <= 32 + Math.Max(0, ability.Range - 1) * 8 && FormationSystem.Depth(field) < ability.Range)
+                    if (enemy.Health > 0 && enemy.Position <= EnemyBehaviorSystem.ContactBand + Math.Max(0, ability.Range - 1) * EnemyBehaviorSystem.RankDepth && FormationSystem.Depth(field) < ability.Range)
                         enemies.Add(enemy);
                 }
             else
                 foreach (var enemy in reachableEnemies)
                 {
-                    if (enemy.Health > 0 && enemy.Position <= 32 + Math.Max(0, ability.Range - 1) * 8 && FormationSystem.Depth(field) < ability.Range)
+                    if (enemy.Health > 0 && enemy.Position <= EnemyBehaviorSystem.ContactBand + Math.Max(0, ability.Range - 1) * EnemyBehaviorSystem.RankDepth && FormationSystem.Depth(field) < ability.Range)
                         enemies.Add(enemy);
                 }
             TroopState? injured = null; double critical = 0;
@@ -309,7 +309,7 @@ public static class AbilitySystem
                 if (injured is null || owner.CarriedMedical < cost) continue;
                 // Below 35% health the power is scaled by 1 + SecondaryPower. For example, Power
                 // 20 with SecondaryPower 0.5 heals up to 30, still capped at the missing health.
-                double power = ability.Power * (injured.Health < injured.MaxHealth * .35 ? 1 + Math.Max(0, ability.SecondaryPower) : 1);
+                double power = ability.Power * (injured.Health < injured.MaxHealth * AbilityContent.UrgentThreshold ? 1 + Math.Max(0, ability.SecondaryPower) : 1);
                 double healed = Math.Min(injured.MaxHealth - injured.Health, power);
                 if (healed <= 0) continue;
                 injured.Health += healed; owner.CarriedMedical -= cost; ContributionExperience.CreditCare(fieldCompany, field, healed);
@@ -361,7 +361,7 @@ public static class AbilitySystem
                 {
                     double raw = ability.Resource == "Mana"
                         ? GameContent.Jobs[owner.JobId].Damage
-                        : EquipmentSystem.GetBonuses(ownerCompany.Equipment, owner.Id).HasWeapon ? GameContent.Jobs[owner.JobId].Damage + EquipmentSystem.GetBonuses(ownerCompany.Equipment, owner.Id).DamageBonus : 2;
+                        : EquipmentSystem.GetBonuses(ownerCompany.Equipment, owner.Id).HasWeapon ? GameContent.Jobs[owner.JobId].Damage + EquipmentSystem.GetBonuses(ownerCompany.Equipment, owner.Id).DamageBonus : TransportContent.UnarmedDamage;
                     double dealt = Math.Max(0, ability.Power) * raw * SupplySystem.CombatMultiplier(field);
                     double frost = FrostBonus(world, ownerCompany, owner, target);
                     if (frost > 0) dealt *= 1 + frost;
@@ -384,7 +384,7 @@ public static class AbilitySystem
             else if (!CompanionContent.IsCompanionEffect(ability.Effect) || !CompanionSystem.TryAbility(world, fieldCompany, field, ownerCompany, owner, ability, enemies.Count)) continue;
             // This must be computed before Spend, because Spend overwrites LastActivityTick. A
             // heal counts as covering only after 100 or more idle ticks.
-            bool covering = ability.Effect is "heal" or "urgent-heal" && world.ElapsedTicks - owner.Abilities.LastActivityTick >= 100;
+            bool covering = ability.Effect is "heal" or "urgent-heal" && world.ElapsedTicks - owner.Abilities.LastActivityTick >= AbilityContent.QuietResponseTicks;
             Spend(world.ElapsedTicks, owner, ability); if (covering) QuickResponse(world.ElapsedTicks, ownerCompany, owner, ability);
             // The field troop's next attack waits for the ability's action time, always at least
             // one tick ahead.
@@ -419,7 +419,7 @@ public static class AbilitySystem
         if (target.Kind == "Person") { var (owner, t) = AbilityIntegration.Owner(world, company, target); return Math.Clamp(Value(owner, t, "stun-resistance", tick), 0, .6); }
         // Companions resist stuns only while above half health and only if their handler is alive
         // in the company.
-        if (target.Kind != "Companion" || target.MaxHealth <= 0 || target.Health <= target.MaxHealth * .5) return 0;
+        if (target.Kind != "Companion" || target.MaxHealth <= 0 || target.Health <= target.MaxHealth * AbilityContent.TenacityHealthThreshold) return 0;
         foreach (var handler in company.Troops) if (handler.Id == target.HandlerId) return handler.Alive ? Math.Clamp(Value(company, handler, "companion-tenacity", tick), 0, .6) : 0;
         return 0;
     }
@@ -440,7 +440,7 @@ public static class AbilitySystem
         var companion = CompanionSystem.CompanionOf(fieldCompany, owner);
         if (companion is null || !companion.Bonded || !FormationSystem.IsFielded(fieldCompany, companion, FormationSystem.RoadWidth(fieldCompany)) || Math.Abs(FormationSystem.Depth(companion) - FormationSystem.Depth(field)) >= Math.Max(1, a.Range)) return false;
         // "body" means a living enemy is within the base reach of 32.
-        bool body = fieldCompany.Enemies.Any(e => e.Health > 0 && e.Position <= 32);
+        bool body = fieldCompany.Enemies.Any(e => e.Health > 0 && e.Position <= EnemyBehaviorSystem.ContactBand);
         switch (a.Effect)
         {
             case "companion-bulwark":
@@ -498,7 +498,7 @@ public static class AbilitySystem
         /// The pool is per thread. Rented lists must go back through Return in a finally block so
         /// they come back cleared.
         /// </summary>
-        public static List<T> Rent() { var list = (pool ??= new()).Count > 0 ? pool.Pop() : new(); return list; }
+        public static List<T> Rent() { return (pool ??= new()).Count > 0 ? pool.Pop() : new(); }
         public static void Return(List<T> list) { list.Clear(); (pool ??= new()).Push(list); }
     }
     internal static void TrackNearest(EnemyState e, ref float nearest, ref bool anyEnemy)

@@ -41,7 +41,7 @@ public static class CompanionSystem
     public static int Available(KennelState kennel, string creatureId, long tick)
     {
         if (!CompanionContent.Creatures.TryGetValue(creatureId, out var c)) return 0;
-        var intervals = Math.Max(0L, (tick - kennel.RestockedTick) / 18000L);
+        var intervals = Math.Max(0L, (tick - kennel.RestockedTick) / CompanionContent.KennelRestockTicks);
         return (int)Math.Min(c.MaxStock, kennel.Stock.GetValueOrDefault(creatureId) + intervals);
     }
 
@@ -51,13 +51,13 @@ public static class CompanionSystem
     /// </summary>
     private static void Restock(KennelState kennel, long tick)
     {
-        var intervals = (tick - kennel.RestockedTick) / 18000L;
+        var intervals = (tick - kennel.RestockedTick) / CompanionContent.KennelRestockTicks;
         if (intervals <= 0) return;
         foreach (var c in CompanionContent.Creatures.Values)
             kennel.Stock[c.Id] = Available(kennel, c.Id, tick);
         // Adding whole intervals rather than setting RestockedTick to tick keeps the remainder;
         // 40000 elapsed moves it by 36000, leaving 4000 ticks credited.
-        kennel.RestockedTick += intervals * 18000L;
+        kennel.RestockedTick += intervals * CompanionContent.KennelRestockTicks;
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ public static class CompanionSystem
                 {
                     Id = $"{company.Id}-companion-{sequence}", OwnerCompanyId = company.Id, Name = AnimalName(animal.Id, sequence),
                     Career = "Companion", Kind = "Companion", JobId = animal.Id, Health = animal.Health, MaxHealth = animal.Health,
-                    Assignment = KennelDelivery, CompanionReadyTick = tick + 600L, Trait = "Untrained", Potential = "Natural"
+                    Assignment = KennelDelivery, CompanionReadyTick = tick + CompanionContent.KennelDeliveryTicks, Trait = "Untrained", Potential = "Natural"
                 };
                 creature.Abilities.LastActivityTick = tick;
                 company.Troops.Add(creature);
@@ -102,11 +102,11 @@ public static class CompanionSystem
                 if (creatureTroop.HandlerId is not null) return "This animal is already bonded to another handler.";
                 // Cell >= 0 means the troop stands on the lane; bonding needs it at home.
                 if (creatureTroop.Assignment != "idle" || creatureTroop.Cell >= 0) return "The animal must have arrived at the home depot and be idle.";
-                if (company.Depot.GetValueOrDefault("food") < 5m) return $"Bonding uses {5m} delivered home food.";
-                Spend(company, "food", 5m);
+                if (company.Depot.GetValueOrDefault("food") < CompanionContent.BondingFood) return $"Bonding uses {CompanionContent.BondingFood} delivered home food.";
+                Spend(company, "food", CompanionContent.BondingFood);
                 // The handler's ability value can shorten the 3000-tick (five-minute) base by up
                 // to half.
-                var bondDuration = Duration(company, handler!, 3000L, tick);
+                var bondDuration = Duration(company, handler!, CompanionContent.BondingTicks, tick);
                 creatureTroop.HandlerId = handler!.Id; creatureTroop.Assignment = Bonding; creatureTroop.CompanionReadyTick = tick + bondDuration;
                 handler.Assignment = Bonding;
                 handler.Abilities.LastActivityTick = tick; creatureTroop.Abilities.LastActivityTick = tick;
@@ -224,7 +224,7 @@ public static class CompanionSystem
     public static void Tick(WorldState world, CompanyState company)
     {
         var tick = world.ElapsedTicks;
-        List<TroopState>? removed = null; var removedSummon = false;
+        List<TroopState>? removed = null; var anySummon = false;
         foreach (var unit in company.Troops)
         {
             if (unit.Kind == "Person")
@@ -242,7 +242,7 @@ public static class CompanionSystem
             {
                 // Set for any summon, even unexpired ones, so capacity is rechecked whenever
                 // summons exist.
-                removedSummon = true;
+                anySummon = true;
                 var expired = !unit.Alive || tick >= unit.ExpiresAtTick;
                 var summon = CompanionContent.Summons.GetValueOrDefault(unit.JobId);
                 if (!expired && summon?.CasterDeath == "dissipates")
@@ -295,7 +295,7 @@ public static class CompanionSystem
             }
         }
         // Capacity must run before removal so it can skip units already marked removed.
-        if (removedSummon) EnforceCapacity(company, ref removed);
+        if (anySummon) EnforceCapacity(company, ref removed);
         if (removed is null) return;
         foreach (var summon in removed) company.Troops.Remove(summon);
         company.Revision++;
@@ -312,7 +312,7 @@ public static class CompanionSystem
         for (var index = company.Troops.Count - 1; index >= 0; index--)
         {
             var unit = company.Troops[index];
-            if (unit.Kind != "Summon" || !unit.Alive || removed?.Contains(unit) == true || counts.GetValueOrDefault(unit.Squad) <= 7) continue;
+            if (unit.Kind != "Summon" || !unit.Alive || removed?.Contains(unit) == true || counts.GetValueOrDefault(unit.Squad) <= FormationSystem.MaxSquadMembers) continue;
             counts[unit.Squad]--; (removed ??= []).Add(unit);
         }
     }
@@ -321,7 +321,7 @@ public static class CompanionSystem
     /// A unit occupies a lane cell when alive, in cells 0 to 8 and not on tour; people count only
     /// in a Military career.
     /// </summary>
-    private static bool Occupies(TroopState t) => t.Alive && t.Cell is >= 0 and < 9 && t.TourUntilTick == 0 && (t.Kind != "Person" || t.Career == "Military");
+    private static bool Occupies(TroopState t) => t.Alive && t.Cell is >= 0 and < FormationSystem.CellsPerSquad && t.TourUntilTick == 0 && (t.Kind != "Person" || t.Career == "Military");
 
     public static void Act(WorldState world, CompanyState company, TroopState unit)
     {
@@ -349,7 +349,7 @@ public static class CompanionSystem
             var command = handler.Abilities.Buffs.FirstOrDefault(b => b.Effect == "command" && b.TargetId == unit.Id && b.UntilTick > tick);
             // The command buff is consumed on the first attack and adds at most half the base
             // damage.
-            if (command is not null) { boost = baseDamage * Math.Clamp(command.Power, 0, 0.5); handler.Abilities.Buffs.Remove(command); }
+            if (command is not null) { boost = baseDamage * Math.Clamp(command.Power, 0, CompanionContent.MaxCommandBonus); handler.Abilities.Buffs.Remove(command); }
         }
         // Damage is capped at the target's remaining health, so overkill is never credited.
         double total = Math.Min(target.Health, baseDamage + boost);
@@ -361,7 +361,7 @@ public static class CompanionSystem
         target.Contributions[sourceId] = target.Contributions.GetValueOrDefault(sourceId) + (total - boostShare);
         if (boostShare > 0) target.Contributions[handler!.Id] = target.Contributions.GetValueOrDefault(handler.Id) + boostShare;
         // Seconds become ticks at ten per second.
-        unit.AttackReadyTick = tick + (long)(seconds * 10d); unit.Abilities.LastActivityTick = tick; company.LastCombatTick = tick;
+        unit.AttackReadyTick = tick + (long)(seconds * GameSimulation.TicksPerSecond); unit.Abilities.LastActivityTick = tick; company.LastCombatTick = tick;
     }
 
     /// <summary>
@@ -371,7 +371,7 @@ public static class CompanionSystem
     {
         EnemyState? result = null;
         foreach (var enemy in company.Enemies)
-            if (enemy.Health > 0 && enemy.Position <= 32f + (range - 1) * 8f &&
+            if (enemy.Health > 0 && enemy.Position <= EnemyBehaviorSystem.ContactBand + (range - 1) * EnemyBehaviorSystem.RankDepth &&
                 (result is null || enemy.Position < result.Position)) result = enemy;
         return result;
     }
@@ -392,14 +392,14 @@ public static class CompanionSystem
                     // A live command buff for this companion blocks a second one so boosts do not
                     // stack.
                     if (owner.Abilities.Buffs.Any(b => b.Effect == "command" && b.TargetId == companion.Id && b.UntilTick > tick)) return false;
-                    owner.Abilities.Buffs.Add(new AbilityBuff { AbilityId = ability.Id, TargetId = companion.Id, Effect = "command", Power = Math.Clamp(ability.Power, 0, 0.5), UntilTick = tick + Math.Max(1, ability.DurationTicks) });
+                    owner.Abilities.Buffs.Add(new AbilityBuff { AbilityId = ability.Id, TargetId = companion.Id, Effect = "command", Power = Math.Clamp(ability.Power, 0, CompanionContent.MaxCommandBonus), UntilTick = tick + Math.Max(1, ability.DurationTicks) });
                     return true;
                 }
             case "companion-guard":
                 {
                     var companion = CompanionOf(fieldCompany, owner);
                     if (companion is not { Bonded: true } || !FormationSystem.IsFielded(fieldCompany, companion, width)) return false;
-                    if (!fieldCompany.Enemies.Any(e => e.Health > 0 && e.Position <= 32f)) return false;
+                    if (!fieldCompany.Enemies.Any(e => e.Health > 0 && e.Position <= EnemyBehaviorSystem.ContactBand)) return false;
                     if (companion.Abilities.Buffs.Any(b => b.AbilityId == ability.Id && b.UntilTick > tick)) return false;
                     companion.Abilities.Buffs.Add(new AbilityBuff { AbilityId = ability.Id, TargetId = companion.Id, Effect = "guard", Power = ability.Power + AbilitySystem.CoveringBond(ownerCompany, owner, companion, tick), UntilTick = tick + Math.Max(1, ability.DurationTicks) });
                     return true;
@@ -434,13 +434,13 @@ public static class CompanionSystem
     {
         var occupied = new HashSet<int>();
         foreach (var unit in company.Troops) if (Occupies(unit) && unit.Squad == squad) occupied.Add(unit.Cell);
-        if (occupied.Count >= 7) return null;
+        if (occupied.Count >= FormationSystem.MaxSquadMembers) return null;
         var record = company.Formation.SquadRecord(squad);
         // Emergency-reshaped squads reserve their emergency cells instead of the chosen ones.
         var reserved = record is null ? [] : record.EmergencyReshaped ? record.EmergencyCells.ToHashSet() : record.ChosenCells.Values.ToHashSet();
-        return Enumerable.Range(0, 9)
-            .Where(cell => !occupied.Contains(cell) && !reserved.Contains(cell) && summon.AllowedRanks.Contains(cell / 3))
-            .OrderBy(cell => Math.Abs(cell / 3 - summon.PreferredRank)).ThenBy(cell => cell)
+        return Enumerable.Range(0, FormationSystem.CellsPerSquad)
+            .Where(cell => !occupied.Contains(cell) && !reserved.Contains(cell) && summon.AllowedRanks.Contains(cell / FormationSystem.SquadColumns))
+            .OrderBy(cell => Math.Abs(cell / FormationSystem.SquadColumns - summon.PreferredRank)).ThenBy(cell => cell)
             .Cast<int?>().FirstOrDefault();
     }
 
@@ -470,7 +470,7 @@ public static class CompanionSystem
     public static string Status(TroopState unit, long tick)
     {
         // Ticks to mm:ss, negative clamped to 00:00.
-        static string Clock(long ticks) { var seconds = Math.Max(0L, ticks / 10L); return $"{seconds / 60:00}:{seconds % 60:00}"; }
+        static string Clock(long ticks) { var seconds = Math.Max(0L, ticks / GameSimulation.TicksPerSecond); return $"{seconds / 60:00}:{seconds % 60:00}"; }
         if (unit.Kind == "Summon") return "SUMMON " + Clock(unit.ExpiresAtTick - tick);
         if (!unit.Alive) return unit.Assignment == "lost" ? "LOST WITH HANDLER" : "FALLEN";
         var name = CompanionContent.Creatures.GetValueOrDefault(unit.JobId)?.Name.ToUpperInvariant() ?? unit.JobId;

@@ -20,7 +20,7 @@ public static class EnemyBehaviorSystem
         double growth = EnemyContent.HealthMultiplier(EnemyContent.GrowthDepth(depth, finalAssault));
         // Elite spawns have 1.8 times the depth-scaled health. Max health is set equal to it, so a
         // spawn starts at full health.
-        double health = GameContent.Enemies[spawn.TemplateId].Health * growth * (spawn.Elite ? 1.8 : 1);
+        double health = GameContent.Enemies[spawn.TemplateId].Health * growth * (spawn.Elite ? EnemyContent.EliteHealthMultiplier : 1);
         return new EnemyState { Id = id, TemplateId = spawn.TemplateId, Health = health, MaxHealth = health, Position = position, IsFinalAssault = finalAssault, FinalAssaultId = assaultId, Elite = spawn.Elite };
     }
     public static double Damage(CompanyState company, EnemyState enemy, double basePower, long tick)
@@ -28,7 +28,7 @@ public static class EnemyBehaviorSystem
         // Only the strongest live empower effect counts, and 0 when there is none. A 0.5 empower
         // scales damage by 1.5.
         double empower = enemy.RoleEffects.Where(e=>e.Type==Empowered&&e.UntilTick>=tick).Select(e=>e.Power).DefaultIfEmpty(0).Max();
-        return basePower * EnemyContent.DamageMultiplier(EnemyContent.GrowthDepth(company.Zone, enemy.IsFinalAssault)) * (enemy.Elite ? 1.4 : 1) * (1 + empower);
+        return basePower * EnemyContent.DamageMultiplier(EnemyContent.GrowthDepth(company.Zone, enemy.IsFinalAssault)) * (enemy.Elite ? EnemyContent.EliteDamageMultiplier : 1) * (1 + empower);
     }
     public static bool IsStunned(TroopState troop, long tick) => troop.EnemyEffects.Any(e => e.Type == Stunned && e.UntilTick >= tick);
     /// <summary>
@@ -64,7 +64,7 @@ public static class EnemyBehaviorSystem
                 {
                     // Carried medical supplies are lost with the troop before its losses and the
                     // event log entry are recorded.
-                    MedicalLogisticsSystem.LoseCarried(AbilityIntegration.Owner(world, company, troop).Item2);
+                    MedicalLogisticsSystem.LoseCarried(AbilityIntegration.Owner(world, company, troop).Worker);
                     troop.EnemyEffects.Clear();
                     company.Losses++; company.Revision++;
                     EventLog.Log(world, company, troop.Name + " succumbed to lingering wounds.", "Loss", EventSubject.Troop(troop.Id));

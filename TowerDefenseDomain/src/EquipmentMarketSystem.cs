@@ -31,7 +31,7 @@ public static class EquipmentMarketSystem
             if (world.EquipmentMarket.Any(l => l.ItemId == item.Id && l.BuyerId is null && !l.Cancelled)) return "This item already has an active listing.";
             // The price must be plain digits with an optional invariant decimal point, with no
             // sign or grouping, and must lie between 0 and 1,000,000 with 0 excluded.
-            if (!decimal.TryParse(command.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal price) || price <= 0 || price > 1000000) return "Enter a positive invariant-decimal price within the market limit.";
+            if (!decimal.TryParse(command.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal price) || price <= 0 || price > EquipmentMarketContent.MaxPrice) return "Enter a positive invariant-decimal price within the market limit.";
             // The listing snapshots condition and affix copies so a later purchase can be checked
             // against the advertised terms.
             var offer = new EquipmentListing { Id="gear-listing-" + world.NextEntityId++, SellerId=company.Id, ItemId=item.Id, TemplateId=item.TemplateId, Price=price, Durability=item.Durability, PermanentWear=item.PermanentWear, Quality=item.Quality, Affixes=item.Affixes.Select(a=>a.Copy()).ToList() };
@@ -58,7 +58,7 @@ public static class EquipmentMarketSystem
         if (seller.Id == company.Id) return "You cannot purchase your own listing.";
         string? invalid = Tradable(escrow); if (invalid is not null) return invalid;
         // Listing stores the item's exact advertised condition; altered escrow cannot be purchased under stale terms.
-        if (listing.Price <= 0 || listing.Price > 1000000 || escrow.TemplateId != listing.TemplateId || escrow.Durability != listing.Durability || escrow.PermanentWear != listing.PermanentWear || escrow.Quality != listing.Quality || !EquipmentAffix.Same(escrow.Affixes, listing.Affixes)) return "The item no longer matches its advertised condition.";
+        if (listing.Price <= 0 || listing.Price > EquipmentMarketContent.MaxPrice || escrow.TemplateId != listing.TemplateId || escrow.Durability != listing.Durability || escrow.PermanentWear != listing.PermanentWear || escrow.Quality != listing.Quality || !EquipmentAffix.Same(escrow.Affixes, listing.Affixes)) return "The item no longer matches its advertised condition.";
         // This guard stops one item identity from ending up in two companies' inventories.
         if (company.Equipment.Items.Any(i => i.Id == escrow.Id)) return "The buyer already holds this equipment identity.";
         if (company.Exchange.GetValueOrDefault("gold") < listing.Price) return "Deposit enough buyer gold at the exchange before purchasing.";
@@ -66,7 +66,7 @@ public static class EquipmentMarketSystem
         // negative.
         company.Exchange["gold"] -= listing.Price;
         // Settlement rounds the proceeds after commission down to two decimal places.
-        decimal proceeds = decimal.Floor(listing.Price * (1 - .05m) * 100) / 100;
+        decimal proceeds = decimal.Floor(listing.Price * (1 - EquipmentMarketContent.CommissionRate) * 100) / 100;
         seller.Exchange["gold"] = seller.Exchange.GetValueOrDefault("gold") + proceeds;
         // Ownership moves to the buyer but the item stays at the exchange, and the starter link is
         // cleared.

@@ -98,7 +98,7 @@ public static class EquipmentSystem {
                 artisan.Assignment = "crafting";
                 // Crafting takes 6000 ticks at a normal rate, which the log calls ten minutes.
                 gear.Crafts.Add(new() { Id = "craft-" + w.NextEntityId++, SmithId = artisan.Id, TemplateId = recipe.Id,
-                    CompletesTick = w.ElapsedTicks + 6000, PaidTimber = paidTimber, PaidIron = paidIron,
+                    CompletesTick = w.ElapsedTicks + EquipmentContent.CraftTicks, PaidTimber = paidTimber, PaidIron = paidIron,
                     ProtectedTimber = protectedTimber, ProtectedIron = protectedIron, TimberSavings = timberSavings,
                     IronSavings = ironSavings });
                 EventLog.Log(w, c, artisan.Name + " began crafting " + recipe.Name + "; ten minutes.", subject: EventSubject.Troop(artisan.Id));
@@ -115,7 +115,7 @@ public static class EquipmentSystem {
                 // only ever set here, never cleared.
                 item.HomeUseOnly |= c.RecoveryProtected.GetValueOrDefault("gold") > 0;
                 Spend(c, "gold", price);
-                item.Location = "Repair"; gear.Repairs.Add(new() { ItemId = item.Id, CompletesTick = w.ElapsedTicks + 600 });
+                item.Location = "Repair"; gear.Repairs.Add(new() { ItemId = item.Id, CompletesTick = w.ElapsedTicks + EquipmentContent.RepairTicks });
                 EventLog.Log(w, c, $"Repair specialist received {item.Id}; {price} gold, one minute.", subject: EventSubject.Item(item.Id));
                 return null;
             case "buy-gear":
@@ -187,7 +187,7 @@ public static class EquipmentSystem {
         runner.Assignment = "gear-transit"; if (purpose != "Unequip") SetLocation(item, "Transit");
         // The runner arrives after 300 ticks and is back at 600. Tick resets ReturnTick to 300
         // after the actual arrival.
-        var delivery = new GearDelivery { ItemId = item.Id, RunnerId = runner.Id, TroopId = troopId, Slot = slot, Purpose = purpose, ArrivalTick = w.ElapsedTicks + 300, ReturnTick = w.ElapsedTicks + 600 };
+        var delivery = new GearDelivery { ItemId = item.Id, RunnerId = runner.Id, TroopId = troopId, Slot = slot, Purpose = purpose, ArrivalTick = w.ElapsedTicks + TransportSystem.GearLegTicks, ReturnTick = w.ElapsedTicks + 600 };
         gear.Deliveries.Add(delivery);
         // Only troop deliveries in a field zone travel a real route; other deliveries rely on tick
         // timers alone.
@@ -279,27 +279,27 @@ public static class EquipmentSystem {
                     delivery.Delivered = true; troop.Assignment = "exchange-refuge";
                 } else if (delivery.Purpose == "RefugeReturn") {
                     if (item.Location == "Transit") SetLocation(item, "Exchange");
-                    delivery.Delivered = true; delivery.ReturnTick = w.ElapsedTicks + 300;
+                    delivery.Delivered = true; delivery.ReturnTick = w.ElapsedTicks + TransportSystem.GearLegTicks;
                 } else if (delivery.Purpose == "Collect") { SetLocation(item, "HomeDepot"); delivery.Delivered = true; }
                 else if (delivery.Purpose == "Deposit") { SetLocation(item, "Exchange"); delivery.Delivered = true; }
                 else {
-                    var woman = c.Troops.FirstOrDefault(t => t.Id == delivery.TroopId);
-                    if (woman is null || !woman.Alive || woman.TourUntilTick > 0) {
+                    var recipient = c.Troops.FirstOrDefault(t => t.Id == delivery.TroopId);
+                    if (recipient is null || !recipient.Alive || recipient.TourUntilTick > 0) {
                         if (item.Location == "Transit") SetLocation(item, "Transit"); delivery.Delivered = true; delivery.ReturningItemId = item.Id;
                     } else {
                         // The runner waits during combat, and its return is pushed back 300 ticks
                         // from each check.
-                        if (Engaged(c, woman)) { delivery.ReturnTick = w.ElapsedTicks + 300; continue; }
+                        if (Engaged(c, recipient)) { delivery.ReturnTick = w.ElapsedTicks + TransportSystem.GearLegTicks; continue; }
                         if (delivery.Purpose == "Unequip") {
-                            if (item.Location == "Troop" && item.TroopId == woman.Id) { SetLocation(item, "Transit"); delivery.ReturningItemId = item.Id; }
+                            if (item.Location == "Troop" && item.TroopId == recipient.Id) { SetLocation(item, "Transit"); delivery.ReturningItemId = item.Id; }
                             delivery.Delivered = true;
-                        } else if (CanEquip(c, gear, item, woman, delivery.Slot) is null) {
-                            var old = gear.Items.FirstOrDefault(i => i.Location == "Troop" && i.TroopId == woman.Id && i.Slot == delivery.Slot);
+                        } else if (CanEquip(c, gear, item, recipient, delivery.Slot) is null) {
+                            var old = gear.Items.FirstOrDefault(i => i.Location == "Troop" && i.TroopId == recipient.Id && i.Slot == delivery.Slot);
                             if (old is not null) { SetLocation(old, "Transit"); delivery.ReturningItemId = old.Id; }
-                            item.Location = "Troop"; item.TroopId = woman.Id; item.Slot = delivery.Slot; delivery.Delivered = true;
+                            item.Location = "Troop"; item.TroopId = recipient.Id; item.Slot = delivery.Slot; delivery.Delivered = true;
                         } else { delivery.Delivered = true; delivery.ReturningItemId = item.Id; }
                     }
-                    delivery.ReturnTick = w.ElapsedTicks + 300;
+                    delivery.ReturnTick = w.ElapsedTicks + TransportSystem.GearLegTicks;
                 }
                 c.Revision++;
             }
@@ -362,13 +362,13 @@ public static class EquipmentSystem {
             if (!workerLoaded) { worker = abilityCompany is null ? null : SimulationIndexes.FindTroop(abilityCompany, troopId); workerLoaded = true; }
             // Wear resistance can halve wear at most; a 0.7 resistance affix still leaves a factor
             // of 0.5.
-            double resistance = Math.Max(.5, 1 - AffixTotal(item, "wear-resistance"));
+            double resistance = Math.Max(EquipmentContent.MinWearFactor, 1 - AffixTotal(item, "wear-resistance"));
             double effective = activeSeconds * resistance * (worker is null ? 1 : AbilityIntegration.WearFactor(abilityCompany!, worker, item, abilityTick));
             // Durability loses 100 points per 604800 effective seconds and permanent wear gains
             // 100 per 3888000, each clamped to 0–100. At 100 permanent wear the item is retired
             // and leaves its slot.
-            item.Durability = Math.Max(0, item.Durability - effective / 604800 * 100);
-            item.PermanentWear = Math.Min(100, item.PermanentWear + effective / 3888000 * 100);
+            item.Durability = Math.Max(0, item.Durability - effective / EquipmentContent.RepairIntervalSeconds * 100);
+            item.PermanentWear = Math.Min(100, item.PermanentWear + effective / EquipmentContent.LifetimeSeconds * 100);
             if (item.PermanentWear >= 100) SetLocation(item, "Retired");
         }
     }
@@ -412,7 +412,7 @@ public static class EquipmentSystem {
             // in transit are rerouted to arrive there in 300 ticks.
             delivery.StrandedAtExchange = true; delivery.ReturnTick = long.MaxValue;
             var outbound = gear.Items.FirstOrDefault(i => i.Id == delivery.ItemId);
-            if (outbound?.Location == "Transit") { delivery.Delivered = false; delivery.ArrivalTick = w.ElapsedTicks + 300; }
+            if (outbound?.Location == "Transit") { delivery.Delivered = false; delivery.ArrivalTick = w.ElapsedTicks + TransportSystem.GearLegTicks; }
             if (gear.Items.FirstOrDefault(i => i.Id == delivery.ReturningItemId) is { Location: "Transit" } returning) SetLocation(returning, "Exchange");
             var runner = c.Troops.FirstOrDefault(t => t.Id == delivery.RunnerId);
             if (runner is not null && runner.Alive) runner.Assignment = "exchange-refuge";
@@ -427,7 +427,7 @@ public static class EquipmentSystem {
             // On restart, stranded deliveries become refuge returns, and the return is timed from
             // whichever is later, now or arrival.
             delivery.StrandedAtExchange = false; delivery.Purpose = "RefugeReturn";
-            delivery.ReturnTick = Math.Max(w.ElapsedTicks, delivery.ArrivalTick) + 300;
+            delivery.ReturnTick = Math.Max(w.ElapsedTicks, delivery.ArrivalTick) + TransportSystem.GearLegTicks;
         }
         // Bootstrap runs after the deliveries are reset and only issues starter kits to troops not
         // yet given one.
@@ -453,7 +453,7 @@ public static class EquipmentSystem {
     /// <summary>
     /// Any living enemy within position 32 counts as combat for every troop in the field.
     /// </summary>
-    private static bool Engaged(CompanyState c, TroopState troop) => troop.Cell >= 0 && c.Enemies.Any(e => e.Health > 0 && e.Position <= 32);
+    private static bool Engaged(CompanyState c, TroopState troop) => troop.Cell >= 0 && c.Enemies.Any(e => e.Health > 0 && e.Position <= EnemyBehaviorSystem.ContactBand);
     private static bool HasSmithTool(EquipmentState gear, string troopId) => Worn(gear, troopId).Any(i => i.Location == "Troop" && i.TroopId == troopId && i.Slot == "main-hand" && i.TemplateId == "smith-tools" && i.Functional);
     private static void Swap(EquipmentState gear, EquipmentItem item, string troopId, string slot, string oldLocation) {
         // Whatever occupies the slot is moved to the given location before the new item takes it.

@@ -93,7 +93,7 @@ public static class EvacuationSystem
         var median = depths.Count == 0 ? 0 : depths[(depths.Count - 1) / 2];
         // Three quarters of the median, floored, then clamped to 1..12: median 3 gives floor(2.25)
         // = 2; median 0 still gives 1; median 20 gives 15, capped at 12.
-        var frontier = Math.Clamp((int)Math.Floor(median * 3m / 4m), 1, 12);
+        var frontier = Math.Clamp((int)Math.Floor(median * EvacuationContent.DestinationDepthFraction), EvacuationContent.MinimumDestinationFrontier, GameContent.MaxZone);
 
         var ids = new List<string>();
         foreach (var name in names)
@@ -112,7 +112,7 @@ public static class EvacuationSystem
         nation.Collapse = new NationCollapseState
         {
             CollapsedTick = w.ElapsedTicks,
-            DeadlineTick = w.ElapsedTicks + 6048000,
+            DeadlineTick = w.ElapsedTicks + EvacuationContent.EvacuationTicks,
             Destinations = ids,
             SurvivingDepth = median,
             SurvivingCompanies = depths.Count
@@ -143,7 +143,7 @@ public static class EvacuationSystem
                     item.Location = "Exchange";
                 seller.Revision++;
             }
-        var names2 = string.Join(" or ", ids.Select(id => w.Nations[id].Name));
+        var destinationList = string.Join(" or ", ids.Select(id => w.Nations[id].Name));
         foreach (var c in w.Companies.Values.Where(c => NationOf(w, c) == nation).OrderBy(c => c.Id, StringComparer.Ordinal))
         {
             // Pending national-service enrollments are cancelled.
@@ -151,8 +151,8 @@ public static class EvacuationSystem
                 NationalSystem.Execute(w, c, new("national-collapse", c.Revision, "cancel-enrollment", record.TroopId, null));
             c.Revision++;
             EventLog.Log(w, c,
-                $"{nation.Name} has fallen. Evacuate to {names2} within " +
-                $"{Duration(6048000)} of world time: commit manually, then " +
+                $"{nation.Name} has fallen. Evacuate to {destinationList} within " +
+                $"{Duration(EvacuationContent.EvacuationTicks)} of world time: commit manually, then " +
                 "send convoys. Exchange holdings must be collected physically; whatever remains at the deadline is lost.",
                 "National", "nation");
         }
@@ -237,12 +237,12 @@ public static class EvacuationSystem
         if (w.ElapsedTicks >= col.DeadlineTick) return "The evacuation deadline has passed.";
         // A convoy takes 9000 ticks (15 minutes); it must arrive by the deadline tick, so
         // departing at exactly deadline - 9000 is still allowed.
-        if (w.ElapsedTicks + 9000 > col.DeadlineTick)
+        if (w.ElapsedTicks + EvacuationContent.ConvoyTravelTicks > col.DeadlineTick)
             return "Too late: a convoy leaving now cannot reach the destination before the deadline.";
         // Two convoys at most on the road at once; arrived convoys are removed in Tick, freeing a
         // slot.
-        if (e.Convoys.Count >= 2)
-            return $"At most {2} convoys can be on the road at once.";
+        if (e.Convoys.Count >= EvacuationContent.MaxConvoysOnRoad)
+            return $"At most {EvacuationContent.MaxConvoysOnRoad} convoys can be on the road at once.";
         // Before the first arrival the company itself is the old camp; afterwards the detached
         // old-camp company is.
         var origin = e.Relocated ? e.OldCamp : c;
@@ -252,12 +252,12 @@ public static class EvacuationSystem
         var stage = Stage(w);
         // Capacities scale with the stage: at Capacity 0.5 a convoy takes 5 people, 200 weight and
         // 6 items.
-        var maxPeople = (int)Math.Floor(10m * stage.Capacity);
-        var maxWeight = 400m * stage.Capacity;
-        var maxItems = (int)Math.Floor(12m * stage.Capacity);
+        var maxPeople = (int)Math.Floor(EvacuationContent.ConvoyPersonnel * stage.Capacity);
+        var maxWeight = EvacuationContent.ConvoyCargoWeight * stage.Capacity;
+        var maxItems = (int)Math.Floor(EvacuationContent.ConvoyStoredItems * stage.Capacity);
         var people = new List<TroopState>();
-        var target2 = (target ?? "").Trim();
-        if (target2.Length == 0 || target2 == "auto")
+        var trimmedTarget = (target ?? "").Trim();
+        if (trimmedTarget.Length == 0 || trimmedTarget == "auto")
         {
             foreach (var t in origin.Troops.Where(t => t.Kind == "Person" && Ineligible(w, c, origin, t) == null).OrderBy(t => t.Id, StringComparer.Ordinal))
             {
@@ -273,9 +273,9 @@ public static class EvacuationSystem
                 .OrderBy(t => t.Id, StringComparer.Ordinal))
                 if (people.Count < maxPeople) people.Add(t);
         }
-        else if (target2 != "none")
+        else if (trimmedTarget != "none")
         {
-            foreach (var id in target2.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct())
+            foreach (var id in trimmedTarget.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct())
             {
                 var troop = origin.Troops.FirstOrDefault(x => x.Id == id);
                 if (troop == null) return id + " is not at the old camp.";
@@ -284,7 +284,7 @@ public static class EvacuationSystem
                 // A companion named on its own must have its handler listed in the same order,
                 // checked against the raw list rather than the troops collected so far.
                 if (troop.Kind == "Companion" && troop.HandlerId is { } handler
-                    && !target2.Split(',').Select(x => x.Trim()).Contains(handler)) return troop.Name + " travels only with its handler.";
+                    && !trimmedTarget.Split(',').Select(x => x.Trim()).Contains(handler)) return troop.Name + " travels only with its handler.";
                 var group = Group(w, c, origin, troop);
                 if (group == null) return troop.Name + "'s companion is busy and cannot travel.";
                 people.AddRange(group.Where(g => !people.Contains(g)));
@@ -297,8 +297,8 @@ public static class EvacuationSystem
         string storedAt = origin == c ? "HomeDepot" : OldCampLocation;
         var cargo = new List<(bool FromExchange, string Resource, decimal Amount)>();
         var items = new List<EquipmentItem>();
-        var value2 = (value ?? "").Trim();
-        if (value2.Length == 0 || value2 == "auto")
+        var trimmedValue = (value ?? "").Trim();
+        if (trimmedValue.Length == 0 || trimmedValue == "auto")
         {
             var capacity = maxWeight;
             var remaining = origin.Troops
@@ -306,8 +306,8 @@ public static class EvacuationSystem
             // Those who stay keep a day's food and gold upkeep at the depot.
             var reserve = new Dictionary<string, decimal>
             {
-                ["food"] = remaining.Sum(t => GameContent.Jobs.GetValueOrDefault(t.JobId)?.FoodPerHour ?? 1m) * 24,
-                ["gold"] = remaining.Sum(t => GameContent.Jobs.GetValueOrDefault(t.JobId)?.GoldPerHour ?? 1m) * 24
+                ["food"] = remaining.Sum(t => GameContent.Jobs.GetValueOrDefault(t.JobId)?.FoodPerHour ?? 1m) * EvacuationContent.AutoReserveHours,
+                ["gold"] = remaining.Sum(t => GameContent.Jobs.GetValueOrDefault(t.JobId)?.GoldPerHour ?? 1m) * EvacuationContent.AutoReserveHours
             };
             foreach (var resource in EvacuationContent.CargoPriority)
             {
@@ -331,9 +331,9 @@ public static class EvacuationSystem
                 .OrderBy(i => i.Location == "Exchange" ? 1 : 0).ThenBy(i => i.Id, StringComparer.Ordinal)
                 .Take(maxItems).ToList();
         }
-        else if (value2 != "none")
+        else if (trimmedValue != "none")
         {
-            foreach (var token in value2.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var token in trimmedValue.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 var parts = token.Split(':', StringSplitOptions.TrimEntries);
                 if (parts is ["item", var itemId])
@@ -370,7 +370,7 @@ public static class EvacuationSystem
         var convoy = new EvacuationConvoy
         {
             Id = "convoy-" + w.NextEntityId++, DepartedTick = w.ElapsedTicks,
-            ArrivalTick = w.ElapsedTicks + 9000, Stage = stage.Id
+            ArrivalTick = w.ElapsedTicks + EvacuationContent.ConvoyTravelTicks, Stage = stage.Id
         };
         foreach (var t in people)
         {
@@ -407,7 +407,7 @@ public static class EvacuationSystem
         foreach (var item in items) { item.Location = EvacuatingLocation; item.TroopId = null; item.Slot = null; convoy.ItemIds.Add(item.Id); }
         e.Convoys.Add(convoy);
         EventLog.Log(w, c,
-            $"Evacuation convoy left the old camp with {people.Count} personnel, {cargoWeight:0.##} weight of goods and {items.Count} stored items ({stage.Name.ToLowerInvariant()} stage); arrives in {Duration(9000)}.",
+            $"Evacuation convoy left the old camp with {people.Count} personnel, {cargoWeight:0.##} weight of goods and {items.Count} stored items ({stage.Name.ToLowerInvariant()} stage); arrives in {Duration(EvacuationContent.ConvoyTravelTicks)}.",
             "National", "nation");
         return null;
     }
@@ -564,7 +564,7 @@ public static class EvacuationSystem
         c.Phase = "Setup";
         // Setup lasts 6000 ticks, ten minutes as the log says; the first wave is scheduled at its
         // end.
-        c.SetupUntilTick = w.ElapsedTicks + 6000;
+        c.SetupUntilTick = w.ElapsedTicks + EvacuationContent.NewHomeSetupTicks;
         c.NextWaveTick = c.SetupUntilTick;
         c.Allegiance = destination.Id;
         e.Relocated = true;
@@ -819,10 +819,10 @@ public static class EvacuationSystem
             {
                 TroopId = troop.Id, Name = troop.Name,
                 ArrivalTick = Math.Max(w.ElapsedTicks,
-                    col.CollapsedTick + 864000)
+                    col.CollapsedTick + EvacuationContent.ArmyWithdrawalTicks)
             };
             // Each troop has a 10% loss chance, fixed by the collapse tick and troop id.
-            if (Roll("army-withdrawal:" + col.CollapsedTick.ToString(CultureInfo.InvariantCulture), troop.Id) < 0.1)
+            if (Roll("army-withdrawal:" + col.CollapsedTick.ToString(CultureInfo.InvariantCulture), troop.Id) < EvacuationContent.ArmyWithdrawalLossChance)
             {
                 troop.Health = 0; troop.TourUntilTick = 0; troop.Assignment = Fallen;
                 record.Fallen = true;

@@ -123,7 +123,7 @@ public static class FinalStandSystem
     {
         if (!GameContent.Enemies.TryGetValue(enemy.TemplateId, out var definition) || definition.AttackSeconds <= 0)
             return enemy.MaxHealth;
-        return enemy.MaxHealth * definition.Damage * (enemy.Elite ? 1.4 : 1) / definition.AttackSeconds;
+        return enemy.MaxHealth * definition.Damage * (enemy.Elite ? EnemyContent.EliteDamageMultiplier : 1) / definition.AttackSeconds;
     }
 
     public static void OnFinalAssaultCleared(CompanyState company) =>
@@ -226,22 +226,22 @@ public static class FinalStandSystem
             EquipmentSystem.RecordUse(company.Equipment, troop.Id, attackSeconds, false, company, tick);
             troop.Abilities.LastActivityTick = tick;
             // Attack seconds become ticks at 10 per second.
-            troop.AttackReadyTick = tick + (long)(attackSeconds * 10); company.LastCombatTick = tick;
+            troop.AttackReadyTick = tick + (long)(attackSeconds * GameSimulation.TicksPerSecond); company.LastCombatTick = tick;
         }
         // Dead enemies are removed after the attack loop so every hit in this tick lands on a
         // still-listed target.
         foreach (var enemy in stand.HomeEnemies.Where(e => e.Health <= 0).ToList())
         {
-            ContributionExperience.Award(company, enemy, null, 7);
-            company.Kills++; company.Depot["gold"] = company.Depot.GetValueOrDefault("gold") + .15m;
+            ContributionExperience.Award(company, enemy, null, BalanceContent.ParticipationSlots);
+            company.Kills++; company.Depot["gold"] = company.Depot.GetValueOrDefault("gold") + BalanceContent.KillBounty;
             stand.HomeEnemies.Remove(enemy); company.Revision++;
         }
         var attackers = stand.HomeEnemies.Where(e => e.Health > 0).ToList();
-        var folded = 0;
+        var strikes = 0;
         foreach (var enemy in attackers)
         {
             // At most HomeFrontage enemies strike per tick, however many are present.
-            if (folded >= FinalStandSystem.HomeFrontage) break;
+            if (strikes >= FinalStandSystem.HomeFrontage) break;
             enemy.AbilityEffects.RemoveAll(effect => effect.UntilTick <= tick);
             if (enemy.AttackReadyTick > tick || !AbilitySystem.EnemyCanAct(world, company, enemy))
                 continue;
@@ -254,9 +254,9 @@ public static class FinalStandSystem
             var final = AbilitySystem.IncomingDamage(company, troop, Math.Max(.25, raw - armor), tick);
             troop.Health = Math.Max(0, troop.Health - final);
             troop.Abilities.LastActivityTick = tick;
-            EquipmentSystem.RecordUse(company.Equipment, troop.Id, definition.AttackSeconds * 1.0, true, company, tick);
-            enemy.AttackReadyTick = tick + (long)(definition.AttackSeconds * 10); company.LastCombatTick = tick;
-            folded++;
+            EquipmentSystem.RecordUse(company.Equipment, troop.Id, definition.AttackSeconds, true, company, tick);
+            enemy.AttackReadyTick = tick + (long)(definition.AttackSeconds * GameSimulation.TicksPerSecond); company.LastCombatTick = tick;
+            strikes++;
             if (!troop.Alive)
             {
                 MedicalLogisticsSystem.LoseCarried(troop);

@@ -7,11 +7,11 @@ public static class FormationSystem
     /// <summary>
     /// Squads are numbered row × 2 + column, so squad 3 is row 1, column 1.
     /// </summary>
-    public static int SquadIndex(int row,int column)=>row*2+column; public static int FormationRow(int squad)=>squad/2; public static int FormationColumn(int squad)=>squad%2;
+    public static int SquadIndex(int row,int column)=>row*MaxFormationColumns+column; public static int FormationRow(int squad)=>squad/MaxFormationColumns; public static int FormationColumn(int squad)=>squad%MaxFormationColumns;
     /// <summary>
     /// Squad 2 (row 1, column 0), cell 4 gives depth 1 × 3 + 1 = 4 and lane column 0 × 3 + 1 = 1.
     /// </summary>
-    public static int Depth(TroopState troop)=>FormationRow(troop.Squad)*3+troop.Cell/3; public static int LaneColumn(TroopState troop)=>FormationColumn(troop.Squad)*3+troop.Cell%3;
+    public static int Depth(TroopState troop)=>FormationRow(troop.Squad)*SquadRanks+troop.Cell/SquadColumns; public static int LaneColumn(TroopState troop)=>FormationColumn(troop.Squad)*SquadColumns+troop.Cell%SquadColumns;
     /// <summary>
     /// A road 2 squads wide with 2 ranks holds 2 × 2 × 7 = 28 troops.
     /// </summary>
@@ -113,11 +113,11 @@ public static class FormationSystem
             if(members.Length==0)continue;
             // The front row is the shallowest occupied row. For members on cells 4, 5 and 7 it is
             // row 1, and the troops on cells 4 and 5 become the original front.
-            var front=members.Min(t=>t.Cell/3);
+            var front=members.Min(t=>t.Cell/SquadColumns);
             company.Formation.Squads.Add(new(){
                 Squad=index,
                 ChosenCells=members.ToDictionary(t=>t.Id,t=>t.Cell),
-                OriginalFrontTroopIds=members.Where(t=>t.Cell/3==front).Select(t=>t.Id).ToList()});
+                OriginalFrontTroopIds=members.Where(t=>t.Cell/SquadColumns==front).Select(t=>t.Id).ToList()});
         }
         // Keeps records in ascending squad order after entries are removed and re-added.
         company.Formation.Squads.Sort((a,b)=>a.Squad.CompareTo(b.Squad));
@@ -182,7 +182,7 @@ public static class FormationSystem
         }
         // A reshape is logged even when every troop already sat in its new cell.
         if((moved==null||moved.Count==0)&&!emergency)return;
-        foreach(var troop in moved??[])AbilityIntegration.Owner(world,company,troop).Item2.Abilities.LastActivityTick=world.ElapsedTicks;
+        foreach(var troop in moved??[])AbilityIntegration.Owner(world,company,troop).Worker.Abilities.LastActivityTick=world.ElapsedTicks;
         company.Revision++;EventLog.Log(world,company,emergency?"An original front row was lost. Surviving squad members reshaped for their equipment and roles.":advancedFromRear?"Members of a rear squad stepped forward into the front squad's vacancies.":"Surviving squad members stepped forward into casualty vacancies.","Combat");
     }
     private static List<int> TargetCells(SquadFormationState record)
@@ -199,7 +199,7 @@ public static class FormationSystem
             if(HasCell(squad,cell))continue;
             TroopState? best=null;
             foreach(var troop in squad)
-                if(troop.Cell/3>cell/3 && (best==null||troop.Cell<best.Cell||(troop.Cell==best.Cell&&string.CompareOrdinal(troop.Id,best.Id)<0)))
+                if(troop.Cell/SquadColumns>cell/SquadColumns && (best==null||troop.Cell<best.Cell||(troop.Cell==best.Cell&&string.CompareOrdinal(troop.Id,best.Id)<0)))
                     best=troop;
             if(best!=null){best.Cell=cell;changed=true;}
         }
@@ -255,7 +255,7 @@ public static class FormationSystem
         record.EmergencyReshaped=true;
         // Order for reshaping: durable roles first, then shortest reach, then most flat armor,
         // then most health, then ordinal Id so the result is deterministic.
-        var order=squad.OrderByDescending(IsDurable).ThenBy(t=>Reach(world,company,t)).ThenByDescending(t=>EquipmentSystem.GetBonuses(AbilityIntegration.Owner(world,company,t).Item1.Equipment,t.Id).FlatArmor).ThenByDescending(t=>t.MaxHealth).ThenBy(t=>t.Id,StringComparer.Ordinal).ToArray();
+        var order=squad.OrderByDescending(IsDurable).ThenBy(t=>Reach(world,company,t)).ThenByDescending(t=>EquipmentSystem.GetBonuses(AbilityIntegration.Owner(world,company,t).Company.Equipment,t.Id).FlatArmor).ThenByDescending(t=>t.MaxHealth).ThenBy(t=>t.Id,StringComparer.Ordinal).ToArray();
         var free=Enumerable.Range(0,CellsPerSquad).ToHashSet();free.ExceptWith(CompanionSystem.SummonCells(company,record.Squad));for(var i=0;i<order.Length;i++)
         {
             var troop=order[i];
@@ -265,7 +265,7 @@ public static class FormationSystem
             // The first troop in order takes cell 0 when it is free. Each later troop takes the
             // free cell whose row is nearest its preferred row, with the lowest cell breaking
             // ties. Summoned cells are never free.
-            var cell=i==0&&free.Contains(0)?0:free.OrderBy(c=>Math.Abs(c/3-preferred)).ThenBy(c=>c).First();
+            var cell=i==0&&free.Contains(0)?0:free.OrderBy(c=>Math.Abs(c/SquadColumns-preferred)).ThenBy(c=>c).First();
             troop.Cell=cell;free.Remove(cell);
         }
         record.EmergencyCells=order.Select(t=>t.Cell).Order().ToList();
@@ -275,7 +275,7 @@ public static class FormationSystem
         var job=troop.JobId;
         return job=="shield-bearer"||job=="sentinel"||job=="bulwark"||CompanionSystem.IsHoldingCompanion(troop);
     }
-    private static bool InContact(CompanyState company)=>company.Enemies.Any(e=>e.Position<=32f);
+    private static bool InContact(CompanyState company)=>company.Enemies.Any(e=>e.Position<=EnemyBehaviorSystem.ContactBand);
     private static IEnumerable<TroopState> Deployed(CompanyState company)=>company.Troops.Where(IsDeployed);
     // A living military troop or companion on a squad cell and not away on a tour.
     private static bool IsDeployed(TroopState t)=>t.Alive&&(t.Career=="Military"||t.Kind=="Companion")&&t.Cell is >= 0 and < CellsPerSquad&&t.TourUntilTick==0;
@@ -288,5 +288,5 @@ public static class FormationSystem
         squad=SquadIndex(row,column);return true;
     }
     private static double Reach(WorldState world,CompanyState company,TroopState troop)
-    {var bonuses=EquipmentSystem.GetBonuses(AbilityIntegration.Owner(world,company,troop).Item1.Equipment,troop.Id);return bonuses.HasWeapon?Math.Min(GameContent.Jobs.GetValueOrDefault(troop.JobId)?.Range??1d,bonuses.WeaponRange):AbilityContent.IsCombatMedic(troop.JobId)&&bonuses.HasTool?3:1;}
+    {var bonuses=EquipmentSystem.GetBonuses(AbilityIntegration.Owner(world,company,troop).Company.Equipment,troop.Id);return bonuses.HasWeapon?Math.Min(GameContent.Jobs.GetValueOrDefault(troop.JobId)?.Range??1d,bonuses.WeaponRange):AbilityContent.IsCombatMedic(troop.JobId)&&bonuses.HasTool?3:1;}
 }

@@ -45,7 +45,7 @@ public static partial class GameSimulation
         EquipmentSystem.Bootstrap(world, company, company.Equipment);
         for (var i = 0; i < 4; i++)
             company.Candidates.Add(Candidate(world, i < 2 ? "Military" : "Economic"));
-        company.NextCandidateTick = world.ElapsedTicks + 6000;
+        company.NextCandidateTick = world.ElapsedTicks + CandidateRefillTicks;
         EvacuationSystem.OnFounded(world, company);
         world.Companies.Add(id, company);
         EventLog.Log(world, company, "Company founded. Train your recruits, build home works, then start defense.");
@@ -263,7 +263,7 @@ public static partial class GameSimulation
                 // Food takes four workers and the other worksites take one. Idle is unlimited. The
                 // target troop is excluded from the count, so re-sending its current assignment is
                 // never refused.
-                var capacity = cmd.Value switch { "food" => 4, "timber" or "iron" or "medical" or "recovery" or "repair" => 1, _ => int.MaxValue };
+                var capacity = cmd.Value switch { "food" => BalanceContent.FoodPlotSeats, "timber" or "iron" or "medical" or "recovery" or "repair" => 1, _ => int.MaxValue };
                 if (cmd.Value != "idle" && c.Troops.Count(x => x.Id != targetedTroop.Id && x.Alive && x.Assignment == cmd.Value) >= capacity)
                     return $"The {cmd.Value} worksite has capacity for {capacity} worker{(capacity == 1 ? "" : "s")}.";
                 if (targetedTroop.Assignment != cmd.Value)
@@ -314,7 +314,7 @@ public static partial class GameSimulation
                 // Weight is amount times the resource's authored weight and must not exceed 50.
                 // Example: 30 units at weight 2 gives 60, which is refused.
                 var carried = amount * GameContent.ResourceWeights[parts[0]];
-                if (carried > 50m)
+                if (carried > GameContent.RunnerCarryWeight)
                     return $"Shipment weighs {carried:0.##}; one supply runner carries at most 50 weight. Split this shipment.";
                 var origin = cmd.Type == "deposit" ? c.Depot : c.Exchange;
                 if (!Has(origin, parts[0], amount)) return "Insufficient goods at the origin.";
@@ -346,14 +346,14 @@ public static partial class GameSimulation
                 if (listing is null || listing.BuyerId is not null) return "Listing is no longer available.";
                 if (listing.SellerId == c.Id) return "Cannot buy your own listing.";
                 // The buyer pays the full amount times unit price.
-                var price2 = listing.Amount * listing.UnitPrice;
-                if (!Has(c.Exchange, "gold", price2)) return "Deposit sufficient buyer gold at the exchange first.";
-                Add(c.Exchange, "gold", -price2); Add(c.Exchange, listing.Resource, listing.Amount);
+                var totalPrice = listing.Amount * listing.UnitPrice;
+                if (!Has(c.Exchange, "gold", totalPrice)) return "Deposit sufficient buyer gold at the exchange first.";
+                Add(c.Exchange, "gold", -totalPrice); Add(c.Exchange, listing.Resource, listing.Amount);
                 var seller = w.Companies[listing.SellerId];
                 // The seller receives 95%, floored to cents. Example: a price of 10.57 gives
                 // 10.0415, credited as 10.04. The 5% commission and rounding remainder are not
                 // credited to any company.
-                Add(seller.Exchange, "gold", Math.Floor(price2 * 0.95m * 100) / 100);
+                Add(seller.Exchange, "gold", Math.Floor(totalPrice * 0.95m * 100) / 100);
                 // The seller's revision is bumped too, so that company's pending orders see the
                 // sale as a state change.
                 seller.Revision++;
@@ -395,7 +395,7 @@ public static partial class GameSimulation
             {
                 if (c.Candidates.Count < 4)
                     c.Candidates.Add(Candidate(w, c.Candidates.Count(x => x.Career == "Military") <= c.Candidates.Count(x => x.Career == "Economic") ? "Military" : "Economic"));
-                c.NextCandidateTick = w.ElapsedTicks + 6000;
+                c.NextCandidateTick = w.ElapsedTicks + CandidateRefillTicks;
                 c.Revision++;
             }
             EvacuationSystem.Tick(w, c);
@@ -565,8 +565,8 @@ public static partial class GameSimulation
                 {
                     var source = w.Companies[participant.CompanyId].Troops.First(t => t.Id == participant.TroopId);
                     var job = GameContent.Jobs[source.JobId];
-                    var cell = Enumerable.Range(0, 9).Where(x => !used.Contains(x))
-                        .OrderBy(x => x / 3 < job.Range ? Math.Abs(x / 3 - (job.Range >= 3 ? 2 : job.Range >= 2 ? 1 : 0)) * TicksPerSecond + x % 3 : 100 + x).First();
+                    var cell = Enumerable.Range(0, FormationSystem.CellsPerSquad).Where(x => !used.Contains(x))
+                        .OrderBy(x => x / 3 < job.Range ? Math.Abs(x / 3 - (job.Range >= 3 ? 2 : job.Range >= 2 ? 1 : 0)) * 10 + x % 3 : 100 + x).First();
                     used.Add(cell);
                     sector.Combat.Troops.Add(new()
                     {
@@ -588,14 +588,14 @@ public static partial class GameSimulation
                     var source = w.Companies[participant.CompanyId].Troops.First(t => t.Id == participant.TroopId);
                     if (AbilityContent.IsCombatMedic(source.JobId))
                     {
-                        decimal relief = Math.Min(20m, sector.Combat.Depot["medical"]);
+                        decimal relief = Math.Min(MedicalLogisticsContent.PackCapacity, sector.Combat.Depot["medical"]);
                         sector.Combat.Depot["medical"] -= relief;
                         source.CarriedMedical = relief;
                         source.ProtectedCarriedMedical = 0;
                     }
                 }
                 var enemies = EnemyContent.ComposeSector(n.Frontier, n.EventsScheduled, battle.Sectors.Count, NationalSystem.OpposedCount(level, participants.Length), 73421);
-                for (var i = 0; i < enemies.Count; i++) sector.Combat.Enemies.Add(EnemyBehaviorSystem.Spawn($"national-enemy-{w.NextEntityId++}", enemies[i], n.Frontier, 92f + i * 2.5f, false, null));
+                for (var i = 0; i < enemies.Count; i++) sector.Combat.Enemies.Add(EnemyBehaviorSystem.Spawn($"national-enemy-{w.NextEntityId++}", enemies[i], n.Frontier, BalanceContent.SpawnStartPosition + i * BalanceContent.SpawnSpacing, false, null));
                 NationalSystem.PrepareSector(w, sector);
                 battle.Sectors.Add(sector);
             }
@@ -643,7 +643,7 @@ public static partial class GameSimulation
             SimulationProfiler.Stop(SimulationProfiler.Section.NationalSync, syncProfile);
             // A sector settles on defeat, on clearing all enemies, or 12000 ticks (20 minutes)
             // after the battle start. A timeout with enemies left counts as not won.
-            if (sector.Combat.Phase == "Defeated" || sector.Combat.Enemies.Count == 0 || w.ElapsedTicks - b.StartedTick >= 12000)
+            if (sector.Combat.Phase == "Defeated" || sector.Combat.Enemies.Count == 0 || w.ElapsedTicks - b.StartedTick >= NationalContent.BattleWindowTicks)
             {
                 sector.Settled = true; sector.Won = sector.Combat.Phase != "Defeated" && sector.Combat.Enemies.Count == 0;
                 // Mustering supplies were removed from personal carry when the
@@ -684,7 +684,7 @@ public static partial class GameSimulation
         int casualties = b.Sectors.Sum(s => s.Combat.Troops.Count(t => !t.Alive));
         // The frontier rises only when no sector was lost and is capped at 12. It falls only for a
         // Defense with no wins and never goes below 0. Everything else counts as held.
-        if (lost == 0) { n.Frontier = Math.Min(12, n.Frontier + 1); n.EventsWon++; }
+        if (lost == 0) { n.Frontier = Math.Min(GameContent.MaxZone, n.Frontier + 1); n.EventsWon++; }
         else if (b.Kind == "Defense" && won == 0) { n.Frontier = Math.Max(0, n.Frontier - 1); n.EventsLost++; }
         else n.EventsHeld++;
         var summary = $"National {b.Kind.ToLowerInvariant()}: {won} sectors won, {lost} lost, {casualties} casualties. Frontier zone {n.Frontier}. Survivors return in one minute.";
@@ -713,7 +713,7 @@ public static partial class GameSimulation
         {
             // Enemies start at position 92 and are spaced 2.5 apart. Example: the third spawns at
             // 97.
-            c.Enemies.Add(EnemyBehaviorSystem.Spawn($"enemy-{w.NextEntityId++}", wave[i], c.Zone, 92f + i * 2.5f,
+            c.Enemies.Add(EnemyBehaviorSystem.Spawn($"enemy-{w.NextEntityId++}", wave[i], c.Zone, BalanceContent.SpawnStartPosition + i * BalanceContent.SpawnSpacing,
                 finalAssault, assaultId));
         }
         EventLog.Log(w, c, finalAssault
@@ -747,7 +747,7 @@ public static partial class GameSimulation
         for (var i = 0; i < c.Enemies.Count; i++)
         {
             var enemy = c.Enemies[i];
-            if (enemy.Health <= 0 || enemy.Position > 32) continue;
+            if (enemy.Health <= 0 || enemy.Position > EnemyBehaviorSystem.ContactBand) continue;
             // Enemies within position 32 form the engaged list. Their index in it limits which
             // enemies may strike through the frontage.
             if (engaged.Count == 0) engaged = [];
@@ -755,13 +755,13 @@ public static partial class GameSimulation
         }
         // Once per second while defending, each fielded person logs 0.6 s of both weapon and armor
         // use.
-        if (c.Phase == "Defending" && w.ElapsedTicks % 10 == 0)
+        if (c.Phase == "Defending" && w.ElapsedTicks % TicksPerSecond == 0)
             foreach (var defender in defenders)
             {
                 if (defender.Kind != "Person" || !defender.Alive) continue;
                 var owner = owners[defender.Id];
-                EquipmentSystem.RecordUse(owner.Company.Equipment, defender.Id, 0.6, false, owner.Company, w.ElapsedTicks);
-                EquipmentSystem.RecordUse(owner.Company.Equipment, defender.Id, 0.6, true, owner.Company, w.ElapsedTicks);
+                EquipmentSystem.RecordUse(owner.Company.Equipment, defender.Id, BalanceContent.DeployedDutyWearPerSecond, false, owner.Company, w.ElapsedTicks);
+                EquipmentSystem.RecordUse(owner.Company.Equipment, defender.Id, BalanceContent.DeployedDutyWearPerSecond, true, owner.Company, w.ElapsedTicks);
             }
         SimulationProfiler.Stop(SimulationProfiler.Section.CombatSetup, profileStage);
         profileStage = SimulationProfiler.Start();
@@ -802,8 +802,8 @@ public static partial class GameSimulation
                     // targeting fault is preserved; a contender is never
                     // skipped. The skip is verified, and testability proves
                     // prevention.
-                    var indexSkip = MayReach(job.Range, abilityRange, depth, nearest);
-                    if (!indexSkip && !SimulationIndexes.CrossCheck) SimulationIndexes.DefenderReachSkips++;
+                    var mayReach = MayReach(job.Range, abilityRange, depth, nearest);
+                    if (!mayReach && !SimulationIndexes.CrossCheck) SimulationIndexes.DefenderReachSkips++;
                     else
                     {
                         var bonuses = EquipmentSystem.GetBonuses(equipment, defender.Id);
@@ -817,13 +817,12 @@ public static partial class GameSimulation
                             var enemy = candidates[i];
                             // Among enemies in reach, the strictly nearest wins. A tie keeps the
                             // earlier list entry.
-                            if (enemy.Health <= 0 || enemy.Position > 32 + (extra - 1) * 8) continue;
+                            if (enemy.Health <= 0 || enemy.Position > EnemyBehaviorSystem.ContactBand + (extra - 1) * EnemyBehaviorSystem.RankDepth) continue;
                             if (target is not null)
                             {
                                 // Enemies are authored nearest-first, so the first contender
                                 // is nearest; exact comparisons preserve that stable choice.
-                                var nearer = enemy.Position.CompareTo(target.Position);
-                                if (nearer >= 0) continue;
+                                if (enemy.Position.CompareTo(target.Position) >= 0) continue;
                             }
                             target = enemy;
                         }
@@ -831,7 +830,7 @@ public static partial class GameSimulation
                         {
                             // When cross-checking is on, the full scan runs even after a negative
                             // MayReach. A hit the skip would have missed then throws.
-                            if (!indexSkip) throw new InvalidOperationException(
+                            if (!mayReach) throw new InvalidOperationException(
                                 $"Defender reach skip mismatch for '{defender.Id}'.");
                             // Damage never exceeds the target's remaining health. Unarmed troops
                             // deal 2 before the supply multiplier.
@@ -842,7 +841,7 @@ public static partial class GameSimulation
                             owner.Worker.Abilities.LastActivityTick = w.ElapsedTicks;
                             // The attack cooldown is AttackSeconds times 10 ticks. Example: 1.5 s
                             // gives 15 ticks.
-                            defender.AttackReadyTick = w.ElapsedTicks + (long)(job.AttackSeconds * 10);
+                            defender.AttackReadyTick = w.ElapsedTicks + (long)(job.AttackSeconds * TicksPerSecond);
                             c.LastCombatTick = w.ElapsedTicks;
                         }
                     }
@@ -894,7 +893,7 @@ public static partial class GameSimulation
             {
             // Enemies are held at position 30 or closer only while a blocking companion stands.
             // Otherwise they keep advancing.
-            if (defenders.Any(t => t.Alive && CompanionSystem.Blocks(t)) && enemy.Position <= 30)
+            if (defenders.Any(t => t.Alive && CompanionSystem.Blocks(t)) && enemy.Position <= EnemyBehaviorSystem.ContactPosition)
             {
                 // A covered companion may hold the frontage or give an allowed
                 // royal intercept, but never replaces the living authored defender.
@@ -933,7 +932,7 @@ public static partial class GameSimulation
                         }
                         ContributionExperience.CreditBlock(enemy, target, damage);
                         resolveDamage(target, damage, def.AttackSeconds);
-                        enemy.AttackReadyTick = w.ElapsedTicks + (long)(def.AttackSeconds * 10);
+                        enemy.AttackReadyTick = w.ElapsedTicks + (long)(def.AttackSeconds * TicksPerSecond);
                         c.LastCombatTick = w.ElapsedTicks;
                     }
                 }
@@ -954,10 +953,10 @@ public static partial class GameSimulation
         foreach (var enemy in c.Enemies.Where(x => x.Health <= 0).ToArray())
         {
             // Kill experience is awarded only to companies registered in the world.
-            ContributionExperience.Award(c, enemy, defenders, w.Companies.ContainsKey(c.Id) ? 7 : 0);
+            ContributionExperience.Award(c, enemy, defenders, w.Companies.ContainsKey(c.Id) ? BalanceContent.ParticipationSlots : BalanceContent.SectorParticipationSlots);
             // Each kill credits 0.15 gold to this combat's depot. For national sectors, that depot
             // is what gets split as gold.
-            c.Kills++; Add(c.Depot, "gold", .15m); c.Enemies.Remove(enemy);
+            c.Kills++; Add(c.Depot, "gold", BalanceContent.KillBounty); c.Enemies.Remove(enemy);
         }
         // An assault counts as cleared once none of its enemies live and transport holds none of
         // them. Only a clear in the current zone sets Qualified.
@@ -969,7 +968,7 @@ public static partial class GameSimulation
             c.ClearedZones.Add(assault.Zone);
             if (c.Zone == assault.Zone) c.Qualified = true;
             FinalStandSystem.OnFinalAssaultCleared(c);
-            Add(c.Depot, "gold", 2m);
+            Add(c.Depot, "gold", BalanceContent.FinalAssaultBounty);
             EventLog.Log(w, c, $"Final assault {assault.Wave} cleared in zone {assault.Zone}. Qualification persists; clear all remaining enemies before advancing.", "Combat", EventSubject.Zone(assault.Zone));
             c.Revision++;
         }
@@ -993,8 +992,8 @@ public static partial class GameSimulation
     /// when depth &lt; clamp(jobRange+extra,0..) with nearest &lt;= 32+(extra-1)·8.
     /// Reach is geometric (authored row distance), not settings-derived.
     static bool MayReach(double jobRange, double extra, int depth, float nearest)
-        => (nearest <= 32 && depth < 1) || (double.IsNaN(jobRange + extra) == false &&
-           depth < jobRange + extra && nearest <= 32 + (jobRange + extra - 1) * 8);
+        => (nearest <= EnemyBehaviorSystem.ContactBand && depth < 1) || (double.IsNaN(jobRange + extra) == false &&
+           depth < jobRange + extra && nearest <= EnemyBehaviorSystem.ContactBand + (jobRange + extra - 1) * EnemyBehaviorSystem.RankDepth);
 
     internal static void HomeBreached(WorldState w, CompanyState c)
     {

@@ -24,8 +24,8 @@ public class MedicalLogisticsState
 public class MedicalRefillPolicy
 {
     public bool Enabled { get; set; }
-    public decimal Threshold { get; set; } = 5m;
-    public decimal Load { get; set; } = 20m;
+    public decimal Threshold { get; set; } = MedicalLogisticsContent.RefillThreshold;
+    public decimal Load { get; set; } = MedicalLogisticsContent.PackCapacity;
     public string Route { get; set; } = "road";
 }
 
@@ -91,7 +91,7 @@ public static class MedicalLogisticsSystem
             {
                 return "Use a refill policy with enabled, threshold and load values.";
             }
-            if (policy is null || policy.Threshold < 0m || policy.Load <= policy.Threshold || policy.Load > 20m)
+            if (policy is null || policy.Threshold < 0m || policy.Load <= policy.Threshold || policy.Load > MedicalLogisticsContent.PackCapacity)
             {
                 return "Refill threshold must be nonnegative and below the target load; the load cannot exceed pack capacity.";
             }
@@ -125,7 +125,7 @@ public static class MedicalLogisticsSystem
         {
             if (!HasTool(company, medic.Id, "medic-kit")) return "Loading requires a functional equipped medic kit.";
             // Example: a medic carrying 14.5 doses can take at most 5.5 more.
-            if (amount > 20m - medic.CarriedMedical)
+            if (amount > MedicalLogisticsContent.PackCapacity - medic.CarriedMedical)
             {
                 return "The dose amount exceeds the medic's remaining pack capacity.";
             }
@@ -199,7 +199,7 @@ public static class MedicalLogisticsSystem
                     {
                         // Only what fits in the pack is delivered; the leftover rides home on the
                         // trip.
-                        var amount = Math.Min(trip.Amount, Math.Max(0m, 20m - medic.CarriedMedical));
+                        var amount = Math.Min(trip.Amount, Math.Max(0m, MedicalLogisticsContent.PackCapacity - medic.CarriedMedical));
                         var protectedAmount = Math.Min(amount, trip.ProtectedAmount);
                         medic.CarriedMedical += amount;
                         medic.ProtectedCarriedMedical += protectedAmount;
@@ -246,9 +246,9 @@ public static class MedicalLogisticsSystem
             if (medic is null || medic.CarriedMedical > policy.Threshold || !HasTool(company, medic.Id, "medic-kit")) continue;
             // The load is capped by the pack target, by depot stock, and by a carry weight of 50
             // divided by the medical resource weight.
-            var amount = Math.Min(Math.Min(policy.Load, 20m) - medic.CarriedMedical,
+            var amount = Math.Min(Math.Min(policy.Load, MedicalLogisticsContent.PackCapacity) - medic.CarriedMedical,
                 Math.Min(company.Depot.GetValueOrDefault("medical"),
-                    50m / GameContent.ResourceWeights["medical"]));
+                    GameContent.RunnerCarryWeight / GameContent.ResourceWeights["medical"]));
             if (amount <= 0m) continue;
             var runner = company.Troops
                 .Where(t => t.Alive && t.JobId == "supply-runner" && t.Cell < 0 && t.Assignment == "idle" &&
@@ -270,8 +270,8 @@ public static class MedicalLogisticsSystem
                 Amount = amount,
                 ProtectedAmount = protectedTaken,
                 OriginalAmount = amount,
-                ArrivalTick = world.ElapsedTicks + 150,
-                ReturnTick = world.ElapsedTicks + 150 + 150
+                ArrivalTick = world.ElapsedTicks + MedicalLogisticsContent.DeliveryTicks,
+                ReturnTick = world.ElapsedTicks + MedicalLogisticsContent.DeliveryTicks + MedicalLogisticsContent.ReturnTicks
             };
             company.MedicalLogistics.Trips.Add(trip);
             if (company.Zone > 0) TransportSystem.BeginMedical(world, company, trip, policy.Route);
@@ -321,7 +321,7 @@ public static class MedicalLogisticsSystem
         foreach (var trip in company.MedicalLogistics.Trips.Where(t => t.Refuge))
         {
             // Refuge runners come back 150 ticks after the later of now and their refuge arrival.
-            trip.ReturnTick = Math.Max(world.ElapsedTicks, trip.ArrivalTick) + 150;
+            trip.ReturnTick = Math.Max(world.ElapsedTicks, trip.ArrivalTick) + MedicalLogisticsContent.ReturnTicks;
         }
     }
 

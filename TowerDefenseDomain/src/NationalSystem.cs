@@ -33,7 +33,7 @@ public static class NationalSystem
     public static (int Number, long Cutoff, long Muster, long Battle) NextEvent(WorldState world)
     {
         var battle = world.Nation.NextBattleTick;
-        return (world.Nation.EventsScheduled, Sub(battle, 300L), battle, Add(battle, 12600L));
+        return (world.Nation.EventsScheduled, Sub(battle, NationalContent.MusterMarchTicks), battle, Add(battle, 12600L));
     }
 
     public static string? Parse(string value, TroopState troop, out NationalTier tier, out NationalDuty duty)
@@ -126,27 +126,27 @@ public static class NationalSystem
         var (number, cutoff, muster, battle) = NextEvent(w);
         // At least 300 ticks must remain before the muster tick. This is the same margin the troop
         // needs to march there.
-        if (muster - w.ElapsedTicks < 300L) return "The next muster cutoff is too close for a thirty-second march.";
+        if (muster - w.ElapsedTicks < NationalContent.MusterMarchTicks) return "The next muster cutoff is too close for a thirty-second march.";
         var choiceError = Parse(value, t, out var tier, out var duty);
         if (choiceError is not null) return choiceError;
         if (Ineligible(c, t, tier!, duty!) is { } why) return why;
         // Both prepaid amounts are checked before either is taken, so a shortage never leaves half
         // a payment.
-        if (c.Depot.GetValueOrDefault("food") < 5m || c.Depot.GetValueOrDefault("gold") < 5m)
+        if (c.Depot.GetValueOrDefault("food") < NationalContent.PrepaidFood || c.Depot.GetValueOrDefault("gold") < NationalContent.PrepaidGold)
             return "Tour requires five food and five gold prepaid.";
         // The five food and five gold leave the depot. ProtectedFood and ProtectedGold record how
         // much of that came out of the recovery reserve, so a refund can restore it.
         var record = new TourEnrollment
         {
             Id = $"tour-{w.NextEntityId++}", TroopId = t.Id, Event = number, Tier = tier!.Id, Duty = duty!.Id,
-            Status = Enrolled, PrepaidFood = 5m, PrepaidGold = 5m,
-            ProtectedFood = Take(c, "food", 5m),
-            ProtectedGold = Take(c, "gold", 5m),
+            Status = Enrolled, PrepaidFood = NationalContent.PrepaidFood, PrepaidGold = NationalContent.PrepaidGold,
+            ProtectedFood = Take(c, "food", NationalContent.PrepaidFood),
+            ProtectedGold = Take(c, "gold", NationalContent.PrepaidGold),
             StartTick = muster, ReturnTick = battle
         };
         // Medical stock is lent to the troop for the tour, capped at 20. Only stock above the
         // recovery-protected amount counts. For example, 30 medical with 15 protected lends 15.
-        t.TourMedical = Math.Min(Math.Max(0m, c.Depot.GetValueOrDefault("medical") - c.RecoveryProtected.GetValueOrDefault("medical")), 20m);
+        t.TourMedical = Math.Min(Math.Max(0m, c.Depot.GetValueOrDefault("medical") - c.RecoveryProtected.GetValueOrDefault("medical")), NationalContent.PrepaidMedicalCap);
         c.Depot["medical"] = c.Depot.GetValueOrDefault("medical") - t.TourMedical;
         c.National.Tours.Add(record);
         EventLog.Log(w, c, $"{t.Name} committed to national event {number} ({tier.Name.ToLowerInvariant()}, {duty.Name.ToLowerInvariant()} duty) for {CommittedValor(tier, duty)} committed-tour valor. Usable until departure {Clock(cutoff)}; tour returns at {Clock(record.ReturnTick)}.", "National", EventSubject.Troop(t.Id));
@@ -199,7 +199,7 @@ public static class NationalSystem
             return "The replacement is already committed to a national tour.";
         if (replacement.CarriedMedical > 0m) return "Unload the replacement's private medical pouch first.";
         if (AbilityIntegration.Busy(replacement)) return "The replacement is occupied by instruction, teaching or construction.";
-        if (NextEvent(w).Muster - w.ElapsedTicks < 300L)
+        if (NextEvent(w).Muster - w.ElapsedTicks < NationalContent.MusterMarchTicks)
             return "Too late: the replacement cannot reach the muster point before the cutoff.";
         if (Ineligible(c, replacement, NationalContent.Tiers[record.Tier], NationalContent.Duties[record.Duty]) is { } why) return why;
         // The record keeps its tier, duty, event and prepaid amounts, and only its troop changes.
@@ -218,7 +218,7 @@ public static class NationalSystem
         // invariant digits.
         if (!string.IsNullOrEmpty(target) && target != number.ToString(System.Globalization.CultureInfo.InvariantCulture))
             return $"Donations are assigned to one upcoming event; the next is event {number}.";
-        if (muster - w.ElapsedTicks < 300L) return "The next muster cutoff is too close to deliver donated goods.";
+        if (muster - w.ElapsedTicks < NationalContent.MusterMarchTicks) return "The next muster cutoff is too close to deliver donated goods.";
         var parts = (value ?? "").Split(':', StringSplitOptions.TrimEntries);
         // The amount must be positive and at most one million. InvariantCulture makes "60.5" parse
         // the same under any locale.
@@ -255,7 +255,7 @@ public static class NationalSystem
     public static decimal? Capacity(string purpose, string resource)
     {
         // Every reserve resource shares the same cap of 2000 per event.
-        if (purpose == ReservePurpose) return NationalContent.ReserveResources.Contains(resource) ? 2000m : null;
+        if (purpose == ReservePurpose) return NationalContent.ReserveResources.Contains(resource) ? NationalContent.ReserveCap : null;
         if (!NationalContent.Advantages.TryGetValue(purpose, out var adv) || !adv.Cost.TryGetValue(resource, out var amount)) return null;
         return amount;
     }
@@ -303,7 +303,7 @@ public static class NationalSystem
                 record.Status = Traveling; record.StartTick = next.Muster; record.ReturnTick = next.Battle;
                 // The troop reaches the muster point 300 ticks after the cutoff. That is exactly
                 // the muster tick, given how NextEvent derives the cutoff.
-                troop!.Assignment = "national-travel"; troop.MusterArrivalTick = next.Cutoff + 300L;
+                troop!.Assignment = "national-travel"; troop.MusterArrivalTick = next.Cutoff + NationalContent.MusterMarchTicks;
                 troop.TourUntilTick = record.ReturnTick; troop.Abilities.LastActivityTick = w.ElapsedTicks;
                 c.Revision++; EventLog.Log(w, c, $"{troop.Name} departed for the national muster point with its prepaid supplies.", "National", EventSubject.Troop(troop.Id));
             }
@@ -356,7 +356,7 @@ public static class NationalSystem
         }
         // One valor per 0.35 of summed contribution, capped at one per troop. For example, three
         // troops with 1.2 total give floor(3.43) = 3, and 0.7 total gives 2.
-        var maximumUnits = (int)Math.Floor(contribution / 0.35d);
+        var maximumUnits = (int)Math.Floor(contribution / NationalContent.ContributionExperiencePerValor);
         var award = Math.Min(maximumUnits, records.Count);
         var total = committed + victories + award;
         c.Valor += total; c.Revision++;
@@ -494,11 +494,11 @@ public static class NationalSystem
             // Healing is capped at 0.05 health per troop per call and costs 0.1 medical per
             // health. For example, a 0.03 gap costs 0.003 medical. With less stock, the heal
             // shrinks to what the stock pays for.
-            var amount = Math.Min(0.05, t.MaxHealth - t.Health);
-            var consumed = Math.Min(ev.HospitalStock, decimal.Round((decimal)amount * 0.1m, 6));
+            var amount = Math.Min(NationalContent.HospitalHealPerTick, t.MaxHealth - t.Health);
+            var consumed = Math.Min(ev.HospitalStock, decimal.Round((decimal)amount * NationalContent.HospitalDosesPerHealth, 6));
             // If rounding makes the cost zero, healing stops rather than healing for free.
             if (consumed <= 0m) break;
-            amount = Math.Min(amount, (double)(consumed / 0.1m));
+            amount = Math.Min(amount, (double)(consumed / NationalContent.HospitalDosesPerHealth));
             ev.HospitalStock -= consumed; t.Health += amount;
         }
         // Ordinal troop-id order gives the same reserve draw on every run.
@@ -508,8 +508,8 @@ public static class NationalSystem
             var t = w.Companies[p.CompanyId].Troops.First(t => t.Id == p.TroopId);
             // Only medics carrying 5 or less are topped up, to 20. ReserveDrawn tracks the amount
             // so ReturnReserve can take it back.
-            if (!t.Alive || !AbilityContent.IsCombatMedic(t.JobId) || t.CarriedMedical > 5m) continue;
-            var amount = Math.Min(20m - t.CarriedMedical, ev.ReserveStock);
+            if (!t.Alive || !AbilityContent.IsCombatMedic(t.JobId) || t.CarriedMedical > NationalContent.ReserveRefillThreshold) continue;
+            var amount = Math.Min(MedicalLogisticsContent.PackCapacity - t.CarriedMedical, ev.ReserveStock);
             if (amount <= 0m) continue;
             t.CarriedMedical += amount; ev.ReserveStock -= amount; sector.ReserveDrawn += amount;
         }
@@ -534,7 +534,7 @@ public static class NationalSystem
         {
             // A troop with no Accepted record, such as a synthetic one, gets a flat 600-tick walk
             // home. If it fell, it is paid 2 valor at once.
-            if (t.Alive) { t.TourUntilTick = w.ElapsedTicks + 600L; t.Assignment = "returning-national"; }
+            if (t.Alive) { t.TourUntilTick = w.ElapsedTicks + NationalContent.ReturnMarchTicks; t.Assignment = "returning-national"; }
             else { t.TourUntilTick = 0L; t.Assignment = "fallen"; c.Valor += 2; ValorSystem.OnTourCompleted(c); }
             return;
         }
@@ -588,7 +588,7 @@ public static class NationalSystem
         foreach (var (companyId, total) in points)
         {
             // One valor per 50 points, rounded down. For example, 120 points give 2.
-            var c = w.Companies[companyId]; var earned = (int)decimal.Floor(total / 50m); c.Valor += earned;
+            var c = w.Companies[companyId]; var earned = (int)decimal.Floor(total / NationalContent.DonationPointsPerValor); c.Valor += earned;
             var settled = c.National.Donations.Where(d => d.Event == ev.Number).ToList();
             EventLog.Log(w, c, $"National event {ev.Number} donations settled: {settled.Sum(d => d.Consumed):0.##} goods used, {settled.Sum(d => d.Returned):0.##} returned unused to the exchange; {earned} donation valor.", "National", "nation");
             var old = c.National.Donations.Where(d => d.Settled).ToList();

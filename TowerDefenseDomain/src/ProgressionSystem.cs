@@ -57,11 +57,11 @@ public static class ProgressionSystem
         {
             if (p.PendingPromotionJobId is null) return "No completed promotion awaits confirmation.";
             var job = GameContent.Jobs[p.PendingPromotionJobId];
-            var c = AbilityContent.Jobs[job.Id];
+            var curriculum = AbilityContent.Jobs[job.Id];
             // Every check is repeated at confirmation because experience, equipment, facilities or
             // the companion may have changed while the course ran.
-            if (!Qualified(troop, c)) return "Promotion qualifications are no longer met.";
-            if (!company.Facilities.Contains("training-area") || c.Discipline == "Smithing" && !company.Facilities.Contains("workshop")) return "Required instruction facilities are unavailable.";
+            if (!Qualified(troop, curriculum)) return "Promotion qualifications are no longer met.";
+            if (!company.Facilities.Contains("training-area") || curriculum.Discipline == "Smithing" && !company.Facilities.Contains("workshop")) return "Required instruction facilities are unavailable.";
             if (!EquipmentSystem.HasRequiredTool(company.Equipment, troop, job.Id)) return "Functional promotion equipment is required.";
             var companionBlock = CompanionBlock(company, troop, job.Id);
             if (companionBlock is not null) return companionBlock;
@@ -119,11 +119,11 @@ public static class ProgressionSystem
             else if (company.ProvenMethods.Contains(next.JobId)) { method = "familiarization"; ticks = 12000; }
             else { method = "pioneering"; ticks = 60 * 300; }
         }
-        if (company.Depot.GetValueOrDefault("gold") < 15M) return "Instruction costs 15 delivered gold.";
+        if (company.Depot.GetValueOrDefault("gold") < AbilityCourseGold) return "Instruction costs 15 delivered gold.";
         // Gold is spent before the retained-time check, so resuming a cancelled course still costs
         // 15. The protected gold reserve is lowered by the same amount but never below zero. For
         // example, a reserve of 10 becomes 0.
-        company.Depot["gold"] -= 15M; company.RecoveryProtected["gold"] = Math.Max(0, company.RecoveryProtected.GetValueOrDefault("gold") - 15M); ticks = ValorSystem.TrainingTicks(company, world.ElapsedTicks, ticks);
+        company.Depot["gold"] -= AbilityCourseGold; company.RecoveryProtected["gold"] = Math.Max(0, company.RecoveryProtected.GetValueOrDefault("gold") - AbilityCourseGold); ticks = ValorSystem.TrainingTicks(company, world.ElapsedTicks, ticks);
         // A course cancelled earlier resumes with whichever is shorter, its remaining time or the
         // newly scaled time. The stored entry is removed, so it can be used only once.
         if (p.RetainedCourseTicks.Remove(requiredKind + ":" + requiredTarget, out var retained)) ticks = Math.Min(ticks, retained);

@@ -16,7 +16,7 @@ public static class RecoverySystem
         (troop.TourUntilTick == 0 || troop.Assignment == "national-combat") &&
         troop.TrainingJobId is null && !AbilityIntegration.Busy(troop) &&
         !EquipmentSystem.IsBusy(company.Equipment, troop.Id) && !Shipping(company, troop.Id) &&
-        troop.Abilities.ActionReadyTick <= tick && tick - troop.Abilities.LastActivityTick >= 100;
+        troop.Abilities.ActionReadyTick <= tick && tick - troop.Abilities.LastActivityTick >= RecoveryContent.QuietTicks;
 
     private static bool Shipping(CompanyState company, string troopId) => company.Shipments.Any(s => s.RunnerId == troopId);
 
@@ -65,7 +65,7 @@ public static class RecoverySystem
         decimal recoveryBonus = attendant is null ? 0 : (decimal)Math.Clamp(AbilitySystem.Value(company, attendant, "recovery-efficiency", tick), 0, .25);
         // Medical supplies spent per health point of care. The 0.25 bonus cap keeps this between
         // 0.015 and 0.02.
-        decimal perHealth = 0.02m * (1 - recoveryBonus);
+        decimal perHealth = RecoveryContent.MedicalPerBonusHealth * (1 - recoveryBonus);
         bool foodStocked = company.Depot.GetValueOrDefault("food") > 0;
         bool laneContested = company.Enemies.Any(e => e.Health > 0);
         List<TroopState>? patients = PatientScratch ??= [];
@@ -106,13 +106,13 @@ public static class RecoverySystem
             if (!double.IsFinite(troop.Health) || !double.IsFinite(troop.MaxHealth)) continue;
             decimal needed = (decimal)(troop.MaxHealth - troop.Health);
             decimal natural = Math.Min(needed, .03m * ValorSystem.RecoveryMultiplier(company, tick));
-            bool takesCare = tent && (troop.Cell < 0 || FormationSystem.Depth(troop) < 3);
+            bool takesCare = tent && (troop.Cell < 0 || FormationSystem.Depth(troop) < RecoveryContent.HomeRadiusRows);
             // Troops at lane depth 3 or more get no tent care. For example, needed 0.2 with valor
             // multiplier 1 gives natural 0.03, passive 0.05 and 0.12 capacity left for the
             // attendant.
-            decimal attendance = takesCare ? Math.Min(needed - natural, .05m) : 0;
-            decimal leftover = takesCare ? Math.Max(0, needed - natural - attendance) : 0;
-            requests.Add(new Request(troop, natural, attendance, 0, leftover));
+            decimal passive = takesCare ? Math.Min(needed - natural, .05m) : 0;
+            decimal leftover = takesCare ? Math.Max(0, needed - natural - passive) : 0;
+            requests.Add(new Request(troop, natural, passive, 0, leftover));
         }
     }
 
@@ -126,7 +126,7 @@ public static class RecoverySystem
         // healing, at 0.01 food per health point.
         decimal medicalNeeded = requests.Sum(r => (r.Passive + r.Attended)) * medicalPerHealth;
         decimal medicalCoverage = Coverage(company, "medical", medicalNeeded);
-        decimal foodNeeded = requests.Sum(r => r.Natural + (r.Passive + r.Attended) * medicalCoverage) * .01m;
+        decimal foodNeeded = requests.Sum(r => r.Natural + (r.Passive + r.Attended) * medicalCoverage) * RecoveryContent.FoodPerHealth;
         decimal foodCoverage = Coverage(company, "food", foodNeeded);
         decimal selectedFood = 0, selectedMedical = 0, selectedAttention = 0;
         foreach ((TroopState troop, decimal natural, decimal passive, decimal attended, _) in requests)
@@ -139,7 +139,7 @@ public static class RecoverySystem
             troop.Health = Math.Min(troop.MaxHealth, troop.Health + (double)health);
             selectedFood += health; selectedMedical += targetedHealth * foodCoverage; selectedAttention += attended * medicalCoverage * foodCoverage;
         }
-        Spend(company, "food", selectedFood * .01m); Spend(company, "medical", selectedMedical * medicalPerHealth);
+        Spend(company, "food", selectedFood * RecoveryContent.FoodPerHealth); Spend(company, "medical", selectedMedical * medicalPerHealth);
         if (attendant is not null && selectedAttention > 0)
         {
             // Points are the fraction of the attendant's rate actually used, capped at 1. They

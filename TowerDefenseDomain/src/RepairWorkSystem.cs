@@ -54,7 +54,7 @@ public static class RepairWorkSystem
             decimal efficiency = (decimal)Math.Clamp(AbilitySystem.Value(company, artisan, "repair-efficiency", world.ElapsedTicks), 0, .5);
             // Iron cost per durability point. The 0.5 efficiency cap keeps it between 0.025 and
             // 0.05.
-            decimal unitCost = .05m * (1m - efficiency);
+            decimal unitCost = AbilityContent.RepairIronPerDurability * (1m - efficiency);
             double restored = Math.Min(100 - item.Durability, .05 * measured);
             decimal iron = company.Depot.GetValueOrDefault("iron");
             // With too little iron the repair shrinks to what the stock buys. For example, 0.001

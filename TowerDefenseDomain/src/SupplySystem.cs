@@ -146,7 +146,7 @@ public static class SupplySystem
     /// matches exactly.
     /// </summary>
     private static readonly Dictionary<string, (decimal Food, decimal Wages)> StandardStepCosts
-        = GameContent.Jobs.Values.ToDictionary(job => job.Id, job => (job.FoodPerHour * (1m / 10m) / 3600, job.GoldPerHour * (1m / 10m) / 3600), StringComparer.Ordinal);
+        = GameContent.Jobs.Values.ToDictionary(job => job.Id, job => (job.FoodPerHour * StandardStep / 3600, job.GoldPerHour * StandardStep / 3600), StringComparer.Ordinal);
 
     // A memo is valid only for the roster whose identities it recorded, so a kill, promotion, or
     // job change misses instead of returning a prior sum; any drift re-derives and refreshes.

@@ -1,3 +1,5 @@
+using TowerDefense.Content;
+
 namespace TowerDefense.Domain;
 
 /// <summary>One lost zone: its cause and, for an overrun one, when the 24-hour world-time recapture chance closes.</summary>
@@ -42,10 +44,10 @@ public static class TerritorySystem
     public static IEnumerable<int> Held(CompanyState company) => Enumerable.Range(0, FrontZone(company) + 1);
 
     /// <summary>The nationally controlled frontier limit, capped at the available content.</summary>
-    public static int NationalLimit(WorldState world) => Math.Min(12, world.Nation.Frontier);
+    public static int NationalLimit(WorldState world) => Math.Min(GameContent.MaxZone, world.Nation.Frontier);
 
     /// <summary>The frontier limit of the company's own nation, capped at the available content.</summary>
-    public static int NationalLimit(WorldState world, CompanyState company) => Math.Min(12, EvacuationSystem.NationOf(world, company).Frontier);
+    public static int NationalLimit(WorldState world, CompanyState company) => Math.Min(GameContent.MaxZone, EvacuationSystem.NationOf(world, company).Frontier);
 
     /// <summary>The record of zone <paramref name="zone"/>, if the company lost it.</summary>
     public static LostZone? Lost(CompanyState company, int zone) => company.Territory.LostZones.FirstOrDefault(l => l.Zone == zone);
@@ -61,7 +63,7 @@ public static class TerritorySystem
     {
         var next = company.Zone + 1;
         // 12 is the last zone with content; NationalLimit uses the same cap.
-        if (next > 12) return "Available content limits further advance.";
+        if (next > GameContent.MaxZone) return "Available content limits further advance.";
         var limit = NationalLimit(world, company);   // the company's own nation's frontier
         if (next <= limit) return null;
         var lost = Lost(company, next);

@@ -33,8 +33,7 @@ public static class TransportSystem
     {
         foreach (var leg in company.Transport.Legs)
         {
-            var encounter = leg.Encounter;
-            if (encounter?.Enemies is { Count: > 0 }) return true;
+            if (leg.Encounter?.Enemies is { Count: > 0 }) return true;
         }
         return false;
     }
@@ -63,7 +62,7 @@ public static class TransportSystem
     {
         if (company.FinalStand.Active) return true;
         foreach (var enemy in company.Enemies)
-            if (enemy.Health > 0 && enemy.Position <= 16f) return true;
+            if (enemy.Health > 0 && enemy.Position <= TransportContent.RouteAccessPosition) return true;
         return false;
     }
 
@@ -74,7 +73,7 @@ public static class TransportSystem
     {
         if (route == "off-road") return Breached(company);
         foreach (var enemy in company.Enemies)
-            if (enemy.Health > 0 && enemy.Position <= 32f) return true;
+            if (enemy.Health > 0 && enemy.Position <= TransportContent.RoadSegmentEnd) return true;
         return false;
     }
 
@@ -155,9 +154,9 @@ public static class TransportSystem
         {
             return "This escort is already assigned to that runner.";
         }
-        var escortedCrews = transport.Escorts.Count(p =>
+        var escortCount = transport.Escorts.Count(p =>
             p.Value == runner.Id && company.Troops.Any(t => t.Id == p.Key && t.Alive));
-        if (escortedCrews >= 4)
+        if (escortCount >= TransportContent.MaxEscortsPerRunner)
         {
             return "A supply runner takes at most 4 escorts.";
         }
@@ -178,8 +177,8 @@ public static class TransportSystem
     {
         // Medical runs use a 150-tick base leg, half the gear leg; BaseTicks must agree with this
         // figure.
-        trip.ArrivalTick = world.ElapsedTicks + TransportContent.LegTicks(150, route);
-        trip.ReturnTick = trip.ArrivalTick + TransportContent.LegTicks(150, route);
+        trip.ArrivalTick = world.ElapsedTicks + TransportContent.LegTicks(MedicalLogisticsContent.DeliveryTicks, route);
+        trip.ReturnTick = trip.ArrivalTick + TransportContent.LegTicks(MedicalLogisticsContent.ReturnTicks, route);
         Begin(world, company, MedicalKind, trip.RunnerId, route);
     }
 
@@ -466,7 +465,7 @@ public static class TransportSystem
         if (d < frontLine - 1 || d > frontLine) return false;
         // Distance in that zone maps to 0–32 lane units; for example, front line 3 and d = 2.5
         // give position 16.
-        position = (float)((d - (frontLine - 1)) * 32);
+        position = (float)((d - (frontLine - 1)) * TransportContent.RoadSegmentEnd);
         return Candidates(company, leg.Route, position).Any();
     }
 
@@ -477,12 +476,12 @@ public static class TransportSystem
             // only enemies inside the home line reach the off-road route
             if (!Breached(company)) return [];
             return company.Enemies
-                .Where(e => e.Health > 0 && e.Position > 0 && e.Position <= 16f)
+                .Where(e => e.Health > 0 && e.Position > 0 && e.Position <= TransportContent.RouteAccessPosition)
                 .OrderBy(e => e.Position)
                 .ThenBy(e => e.Id, StringComparer.Ordinal);
         }
         return company.Enemies
-            .Where(e => e.Health > 0 && e.Position > 0 && e.Position <= position + 4f)
+            .Where(e => e.Health > 0 && e.Position > 0 && e.Position <= position + TransportContent.InterceptReach)
             .OrderBy(e => Math.Abs(e.Position - position))
             .ThenBy(e => e.Id, StringComparer.Ordinal);
     }
@@ -522,7 +521,7 @@ public static class TransportSystem
             // For example, with 100 ticks walked and 200 remaining, the new remaining time is 300
             // and the start moves back to 150 before now, so the walked share stays at 100/300 =
             // 150/450 and Distance does not jump.
-            var newRemaining = (long)Math.Ceiling(remaining * 1.5);
+            var newRemaining = (long)Math.Ceiling(remaining * TransportContent.OffRoadTravelFactor);
             leg.OutStartTick = now - (long)Math.Round(walked * (double)newRemaining / remaining);
             custody.Arrival = now + newRemaining;
         }
@@ -553,20 +552,19 @@ public static class TransportSystem
         var now = world.ElapsedTicks;
         // At most three candidates are pulled out of the lane; while diverted they are invisible
         // to lane logic and are counted through Diverted and HoldsAssault.
-        var enemies = Candidates(company, leg.Route, position).Take(3).ToList();
+        var enemies = Candidates(company, leg.Route, position).Take(TransportContent.MaxDivertedEnemies).ToList();
         foreach (var enemy in enemies)
         {
             company.Enemies.Remove(enemy);
         }
-        var encounter = new TransportEncounter
+        leg.Encounter = new TransportEncounter
         {
             StartedTick = now,
             EscapeTick = now + (long)Math.Ceiling(
-                80 * (1 + 0.5 * (double)Math.Min(1m, custody.Weight(company) / 50m)) *
-                    (leg.Route == "off-road" ? 0.75 : 1)),
+                TransportContent.EscapeTicks * (1 + TransportContent.LoadedEscapePenalty * (double)Math.Min(1m, custody.Weight(company) / GameContent.RunnerCarryWeight)) *
+                    (leg.Route == "off-road" ? TransportContent.OffRoadEscapeFactor : 1)),
             Enemies = enemies
         };
-        leg.Encounter = encounter;
         company.Transport.Interceptions++;
         company.Revision++;
         var escorts = leg.EscortIds.Count;
@@ -613,7 +611,7 @@ public static class TransportSystem
             var bonuses = EquipmentSystem.GetBonuses(company.Equipment, troop.Id);
             // An unarmed escort hits for 2 before its multiplier; damage is capped at the target's
             // remaining health so contributions never exceed it.
-            var damage = Math.Min(target.Health, ((bonuses.HasWeapon ? definition.Damage + bonuses.DamageBonus : 2d)
+            var damage = Math.Min(target.Health, ((bonuses.HasWeapon ? definition.Damage + bonuses.DamageBonus : TransportContent.UnarmedDamage)
                 * SupplySystem.CombatMultiplier(troop)));
             target.Health -= damage;
             target.Contributions[troop.Id] = target.Contributions.GetValueOrDefault(troop.Id) + damage;
@@ -621,7 +619,7 @@ public static class TransportSystem
             troop.Abilities.LastActivityTick = tick;
             // AttackSeconds converts to ticks at ten per second; for example, 1.5 s gives a
             // 15-tick reload.
-            troop.AttackReadyTick = tick + (long)(definition.AttackSeconds * 10d);
+            troop.AttackReadyTick = tick + (long)(definition.AttackSeconds * GameSimulation.TicksPerSecond);
             company.LastCombatTick = tick;
         }
         // Fallen enemies are removed from the encounter here, so EndEncounter never returns them
@@ -629,10 +627,10 @@ public static class TransportSystem
         var fallen = encounter.Enemies.Where(e => e.Health <= 0).ToArray();
         foreach (var enemy in fallen)
         {
-            ContributionExperience.Award(company, enemy, null, 7);
+            ContributionExperience.Award(company, enemy, null, BalanceContent.ParticipationSlots);
             company.Kills++;
             // Each kill adds 0.15 gold to the depot.
-            company.Depot["gold"] = company.Depot.GetValueOrDefault("gold") + 0.15m;
+            company.Depot["gold"] = company.Depot.GetValueOrDefault("gold") + BalanceContent.KillBounty;
             encounter.Enemies.Remove(enemy);
             company.Revision++;
         }
@@ -665,7 +663,7 @@ public static class TransportSystem
             target.Abilities.LastActivityTick = tick;
             EquipmentSystem.RecordUse(company.Equipment, target.Id, enemyDefinition.AttackSeconds, true,
                 company, tick);
-            enemy.AttackReadyTick = tick + (long)(enemyDefinition.AttackSeconds * 10d);
+            enemy.AttackReadyTick = tick + (long)(enemyDefinition.AttackSeconds * GameSimulation.TicksPerSecond);
             company.LastCombatTick = tick;
             if (!target.Alive)
             {

@@ -127,8 +127,8 @@ public static class WithdrawalSystem
                     parts[1] is not ("on" or "off"))
                     return "Use zone:on or zone:off.";
                 // Zone 0 is excluded because home is implicitly designated.
-                if (zone is < 1 or > 12)
-                    return $"Fallback positions are zones 1 to {12}; home is always a fallback.";
+                if (zone is < 1 or > GameContent.MaxZone)
+                    return $"Fallback positions are zones 1 to {GameContent.MaxZone}; home is always a fallback.";
                 if (parts[1] == "on")
                 {
                     if (withdrawal.Fallbacks.Contains(zone))
@@ -368,7 +368,7 @@ public static class WithdrawalSystem
         HitTraveler(world, company, target, raw, template.AttackSeconds);
         // AttackSeconds is converted at 10 ticks per second. A 1.5 s attack is ready again 15
         // ticks later.
-        enemy.AttackReadyTick = world.ElapsedTicks + (long)(template.AttackSeconds * 10d);
+        enemy.AttackReadyTick = world.ElapsedTicks + (long)(template.AttackSeconds * GameSimulation.TicksPerSecond);
         company.LastCombatTick = world.ElapsedTicks;
     }
 
@@ -627,11 +627,11 @@ public static class WithdrawalSystem
             }
             // A squad holds at most 7 members within its 9 cells. Below that limit a displaced
             // member takes its squad's lowest free cell.
-            if (placed.Count(p => p.Squad == troop.Squad) < 7)
+            if (placed.Count(p => p.Squad == troop.Squad) < FormationSystem.MaxSquadMembers)
             {
                 // The cell is taken: the member moves to the squad's
                 // first free cell.
-                var free = Enumerable.Range(0, 9)
+                var free = Enumerable.Range(0, FormationSystem.CellsPerSquad)
                     .First(c => !placed.Any(p => p.Squad == troop.Squad && p.Cell == c));
                 troop.Cell = free;
                 placed.Add(troop);
@@ -660,9 +660,9 @@ public static class WithdrawalSystem
         // When occupants are passed, only those count as standing. This lets Reform ignore troops
         // that have not been placed yet.
         var standing = occupants ?? company.Troops
-            .Where(t => t.Alive && t.TourUntilTick == 0 && t.Cell is >= 0 and < 9)
+            .Where(t => t.Alive && t.TourUntilTick == 0 && t.Cell is >= 0 and < FormationSystem.CellsPerSquad)
             .ToList();
-        var squads = Enumerable.Range(0, 4)
+        var squads = Enumerable.Range(0, FormationSystem.SquadPositions)
             .Where(s => FormationSystem.FormationColumn(s) < roadWidth &&
                         FormationSystem.FormationRow(s) < company.Formation.Ranks)
             .ToList();
@@ -670,13 +670,13 @@ public static class WithdrawalSystem
         if (preferChosen)
             foreach (var squad in squads)
                 if (company.Formation.SquadRecord(squad) is { } record &&
-                    standing.Count(t => t.Squad == squad) < 7)
+                    standing.Count(t => t.Squad == squad) < FormationSystem.MaxSquadMembers)
                     foreach (var cell in record.ChosenCells.Values.Distinct().Order())
                         if (!standing.Any(t => t.Squad == squad && t.Cell == cell))
                             return (squad, cell);
         foreach (var squad in squads)
-            if (standing.Count(t => t.Squad == squad) < 7)
-                for (var cell = 0; cell < 9; cell++)
+            if (standing.Count(t => t.Squad == squad) < FormationSystem.MaxSquadMembers)
+                for (var cell = 0; cell < FormationSystem.CellsPerSquad; cell++)
                     if (!standing.Any(t => t.Squad == squad && t.Cell == cell))
                         return (squad, cell);
         return null;
@@ -716,7 +716,7 @@ public static class WithdrawalSystem
     private static List<TroopState> Withdrawers(CompanyState company)
     {
         return company.Troops.Where(t => t.Alive && t.TourUntilTick == 0 &&
-            t.Cell is >= 0 and < 9).ToList();
+            t.Cell is >= 0 and < FormationSystem.CellsPerSquad).ToList();
     }
 
     /// <summary>The most forward element of the fielded withdrawers: the
@@ -725,17 +725,17 @@ public static class WithdrawalSystem
     private static HashSet<TroopState> FrontElement(CompanyState company, List<TroopState> withdrawers)
     {
         var roadWidth = FormationSystem.RoadWidth(company);
-        var rows = withdrawers.Where(t => FormationSystem.IsFielded(company, t, roadWidth)).ToList();
-        if (rows.Count == 0) return new HashSet<TroopState>();
-        var rowList = rows.Select(t => FormationSystem.FormationRow(t.Squad)).Distinct().ToList();
+        var fielded = withdrawers.Where(t => FormationSystem.IsFielded(company, t, roadWidth)).ToList();
+        if (fielded.Count == 0) return new HashSet<TroopState>();
+        var rowList = fielded.Select(t => FormationSystem.FormationRow(t.Squad)).Distinct().ToList();
         // With several formation rows fielded, the lowest row covers. With one row, the lowest
         // cell rank covers, where a rank is cell / 3.
         if (rowList.Count > 1)
         {
             var frontRow = rowList.Min();
-            return rows.Where(t => FormationSystem.FormationRow(t.Squad) == frontRow).ToHashSet();
+            return fielded.Where(t => FormationSystem.FormationRow(t.Squad) == frontRow).ToHashSet();
         }
-        var rank = rows.Min(t => t.Cell / 3);
-        return rows.Where(t => t.Cell / 3 == rank).ToHashSet();
+        var rank = fielded.Min(t => t.Cell / 3);
+        return fielded.Where(t => t.Cell / 3 == rank).ToHashSet();
     }
 }
