@@ -8,10 +8,10 @@ internal sealed partial class MarchGame : Xna.Game
     private void DrawHomeCamp()
     {
         var state = company;
-        var props = new List<string> { "depot", "training-yard" };
+        var buildings = new List<string> { "depot", "training-yard" };
         // Owned facilities follow the catalogue's key order and come after the two fixed
         // buildings, so each one takes a fixed slot in that order.
-        if (state is not null) props.AddRange(GameContent.Facilities.Keys.Where(state.Facilities.Contains));
+        if (state is not null) buildings.AddRange(GameContent.Facilities.Keys.Where(state.Facilities.Contains));
         var campSlots = new (float X, float Y)[] { (420, 872f), (580, 884), (745, 868), (905, 882), (1065, 870), (270, 886f), (1225, 880f), (110, 872f) };
         CampProp("props/campfire.png", new Xna.Vector2(500, 792f), 24);
         CampProp("props/bedroll.png", new Xna.Vector2(470, 800f), 14);
@@ -20,10 +20,10 @@ internal sealed partial class MarchGame : Xna.Game
         // with no company, zone 0 is used.
         CampProp("props/company-banner.png", new Xna.Vector2(372, RoadCenterY - RoadHalfHeight(GameContent.GenerateZone(state?.Zone ?? 0, 73421).RoadWidth) - 6f), 58);
         // Any buildings beyond the eight slots are never drawn.
-        for (var index = 0; index < props.Count && index < campSlots.Length; index++)
+        for (var index = 0; index < buildings.Count && index < campSlots.Length; index++)
         {
-            var id = props[index];
-            var height = id switch { "food-plot" => 56, "recovery-tent" => 74, "iron-worksite" or "timber-worksite" => 84, _ => 96 };
+            var id = buildings[index];
+            var height = id switch { "food-plot" => 56, "recovery-tent" => 74, "iron-worksite" or "timber-worksite" => 84, _ => BuildingHeight };
             var world = new Xna.Vector2(campSlots[index].X, campSlots[index].Y);
             var p = WorldToScreen(world);
             // The shadow is drawn before the sprite, so the building covers it.
@@ -54,14 +54,14 @@ internal sealed partial class MarchGame : Xna.Game
         // Nothing may overlap the lane or the band around it, not merely the
         // dirt centre line.
         buffer.clear = RoadHalfHeight(roadWidth) + 46;
-        buffer.AshCount = AshStart(zoneIndex);
+        buffer.AshStart = AshStart(zoneIndex);
         // Clustered, denser copse canopies keep forest zones looking like forest
         // rather than scattered shrubs.
         for (var cluster = 0; cluster < 34; cluster++)
         {
             // Cluster centres fall anywhere in a band 1580 units tall from WorldTop; PlaceScenery
             // decides whether each member is kept.
-            var centre = new Xna.Vector2(WorldLeft + (float)buffer.random.NextDouble() * WorldWidth, WorldTop + (float)buffer.random.NextDouble() * 1580);
+            var centre = new Xna.Vector2(WorldLeft + (float)buffer.random.NextDouble() * WorldWidth, WorldTop + (float)buffer.random.NextDouble() * WorldHeight);
             var members = 3 + buffer.random.Next(7);
             for (var member = 0; member < members; member++)
             {
@@ -70,7 +70,7 @@ internal sealed partial class MarchGame : Xna.Game
             }
         }
         for (var attempts = 0; attempts < 70; attempts++)
-            PlaceScenery(new Xna.Vector2(WorldLeft + (float)buffer.random.NextDouble() * WorldWidth, WorldTop + (float)buffer.random.NextDouble() * 1580), ref buffer);
+            PlaceScenery(new Xna.Vector2(WorldLeft + (float)buffer.random.NextDouble() * WorldWidth, WorldTop + (float)buffer.random.NextDouble() * WorldHeight), ref buffer);
         for (var attempts = 0; attempts < 40; attempts++)
         {
             var x = WorldLeft + (float)buffer.random.NextDouble() * WorldWidth;
@@ -305,11 +305,11 @@ internal sealed partial class MarchGame : Xna.Game
             return;
         }
         CompanionContent.Creatures.TryGetValue(t.JobId, out var species);
-        var own = state.Troops.FirstOrDefault(x => x.Id == t.HandlerId);
+        var handler = state.Troops.FirstOrDefault(x => x.Id == t.HandlerId);
         canvas.Text($"COMPANION / {CompanionSystem.Status(t, ticks)}", 353, 273, Gold, 2);
         // "NONE" means the animal was never bonded; "LOST" means there is a handler id but no
         // matching troop.
-        canvas.Text($"HEALTH {t.Health:0}/{t.MaxHealth:0}  OWN EXPERIENCE {t.Experience:0.0}  HANDLER {(!t.Bonded && t.HandlerId is null ? "NONE" : own?.Name ?? "LOST")}", 353, 307, Muted, width: 100);
+        canvas.Text($"HEALTH {t.Health:0}/{t.MaxHealth:0}  OWN EXPERIENCE {t.Experience:0.0}  HANDLER {(!t.Bonded && t.HandlerId is null ? "NONE" : handler?.Name ?? "LOST")}", 353, 307, Muted, width: 100);
         canvas.Text($"{species?.Description}".ToUpperInvariant(), 353, 333, Muted, width: 100);
         canvas.Text($"FOOD {CompanionSystem.FoodPerHour(state, t, ticks):0.##}/H, NO WAGES. NO HUMAN GEAR SLOTS. NEVER DESERTS. DIES PERMANENTLY.", 353, 355, Muted, width: 100);
         canvas.Text(CompanionSystem.Blocks(t) ? "HOLDS THE ROAD" : "DOES NOT HOLD THE ROAD: ENEMIES WALK PAST UNLESS A BLOCKER STANDS", 353, 381, CompanionSystem.Blocks(t) ? Green : Gold, width: 100);
@@ -318,23 +318,23 @@ internal sealed partial class MarchGame : Xna.Game
         if (t.HandlerId is null && t.Assignment == "idle")
         {
             canvas.Text("BOND WITH AN IDLE OFF-LANE HANDLER (5 FOOD, 4 MINUTES WITH KENNEL LORE)", 353, 415, Gold);
-            var handler = 445;
+            var handlerY = 445;
             // Only the first four beast bonders are listed; ineligible ones still show, with their
             // button disabled.
             foreach (var candidate in state.Troops.Where(x => x.Alive && CompanionSystem.IsBeastBonder(x)).Take(4))
             {
                 var eligible = candidate.Cell < 0 && candidate.Assignment == "idle" && CompanionSystem.CompanionOf(state, candidate) is null;
-                if (Btn($"BOND WITH {candidate.Name}", 353, handler, 315, eligible)) Command("bond-companion", candidate.Id, t.Id);
-                handler += 46;
+                if (Btn($"BOND WITH {candidate.Name}", 353, handlerY, 315, eligible)) Command("bond-companion", candidate.Id, t.Id);
+                handlerY += 46;
             }
             // If the handler y has not moved from its start, no beast bonder exists at all.
-            if (handler == 445) canvas.Text("TRAIN A MILITARY RECRUIT AS A HANDLER FIRST.", 353, handler, Muted);
+            if (handlerY == 445) canvas.Text("TRAIN A MILITARY RECRUIT AS A HANDLER FIRST.", 353, handlerY, Muted);
         }
         else if (species is not null && species.CanHold && t.Bonded && !t.HoldingTrained)
         {
             // Both the animal and its handler must be alive, idle and off the lane, where Cell < 0
             // means unplaced.
-            var pair = t.Assignment == "idle" && t.Cell < 0 && own is not null && own.Alive && own.Assignment == "idle" && own.Cell < 0;
+            var pair = t.Assignment == "idle" && t.Cell < 0 && handler is not null && handler.Alive && handler.Assignment == "idle" && handler.Cell < 0;
             if (Btn($"HOLDING TRAINING {species.HoldingTrainingGold:0} GOLD", 353, 415, 315, pair)) Command("train-companion", t.Id, null);
             canvas.Text("HANDLER AND ANIMAL MUST BE IDLE AT HOME; TEN MINUTES BEFORE KENNEL LORE.", 353, 460, Muted);
         }

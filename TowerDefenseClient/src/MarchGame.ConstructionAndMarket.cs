@@ -23,7 +23,7 @@ internal sealed partial class MarchGame : Game
             var built = company.Facilities.Contains(facility.Id);
             var recovery = facility.Id == "recovery-tent";
             var project = company.Construction.Projects.FirstOrDefault(p => p.FacilityId == facility.Id);
-            var art = ArtSprite("buildings/" + facility.Id + ".png", HeaderHeight);
+            var art = ArtSprite("buildings/" + facility.Id + ".png", 64);
             // Unbuilt facilities have their art drawn at 55% white tint, while built ones keep
             // their own colour.
             if (art is not null) canvas.Sprite(art, new Vector2(x + 420, y + 92), 1f, built ? default(Color?) : Color.White * 0.55f, false);
@@ -107,8 +107,8 @@ internal sealed partial class MarchGame : Game
         // minus 10 clamps to 0.1.
         if (canvas.Button("-10", 550, 444, 65, 32, true, false, false)) gearSalePrice = Math.Max(0.1m, gearSalePrice - 10m);
         if (canvas.Button("-.1", 622, 444, 65, 32, true, false, false)) gearSalePrice = Math.Max(0.1m, gearSalePrice - 0.1m);
-        if (canvas.Button("+.1", 694, 444, 65, 32, true, false, false)) gearSalePrice = Math.Min(1000000m, gearSalePrice + 0.1m);
-        if (canvas.Button("+10", 766, 444, 65, 32, true, false, false)) gearSalePrice = Math.Min(1000000m, gearSalePrice + 10m);
+        if (canvas.Button("+.1", 694, 444, 65, 32, true, false, false)) gearSalePrice = Math.Min(EquipmentMarketContent.MaxPrice, gearSalePrice + 0.1m);
+        if (canvas.Button("+10", 766, 444, 65, 32, true, false, false)) gearSalePrice = Math.Min(EquipmentMarketContent.MaxPrice, gearSalePrice + 10m);
         // Invariant culture keeps the decimal separator as '.' whatever the player's locale.
         if (Btn("LIST SELECTED ITEM", 353, 488, 470, trading && item.Location == "Exchange" && tradable, false, false))
             Command("list-gear", item.Id, gearSalePrice.ToString(CultureInfo.InvariantCulture));
@@ -189,7 +189,7 @@ internal sealed partial class MarchGame : Game
         // The page is re-clamped every draw because the offer list can shrink after buys or
         // cancels, leaving the stored page past the end.
         page = Math.Clamp(page, 0, pages - 1);
-        canvas.Text($"{title} / {count} / PAGE {page + 1}/{pages}", 353, y + SquadGapX, Gold, 1, 100);
+        canvas.Text($"{title} / {count} / PAGE {page + 1}/{pages}", 353, y + 12, Gold, 1, 100);
         if (canvas.Button("PREV", 1080, y, 110, 32, page > 0, false, false)) page--;
         if (canvas.Button("NEXT", 1200, y, 110, 32, page + 1 < pages, false, false)) page++;
     }

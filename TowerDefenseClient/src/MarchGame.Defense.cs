@@ -23,7 +23,7 @@ internal sealed partial class MarchGame : Game
         if(tab!="DEFENSE")canvas.Panel(338,212,1000,612);
         switch(tab){case"DEFENSE":DrawDefense();break;case"PERSONNEL":DrawPersonnel();break;case"CAMP":DrawCamp();break;case"CAMPAIGN":DrawCampaign();break;case"EXCHANGE":DrawExchange();break;case"GEAR":DrawGear();break;case"ABILITIES":DrawAbilities();break;}
         canvas.Panel(28,214,298,570);
-        canvas.Text("COMPANY ROSTER",TroopHeight,232,Gold,2);
+        canvas.Text("COMPANY ROSTER",42,232,Gold,2);
         var y=266;
         // The roster shows at most 10 troops starting at rosterOffset, each 49 pixels tall.
         foreach(var t in c.Troops.Skip(rosterOffset).Take(10))
@@ -38,7 +38,7 @@ internal sealed partial class MarchGame : Game
             y+=49;
         }
         if(c.Troops.Count>10)canvas.Text($"{rosterOffset+1}-{Math.Min(c.Troops.Count,rosterOffset+10)} OF {c.Troops.Count}",240,236,Muted);
-        canvas.Text($"KILLS {c.Kills}  LOSSES {c.Losses}  VALOR {c.Valor}",TroopHeight,766,Muted);
+        canvas.Text($"KILLS {c.Kills}  LOSSES {c.Losses}  VALOR {c.Valor}",42,766,Muted);
         canvas.Origin = Point.Zero;
         DrawHeader(c);
         canvas.InputEnabled = true;
@@ -78,8 +78,8 @@ internal sealed partial class MarchGame : Game
 
     void DrawCommandBar()
     {
-        if(!canvas.Frame("command-bar",new(0,CommandBarTop,1360,ReportY)))
-            canvas.Fill(0,CommandBarTop,1360,ReportY,Panel);
+        if(!canvas.Frame("command-bar",new(0,CommandBarTop,1360,88)))
+            canvas.Fill(0,CommandBarTop,1360,88,Panel);
         if(company!=null)
         {
             canvas.InputEnabled = !reportOpen;
@@ -97,7 +97,7 @@ internal sealed partial class MarchGame : Game
     /// Ticks are tenths of a second: 725 ticks left become 72 seconds, shown as 01:12. A past
     /// deadline clamps to 00:00.
     /// </summary>
-    string Remaining(long deadline){long f=Math.Max(0,(deadline-ticks)/10);return $"{f/60:00}:{f%60:00}";}
+    string Remaining(long deadline){long seconds=Math.Max(0,(deadline-ticks)/10);return $"{seconds/60:00}:{seconds%60:00}";}
     TroopState? Selected=>company?.Troops.FirstOrDefault(t=>t.Id==selected);
 
     void DrawDefense()
@@ -108,11 +108,11 @@ internal sealed partial class MarchGame : Game
         var zone=GameContent.GenerateZone(c.Zone,73421);
         // Half the road's extra width in pixels, at 96 per lane beyond the first; width 3 gives
         // 96. This shifts the HOME and CORRUPTION labels and feeds target selection.
-        int lane=(zone.RoadWidth-1)*96/2;
+        int lane=(zone.RoadWidth-1)*SquadSpacingY/2;
         var movingTroop=Selected;
         var occupants=new List<(float Foot,Action Draw)>();
         var overlays=new List<Action>();
-        for(int squad=0;squad<4;squad++)
+        for(int squad=0;squad<FormationSystem.SquadPositions;squad++)
         {
             int row=FormationSystem.FormationRow(squad),column=FormationSystem.FormationColumn(squad);
             // A squad fits when its column lies within the road and its row within the formation
@@ -126,7 +126,7 @@ internal sealed partial class MarchGame : Game
             // nine cells.
             if(camera.Zoom<.75f)
             {
-                var label=SquadCellPoint(squad,4,zone.RoadWidth);int x=(int)label.X,y=(int)label.Y;
+                var marker=SquadCellPoint(squad,4,zone.RoadWidth);int x=(int)marker.X,y=(int)marker.Y;
                 // Markers, cells and effects are drawn only inside the battlefield viewport
                 // rectangle; points outside it are skipped.
                 if(x>=350&&x<=985&&y>=270&&y<=630)
@@ -134,16 +134,16 @@ internal sealed partial class MarchGame : Game
                     canvas.Fill(x-9,y-9,38,38,new(14,18,20,200));
                     Brackets(x-9,y-9,38,38,fits?Gold:Red,6);
                     canvas.Text($"{members.Count}",x+4,y+2,Ink,2);
-                    MapText(SquadLabel(squad,zone.RoadWidth),x-SquadGapX,y+40,Muted);
+                    MapText(SquadLabel(squad,zone.RoadWidth),x-12,y+40,Muted);
                 }
                 continue;
             }
-            var cells=Enumerable.Range(0,9).Select(cell=>SquadCellPoint(squad,cell,zone.RoadWidth)).ToArray();
+            var cells=Enumerable.Range(0,FormationSystem.CellsPerSquad).Select(cell=>SquadCellPoint(squad,cell,zone.RoadWidth)).ToArray();
             int squadLabelX=(int)cells.Min(point=>point.X)-54,squadLabelY=(int)cells.Average(point=>point.Y)+4;
             string squadLabel=SquadLabel(squad,zone.RoadWidth);
             if(squadLabelX>=348&&squadLabelX<=985&&squadLabelY>=280&&squadLabelY<=630)
                 overlays.Add(()=>MapText(squadLabel,squadLabelX,squadLabelY,Muted));
-            for(int cell=0;cell<9;cell++)
+            for(int cell=0;cell<FormationSystem.CellsPerSquad;cell++)
             {
                 var point=SquadCellPoint(squad,cell,zone.RoadWidth);
                 int x=(int)point.X,y=(int)point.Y;
@@ -257,7 +257,7 @@ internal sealed partial class MarchGame : Game
         canvas.Panel(1038,214,294,570);
         canvas.Text("FRONTLINE ORDERS",1050,235,Gold,2);
         if(movingTroop!=null&&AbilityContent.IsCombatMedic(movingTroop.JobId))
-            canvas.Text($"POUCH {Amount(movingTroop.CarriedMedical)}/{Amount(20m)} / PROTECTED {Amount(movingTroop.ProtectedCarriedMedical)}",1050,738,movingTroop.CarriedMedical>0m?Green:Red,1,44);
+            canvas.Text($"POUCH {Amount(movingTroop.CarriedMedical)}/{Amount(MedicalLogisticsContent.PackCapacity)} / PROTECTED {Amount(movingTroop.ProtectedCarriedMedical)}",1050,738,movingTroop.CarriedMedical>0m?Green:Red,1,44);
         canvas.Text($"WAVE {c.Wave:00}",1050,282,Ink,2);canvas.Text(FinalStandStatus(c)??(c.Phase=="Setup"?$"SETUP {Remaining(c.SetupUntilTick)}":c.Phase=="Defending"?$"NEXT WAVE {Remaining(c.NextWaveTick)}":"PREPARATION"),1050,314,c.FinalStand.Active?Red:Muted);
         if(Btn("START DEFENSE",1046,350,278,c.Phase is "Preparation" or "Setup"))Command("start-defense",null,null);
         if(Btn("ADVANCE",1046,397,278,c.Qualified))Command("advance",null,null);

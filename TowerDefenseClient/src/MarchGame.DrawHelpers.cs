@@ -17,7 +17,7 @@ internal sealed partial class MarchGame : Game
                 // Fallback rectangle when no sprite is drawn: any non-melee role gets one colour,
                 // otherwise a template id containing "husk" picks the second, and the rest get the
                 // third.
-                Context.Owner.canvas.Fill(BodyX, BodyY, 16, 17, (object)role != null && role.Behavior != "melee" ? new Color(118, 96, 150) : enemy.TemplateId.Contains("husk") ? new Color(129, 113, 126) : new Color(152, 86, 83));
+                Context.Owner.canvas.Fill(BodyX, BodyY, 16, 17, role != null && role.Behavior != "melee" ? new Color(118, 96, 150) : enemy.TemplateId.Contains("husk") ? new Color(129, 113, 126) : new Color(152, 86, 83));
                 Context.Owner.canvas.Fill(BodyX + 3, BodyY - 4, 10, 8, new Color(165, 136, 110));
             }
         }
@@ -25,18 +25,18 @@ internal sealed partial class MarchGame : Game
         {
             // Top of the sprite in screen pixels: foot Y minus height scaled by zoom, e.g. foot
             // 200, height 40, zoom 1.5 gives 140.
-            int num1 = (int)((double)foot.Y - (double)height * Context.Owner.camera.Zoom);
+            int spriteTop = (int)((double)foot.Y - (double)height * Context.Owner.camera.Zoom);
             // The elite bracket pads the body by 4 pixels above and below and spans 28 pixels
             // centred on the foot.
             if (enemy.Elite)
-                Context.Owner.Brackets((int)foot.X - 14, num1 - 4, 28, (int)foot.Y - num1 + 8, MarchGame.Gold);
+                Context.Owner.Brackets((int)foot.X - 14, spriteTop - 4, 28, (int)foot.Y - spriteTop + 8, MarchGame.Gold);
             // Health is passed as a fraction of the maximum.
             Context.Owner.HealthPip(foot, enemy.Health / enemy.MaxHealth, 22);
             // The warning shows only while the next attack is due within 8 ticks and the enemy's
             // position is at most 31; an attack already due or further off hides it.
-            if (enemy.AttackReadyTick <= Context.Owner.ticks || enemy.AttackReadyTick - Context.Owner.ticks >= 8L || (double)enemy.Position > 31.0)
+            if (enemy.AttackReadyTick <= Context.Owner.ticks || enemy.AttackReadyTick - Context.Owner.ticks >= 8L || enemy.Position > 31.0)
                 return;
-            Context.Owner.MapText("!", BodyX + 5, num1 - 14, MarchGame.Red, 2);
+            Context.Owner.MapText("!", BodyX + 5, spriteTop - 14, MarchGame.Red, 2);
         }
     }
 
@@ -47,16 +47,16 @@ internal sealed partial class MarchGame : Game
         internal bool IsBeforeZone(int z) => z < this.Company.Zone;
         internal string ZoneLabel(int z)
         {
-            string str = $", Z{z}";
+            string label = $", Z{z}";
             // The suffix counts stationed entries whose zone equals z and is omitted when none
             // match, e.g. ", Z3(2)".
-            int num = Enumerable.Count<int>((IEnumerable<int>) this.state.Stationed.Values, (Func<int, bool>) (s => s == z));
-            string str1 = num <= 0 ? "" : $"({num})";
-            return str + str1;
+            int stationed = Enumerable.Count<int>(this.state.Stationed.Values, s => s == z);
+            string suffix = stationed <= 0 ? "" : $"({stationed})";
+            return label + suffix;
         }
         internal int CountTroopsAtStage(string stage)
         {
-            return Enumerable.Count<TowerDefense.Domain.TroopState>((IEnumerable<TowerDefense.Domain.TroopState>) this.Company.Troops, (Func<TowerDefense.Domain.TroopState, bool>) (u => u.Alive && u.Withdrawal?.Stage == stage));
+            return Enumerable.Count<TowerDefense.Domain.TroopState>(this.Company.Troops, u => u.Alive && u.Withdrawal?.Stage == stage);
         }
     }
 
@@ -76,22 +76,22 @@ internal sealed partial class MarchGame : Game
 
     private sealed class EvacuationBoard
     {
-        public List<(string, string, int, string, long, string, string[])> nations;
-        public (string, string, int, string, long, string, string[]) fallen;
+        public List<(string Id, string Name, int Frontier, string Status, long DeadlineTick, string Stage, string[] Destinations)> nations;
+        public (string Id, string Name, int Frontier, string Status, long DeadlineTick, string Stage, string[] Destinations) fallen;
 
         /// <summary>
         /// An unknown id falls back to the id itself, upper-cased, so the label is never null.
         /// </summary>
-        internal string NationDisplayName(string id) => Enumerable.FirstOrDefault<(string, string, int, string, long, string, string[])>((IEnumerable<(string, string, int, string, long, string, string[])>) this.nations, (Func<(string, string, int, string, long, string, string[]), bool>) (n => n.Item1 == id)).Item2?.ToUpperInvariant() ?? id.ToUpperInvariant();
+        internal string NationDisplayName(string id) => Enumerable.FirstOrDefault(this.nations, n => n.Id == id).Name?.ToUpperInvariant() ?? id.ToUpperInvariant();
 
-        internal bool MatchesFallenStage(EvacuationStage s) => s.Id == this.fallen.Item6;
+        internal bool MatchesFallenStage(EvacuationStage s) => s.Id == this.fallen.Stage;
 
         internal bool MatchesFallenNation(
-          (string, string, int, string, long, string, string[]) n)
+          (string Id, string Name, int Frontier, string Status, long DeadlineTick, string Stage, string[] Destinations) n)
         {
             // Only the first entry of the fallen record's list is compared; an empty list yields
             // null, which matches no non-null nation id.
-            return n.Item1 == Enumerable.FirstOrDefault<string>((IEnumerable<string>) this.fallen.Item7);
+            return n.Id == Enumerable.FirstOrDefault<string>(this.fallen.Destinations);
         }
     }
 
@@ -109,7 +109,7 @@ internal sealed partial class MarchGame : Game
             // A runner counts as idle only when alive, unplaced, unassigned, not training, touring
             // or studying, off cooldown, and not tied to any shipment, equipment job or medical
             // job.
-            return t.Alive && t.JobId == "supply-runner" && t.Cell < 0 && t.Assignment == "idle" && t.TrainingJobId == null && t.TourUntilTick == 0L && t.Progression.Course == null && t.Abilities.ActionReadyTick <= this.Game.ticks && !Enumerable.Any<ShipmentState>((IEnumerable<ShipmentState>) this.Company.Shipments, (Func<ShipmentState, bool>) (s => s.RunnerId == t.Id)) && !EquipmentSystem.IsBusy(this.gear, t.Id) && !MedicalLogisticsSystem.IsBusy(Company, t.Id);
+            return t.Alive && t.JobId == "supply-runner" && t.Cell < 0 && t.Assignment == "idle" && t.TrainingJobId == null && t.TourUntilTick == 0L && t.Progression.Course == null && t.Abilities.ActionReadyTick <= this.Game.ticks && !Enumerable.Any<ShipmentState>(this.Company.Shipments, s => s.RunnerId == t.Id) && !EquipmentSystem.IsBusy(this.gear, t.Id) && !MedicalLogisticsSystem.IsBusy(Company, t.Id);
         }
 
         internal bool IsFunctionalSmithTool(EquipmentItem g)
@@ -130,22 +130,21 @@ internal sealed partial class MarchGame : Game
         internal string DescribeGearDelivery(GearDelivery o)
         {
             string purpose = o.Purpose;
-            string str1 = this.GearDisplayName(o.ItemId);
-            string str2;
+            string itemName = this.GearDisplayName(o.ItemId);
+            string progress;
             // Stranded deliveries take precedence; otherwise delivered ones report the runner's
             // return, and undelivered ones report arrival until the tick passes, then wait for a
             // safe handoff.
             if (!o.StrandedAtExchange)
-                str2 = !o.Delivered ? (o.ArrivalTick > Game.ticks ? $"ARRIVES {Game.Remaining(o.ArrivalTick)}" : "WAITING FOR SAFE HANDOFF") : $"RUNNER RETURNS {Game.Remaining(o.ReturnTick)}";
+                progress = !o.Delivered ? (o.ArrivalTick > Game.ticks ? $"ARRIVES {Game.Remaining(o.ArrivalTick)}" : "WAITING FOR SAFE HANDOFF") : $"RUNNER RETURNS {Game.Remaining(o.ReturnTick)}";
             else
-                str2 = "WAITING AT EXCHANGE FOR RECOVERY";
-            string str3 = this.Game.TransportNote(o.RunnerId);
-            return $"{purpose} {str1} / {str2}{str3}";
+                progress = "WAITING AT EXCHANGE FOR RECOVERY";
+            return $"{purpose} {itemName} / {progress}{this.Game.TransportNote(o.RunnerId)}";
         }
 
         internal string GearDisplayName(string id)
         {
-            var equipmentItem = Enumerable.FirstOrDefault<EquipmentItem>((IEnumerable<EquipmentItem>) this.gear.Items, (Func<EquipmentItem, bool>) (g => g.Id == id));
+            var equipmentItem = Enumerable.FirstOrDefault<EquipmentItem>(this.gear.Items, g => g.Id == id);
             // Items not found in the inventory are shown by their raw id.
             return equipmentItem != null ? MarchGame.GearName(equipmentItem.TemplateId) : id;
         }
@@ -172,7 +171,7 @@ internal sealed partial class MarchGame : Game
     {
         public int clear;
         public Random random;
-        public int AshCount;
+        public int AshStart;
         public List<MarchGame.Scenery> list;
     }
 }

@@ -85,16 +85,16 @@ sealed partial class MarchGame : Game
             // Per-convoy limits scale with stage capacity. For example, capacity 1.5 gives
             // floor(15)=15 people, 600 weight and floor(18)=18 items. The counts are floored and
             // the weight is not.
-            int convoyPeople = (int)Math.Floor(10m * stageInfo.Capacity);
-            decimal convoyWeight = 400m * stageInfo.Capacity;
-            int convoyItems = (int)Math.Floor(12m * stageInfo.Capacity);
+            int convoyPeople = (int)Math.Floor(EvacuationContent.ConvoyPersonnel * stageInfo.Capacity);
+            decimal convoyWeight = EvacuationContent.ConvoyCargoWeight * stageInfo.Capacity;
+            int convoyItems = (int)Math.Floor(EvacuationContent.ConvoyStoredItems * stageInfo.Capacity);
             // A convoy can only be sent while fewer than two are on the road and its 9000-tick
             // march would arrive no later than the deadline. For example, at tick 1000 the
             // deadline must be at least 10000.
-            bool canConvoy = before && e.Convoys.Count < 2 && ticks + 9000 <= fallen.DeadlineTick;
+            bool canConvoy = before && e.Convoys.Count < EvacuationContent.MaxConvoysOnRoad && ticks + EvacuationContent.ConvoyTravelTicks <= fallen.DeadlineTick;
             if (Btn("CONVOY: PEOPLE + CARGO", 353, y + 22, 300, canConvoy)) Command("send-evacuation-convoy", "auto", "auto");
             if (Btn("CONVOY: PEOPLE ONLY", 663, y + 22, 250, canConvoy)) Command("send-evacuation-convoy", "auto", "none");
-            canvas.Text($"PER CONVOY: {convoyPeople} PERSONNEL / {convoyWeight:0} WEIGHT / {convoyItems} STORED ITEMS / {EvacuationSystem.Duration(9000).ToUpperInvariant()} MARCH / 2 ON THE ROAD AT ONCE.", 353, y + 66, Muted);
+            canvas.Text($"PER CONVOY: {convoyPeople} PERSONNEL / {convoyWeight:0} WEIGHT / {convoyItems} STORED ITEMS / {EvacuationSystem.Duration(EvacuationContent.ConvoyTravelTicks).ToUpperInvariant()} MARCH / 2 ON THE ROAD AT ONCE.", 353, y + 66, Muted);
             canvas.Text("AUTO TAKES IDLE OFF-LANE PEOPLE (LANE TROOPS ONCE NO ENEMIES REMAIN), EXCHANGE HOLDINGS FIRST, THEN STOCK, LEAVING 24H OF UPKEEP FOR THOSE WHO STAY.", 353, y + 84, Muted);
             y += 108;
             foreach (var convoy in e.Convoys)

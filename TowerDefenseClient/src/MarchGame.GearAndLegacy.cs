@@ -18,13 +18,13 @@ sealed partial class MarchGame : Game
         var item=gear.Items.FirstOrDefault(i=>i.Id==selectedGear);var operating=c.Phase!="Defeated";
         // A troop placed on a cell is blocked while any living enemy is within 32 units of the
         // start of the path; troops off the grid (Cell below zero) are never blocked this way.
-        var blocked=troop!=null&&troop.Cell>=0&&c.Enemies.Any(e=>e.Health>0&&e.Position<=32f);
+        var blocked=troop!=null&&troop.Cell>=0&&c.Enemies.Any(e=>e.Health>0&&e.Position<=EnemyBehaviorSystem.ContactBand);
         // anyGearOpen applies the same availability test to every troop, so exchange actions stay
         // usable even when the selected troop is busy, touring, training or blocked.
-        var gearOpen=troop!=null&&troop.Alive&&troop.TourUntilTick==0&&troop.TrainingJobId==null&&!blocked;var anyGearOpen=c.Troops.Any(t=>t.Alive&&t.TourUntilTick==0&&t.TrainingJobId==null&&!(t.Cell>=0&&c.Enemies.Any(e=>e.Health>0&&e.Position<=32f)));
+        var gearOpen=troop!=null&&troop.Alive&&troop.TourUntilTick==0&&troop.TrainingJobId==null&&!blocked;var anyGearOpen=c.Troops.Any(t=>t.Alive&&t.TourUntilTick==0&&t.TrainingJobId==null&&!(t.Cell>=0&&c.Enemies.Any(e=>e.Health>0&&e.Position<=EnemyBehaviorSystem.ContactBand)));
         // Direct control only applies to a troop that is off the grid while the company is in zone
         // 0; elsewhere some other open troop must exist before equip or unequip are allowed.
-        var gameControl=troop!=null&&troop.Cell<0&&c.Zone==0;
+        var directControl=troop!=null&&troop.Cell<0&&c.Zone==0;
         canvas.Text(troop?.Name??"SELECT A TROOP",353,232,Gold,2,20);
         if(canvas.Button("EQUIP",600,225,110,32,true,!gearTradeView))gearTradeView=false;
         if(canvas.Button("TRADE",720,225,110,32,true,gearTradeView))gearTradeView=true;
@@ -33,15 +33,15 @@ sealed partial class MarchGame : Game
         for(int s=0;s<EquipmentContent.Slots.Length;s++)
         {
             var slot=EquipmentContent.Slots[s];var y=285+s*60;var equipped=gear.Items.FirstOrDefault(i=>i.Location=="Troop"&&i.TroopId==troop?.Id&&i.Slot==slot);
-            canvas.Text(slot,353,y,Muted);if(equipped!=null)GearIcon(equipped.TemplateId,560,y+(CellSpacingY+8),CellSpacingY);
+            canvas.Text(slot,353,y,Muted);if(equipped!=null)GearIcon(equipped.TemplateId,560,y+38,30);
             canvas.Text(equipped==null?"EMPTY":GearName(equipped.TemplateId),353,y+17,equipped!=null&&!equipped.Functional?Red:Ink,1,37);
             if(equipped!=null)canvas.Text($"DUR {equipped.Durability:0.0}% / WEAR {equipped.PermanentWear:0.0}%",353,y+33,Muted);
             var gearMoving=troop!=null&&gear.Deliveries.Any(d=>d.TroopId==troop.Id);
             // EQUIP acts on the selected inventory item, not the slot's current item; CanPlaceGear
             // rejects a null item, so the null-forgiving use in the command only runs once that
             // check has passed.
-            if(Btn("EQUIP",590,y+3,105,operating&&gearOpen&&!gearMoving&&(gameControl||anyGearOpen)&&CanPlaceGear(item,troop!,slot),false))Command("equip",item!.Id,$"{troop!.Id}:{slot}{RouteSuffix()}");
-            if(Btn("UNEQUIP",705,y+3,130,operating&&gearOpen&&!gearMoving&&equipped!=null&&(gameControl||anyGearOpen),false))Command("unequip",troop!.Id,$"{slot}{RouteSuffix()}");
+            if(Btn("EQUIP",590,y+3,105,operating&&gearOpen&&!gearMoving&&(directControl||anyGearOpen)&&CanPlaceGear(item,troop!,slot),false))Command("equip",item!.Id,$"{troop!.Id}:{slot}{RouteSuffix()}");
+            if(Btn("UNEQUIP",705,y+3,130,operating&&gearOpen&&!gearMoving&&equipped!=null&&(directControl||anyGearOpen),false))Command("unequip",troop!.Id,$"{slot}{RouteSuffix()}");
         }}
         // Repair costs one gold per ten missing durability points, rounded up, with a floor of
         // one: durability 73 costs ceil(27/10) = 3 gold, and 99.5 still costs 1.
@@ -89,10 +89,10 @@ sealed partial class MarchGame : Game
         var crafter=troop!=null&&troop.Alive&&troop.Assignment=="idle"&&troop.TrainingJobId==null&&troop.TourUntilTick==0&&troop.Progression.Course==null&&troop.JobId is "forge-artisan" or "weaponsmith" or "armorsmith"&&!EquipmentSystem.IsBusy(gear,troop.Id)&&gear.Items.Any(i=>i.Location=="HomeDepot"&&i.Functional&&i.PermanentWear<100&&i.Durability<100);
         // Weaponsmiths are limited to sword, pike and bow; armorsmiths to the armor and off-hand
         // slots; any other crafter job passes this check.
-        var caste=troop?.JobId switch{"weaponsmith"=>recipe.Id is "sword" or "pike" or "bow",
+        var specialtyMatch=troop?.JobId switch{"weaponsmith"=>recipe.Id is "sword" or "pike" or "bow",
             "armorsmith"=>recipe.Slot is "armor" or "off-hand",
             _=>true};
-        if(Btn("CRAFT 10 MIN",895,645,200,operating&&c.Phase!="Preparation"&&crafter&&caste&&c.Facilities.Contains("workshop")&&c.Depot.GetValueOrDefault("timber")>=recipe.TimberCost&&c.Depot.GetValueOrDefault("iron")>=recipe.IronCost,false))Command("craft",troop!.Id,recipe.Id);
+        if(Btn("CRAFT 10 MIN",895,645,200,operating&&c.Phase!="Preparation"&&crafter&&specialtyMatch&&c.Facilities.Contains("workshop")&&c.Depot.GetValueOrDefault("timber")>=recipe.TimberCost&&c.Depot.GetValueOrDefault("iron")>=recipe.IronCost,false))Command("craft",troop!.Id,recipe.Id);
         if(Btn($"BUY {recipe.BuyPrice:0} GOLD",1110,645,200,operating&&c.Phase!="Preparation"&&c.Exchange.GetValueOrDefault("gold")>=recipe.BuyPrice,false))Command("buy-gear",null,recipe.Id);
         canvas.Text($"CRAFT {recipe.TimberCost} TIMBER + {recipe.IronCost} IRON / {recipe.Slot} / {(recipe.TwoHanded?"TWO HANDS":"ONE SLOT")} / WEIGHT {recipe.Weight}",353,693,Muted,1,155);
         canvas.Text("IDLE SMITH REQUIRED. WEAPONSMITH: WEAPONS / ARMORSMITH: ARMOR, SHIELDS. SUPPLIER USES EXCHANGE GOLD.",353,713,Muted,1,155);
@@ -148,7 +148,7 @@ sealed partial class MarchGame : Game
             // its own running y offset.
             bool right=purchase.Kind=="upgrade";int x=right?845:353,py=right?uy:y;
             var cost=ValorSystem.NextCost(c,purchase);var (status,available)=PurchaseStatus(c,purchase,cost);
-            if(canvas.Button(cost is {} nextValor?$"{purchase.Name.ToUpperInvariant()} {nextValor}V":purchase.Name.ToUpperInvariant(),x,py,270,CellSpacingY,available&&network==null&&connected))Command("buy-valor",null,purchase.Id);
+            if(canvas.Button(cost is {} nextValor?$"{purchase.Name.ToUpperInvariant()} {nextValor}V":purchase.Name.ToUpperInvariant(),x,py,270,30,available&&network==null&&connected))Command("buy-valor",null,purchase.Id);
             canvas.Text(status,x+282,py+10,available?Green:status.StartsWith("ACTIVE",StringComparison.Ordinal)||status.StartsWith("LEVEL",StringComparison.Ordinal)?Gold:Muted,1,34);
             canvas.Text(purchase.Summary,x+4,py+38,Muted,1,right?80:78);
             if(right)uy+=62;else y+=62;
@@ -164,7 +164,7 @@ sealed partial class MarchGame : Game
         for(int i=0;i<active.Count;i++)canvas.Text($"{ValorContent.Catalog.GetValueOrDefault(active[i].Id)?.Name.ToUpperInvariant()??active[i].Id} / {Hours(active[i].UntilTick)} LEFT",845,628+i*21,Green,1,80);
         // The recent-purchases header sits below the boost list and always leaves at least one row
         // for the NONE line.
-        int ry=628+Math.Max(1,active.Count)*21+SquadGapX;
+        int ry=628+Math.Max(1,active.Count)*21+12;
         canvas.Text("RECENT PURCHASES",845,ry,Gold);
         // Newest purchases first, keeping only as many 21-pixel rows as fit above y=760; if the
         // header sits lower than that, nothing is listed.

@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using TowerDefense.Content;
 using TowerDefense.Domain;
 using TowerDefense.Engine;
 
@@ -293,7 +294,7 @@ internal sealed partial class MarchGame : Game
         public EnemyState enemy = null!;
         public Vector2 foot;
         public int height;
-        public TowerDefense.Content.EnemyRoleDefinition? role;
+        public EnemyRoleDefinition? role;
         public int BodyX, BodyY;
     }
 
@@ -304,7 +305,7 @@ internal sealed partial class MarchGame : Game
     private void DrawMedicalLogistics()
     {
         var c = company;
-        var medic = Selected is { } t && TowerDefense.Content.AbilityContent.IsCombatMedic(t.JobId) ? t : null;
+        var medic = Selected is { } t && AbilityContent.IsCombatMedic(t.JobId) ? t : null;
         canvas!.Text("MEDIC BAGS / 20-DOSE POUCHES", 353, 282, Gold, 2);
         canvas.Text($"HOME DEPOT MEDICAL {Amount(c.Depot.GetValueOrDefault("medical"))}", 353, 312, Ink);
         if (medic is null)
@@ -313,10 +314,10 @@ internal sealed partial class MarchGame : Game
         }
         else
         {
-            canvas.Text($"{medic.Name} / POUCH {Amount(medic.CarriedMedical)}/{Amount(20m)} / PROTECTED {Amount(medic.ProtectedCarriedMedical)}", 353, 340, medic.CarriedMedical > 0 ? Green : Gold, 1, 155);
+            canvas.Text($"{medic.Name} / POUCH {Amount(medic.CarriedMedical)}/{Amount(MedicalLogisticsContent.PackCapacity)} / PROTECTED {Amount(medic.ProtectedCarriedMedical)}", 353, 340, medic.CarriedMedical > 0 ? Green : Gold, 1, 155);
             // Hand loading needs the medic idle and off the lane at home; the server checks the rest.
             var home = c.Zone == 0 && medic.Cell < 0 && medic.Assignment == "idle";
-            var room = 20m - medic.CarriedMedical;
+            var room = MedicalLogisticsContent.PackCapacity - medic.CarriedMedical;
             var load = Math.Min(room, c.Depot.GetValueOrDefault("medical"));
             if (Btn($"LOAD {Amount(Math.Min(5m, load))}", 353, 366, 200, home && load > 0)) Command("load-medical", medic.Id, Amount(Math.Min(5m, load)));
             if (Btn($"FILL {Amount(load)}", 565, 366, 200, home && load > 0)) Command("load-medical", medic.Id, Amount(load));
@@ -354,7 +355,7 @@ internal sealed partial class MarchGame : Game
     private void DrawNationalService(CompanyState c)
     {
         var troop = Selected;
-        var duties = TowerDefense.Content.NationalContent.Duties;
+        var duties = NationalContent.Duties;
         canvas!.Text("NATIONAL SERVICE", 353, 392, Gold, 2);
         if (canvas.Button("DUTY: " + (nationalDuty.Length == 0 ? "BY JOB" : duties[nationalDuty].Name.ToUpperInvariant()), 1080, 384, 240, 32))
             nationalDuty = Next(["", .. duties.Keys], nationalDuty);
@@ -370,7 +371,7 @@ internal sealed partial class MarchGame : Game
         {
             var x = 353;
             // Each tier is sent with the chosen duty, or the job's own duty when none is chosen.
-            foreach (var tier in TowerDefense.Content.NationalContent.Tiers.Values)
+            foreach (var tier in NationalContent.Tiers.Values)
             {
                 if (Btn("ENROLL " + tier.Name.ToUpperInvariant(), x, 420, 300, troop.Career == "Military" && troop.Alive)) Command(NationalSystem.EnrollCommand, troop.Id, tier.Id + (nationalDuty.Length > 0 ? ":" + nationalDuty : ""));
                 x += 312;
@@ -379,14 +380,14 @@ internal sealed partial class MarchGame : Game
             if (from is not null && NationalSystem.Commitment(c, from.Id) is { Status: NationalSystem.Enrolled })
                 if (Btn($"REPLACE {from.Name} WITH {troop.Name}", 353, 462, 560)) { Command(NationalSystem.ReplaceCommand, from.Id, troop.Id); replaceFrom = ""; }
         }
-        var resources = TowerDefense.Content.NationalContent.DonationPoints.Keys.ToArray();
+        var resources = NationalContent.DonationPoints.Keys.ToArray();
         donationResource = Math.Clamp(donationResource, 0, resources.Length - 1);
         var resource = resources[donationResource];
         canvas.Text("DONATE 10 HOME " + resource.ToUpperInvariant() + " TO THE NEXT EVENT", 353, 512, Gold);
         if (canvas.Button("RESOURCE", 1080, 502, 240, 32)) donationResource = (donationResource + 1) % resources.Length;
         var dx = 353;
-        foreach (var purpose in TowerDefense.Content.NationalContent.Advantages.Values.Where(a => a.Cost.ContainsKey(resource)).Select(a => (a.Id, a.Name))
-            .Concat(TowerDefense.Content.NationalContent.ReserveResources.Contains(resource) ? [(NationalSystem.ReservePurpose, "Reserve")] : []))
+        foreach (var purpose in NationalContent.Advantages.Values.Where(a => a.Cost.ContainsKey(resource)).Select(a => (a.Id, a.Name))
+            .Concat(NationalContent.ReserveResources.Contains(resource) ? [(NationalSystem.ReservePurpose, "Reserve")] : []))
         {
             if (Btn(purpose.Name.ToUpperInvariant(), dx, 532, 300, c.Depot.GetValueOrDefault(resource) >= 10)) Command(NationalSystem.DonateCommand, null, $"{purpose.Id}:{resource}:10");
             dx += 312;

@@ -12,7 +12,7 @@ using TowerDefense.Engine;
 
 internal sealed partial class MarchGame : Game
 {
-    private static readonly Point ContentOrigin = new(0, -120);
+    private static readonly Point ContentOrigin = new(0, ContentShift);
     private static readonly Vector2 CameraCenter = new(680, 465);
 
     private static readonly Color Ink = new(229, 220, 198);
@@ -340,7 +340,7 @@ internal sealed partial class MarchGame : Game
         var current = state.Zone - 1;
         var posted = current >= 1 && order.Fallbacks.Contains(current);
 
-        if (Btn(current < 1 ? "HOME ONLY" : $"Z{current}: {(posted ? "HOLD" : "OPEN")}", x, y + TroopHeight, 136, active && current >= 1))
+        if (Btn(current < 1 ? "HOME ONLY" : $"Z{current}: {(posted ? "HOLD" : "OPEN")}", x, y + 42, 136, active && current >= 1))
         {
             Command("fallback", null, $"{current}:{(posted ? "off" : "on")}");
         }
@@ -350,12 +350,12 @@ internal sealed partial class MarchGame : Game
 
         if (troop is not null && WithdrawalSystem.IsStationed(state, troop))
         {
-            if (Btn("RELEASE", x + 142, y + TroopHeight, 136, active))
+            if (Btn("RELEASE", x + 142, y + 42, 136, active))
             {
                 Command("station", troop.Id, "-1");
             }
         }
-        else if (Btn(defended > 0 ? $"POST Z{defended}" : "NO POST", x + 142, y + TroopHeight, 136, active && defended > 0 && troop is { Alive: true, Cell: < 0, Career: "Military" }))
+        else if (Btn(defended > 0 ? $"POST Z{defended}" : "NO POST", x + 142, y + 42, 136, active && defended > 0 && troop is { Alive: true, Cell: < 0, Career: "Military" }))
         {
             Command("station", troop!.Id, defended.ToString());
         }
@@ -410,14 +410,14 @@ internal sealed partial class MarchGame : Game
             return true;
         }
 
-        return p.X > 240 && p.X < 420 && p.Y < 466 && p.Y > RoadCenterY - scene.clear - 70;
+        return p.X > 240 && p.X < 420 && p.Y < RoadCenterY && p.Y > RoadCenterY - scene.clear - 70;
     }
 
     private static string PickSceneryPath(float x, ref SceneryBuffer scene)
     {
         var r = scene.random.NextDouble();
 
-        if (x > scene.AshCount + 60)
+        if (x > scene.AshStart + 60)
         {
             return r < 0.32
                 ? "foliage/dead-tree.png"
@@ -468,14 +468,14 @@ internal sealed partial class MarchGame : Game
         }
 
         var path = PickSceneryPath(p.X, ref scene);
-        var scale = SceneryHeight(path);
+        var height = SceneryHeight(path);
 
         if (scene.random.Next(3) == 0)
         {
-            scale = (int)(scale * 0.82f);
+            height = (int)(height * 0.82f);
         }
 
-        scene.list.Add(new Scenery(path, p, scale));
+        scene.list.Add(new Scenery(path, p, height));
     }
 
     private sealed record Scenery(string Path, Vector2 Foot, int Height);

@@ -10,8 +10,8 @@ int depth=FormationSystem.FormationRow(squad)*3+cell/3;
 int x=510-depth*CellSpacingX-FormationSystem.FormationRow(squad)*SquadGapX;
 // Centers the columns on the road, so with roadWidth 2 the columns shift up by 48 pixels and sit
 // at -48 and +48.
-int y=437+cell%3*CellSpacingY+FormationSystem.FormationColumn(squad)*96-(roadWidth-1)*96/2;
-return camera.Transform(new Vector2(x-680,y-465),new Vector2(680,465));
+int y=437+cell%3*CellSpacingY+FormationSystem.FormationColumn(squad)*SquadSpacingY-(roadWidth-1)*SquadSpacingY/2;
+return camera.Transform(new Vector2(x-680,y-465),CameraCenter);
 }
 /// <summary>
 /// The -A/-B suffix appears only when the road has more than one column or the squad sits in a
@@ -28,7 +28,7 @@ static uint StableHash(string s){uint h=2166136261;foreach(char c in s)h=(h^c)*1
 /// The offset of (680,465) is removed before the camera transform and then passed back as the
 /// pivot.
 /// </summary>
-Vector2 EnemyPoint(EnemyState enemy)=>camera.Transform(new Vector2(350+(int)(enemy.Position*6.2f)-680,438+(int)(StableHash(enemy.Id)%3*28)-465),new Vector2(680,465));
+Vector2 EnemyPoint(EnemyState enemy)=>camera.Transform(new Vector2(350+(int)(enemy.Position*6.2f)-680,438+(int)(StableHash(enemy.Id)%3*28)-465),CameraCenter);
 void Soldier(TroopState t,Vector2 foot){
 if(UnitSprite(TroopArt(t),foot,TroopHeight,true))return;
 int x=(int)foot.X-6,y=(int)foot.Y-20;var body=t.JobId=="archer"?new Color(143,173,114):AbilityContent.IsCombatMedic(t.JobId)?new Color(0xBF,0xCA,0xB3):new Color(116,157,169);
@@ -58,7 +58,7 @@ canvas.Text($"STAMINA {t.Abilities.Stamina:0} / MANA {t.Abilities.Mana:0} / ACTI
 canvas.Text(t.IntroEligible?"INTRODUCTORY COURSE: FREE / FIVE MINUTES":"ORDINARY COURSE: 20 GOLD / TWENTY MINUTES",353,698,Muted);
 canvas.Text("TRAINING OCCUPIES THE RECRUIT. DEPLOY AFTER COMPLETION.",353,722,Muted);
 canvas.Text("OPEN ABILITIES FOR LOADOUTS, EXTRA TRAINING AND PROMOTION.",353,745,Gold);
-if(AbilityContent.IsCombatMedic(t.JobId)) canvas.Text($"MEDICAL POUCH {Amount(t.CarriedMedical)}/{Amount(20)} / PROTECTED {Amount(t.ProtectedCarriedMedical)} / CAMP: MEDIC BAGS",353,775,t.CarriedMedical>0?Green:Gold,1,109);
+if(AbilityContent.IsCombatMedic(t.JobId)) canvas.Text($"MEDICAL POUCH {Amount(t.CarriedMedical)}/{Amount(MedicalLogisticsContent.PackCapacity)} / PROTECTED {Amount(t.ProtectedCarriedMedical)} / CAMP: MEDIC BAGS",353,775,t.CarriedMedical>0?Green:Gold,1,109);
 /* PRIVATE RECRUIT POOL */
 canvas.Text("PRIVATE RECRUIT POOL",1050,233,Gold);int row=268;foreach(var c in company.Candidates.Take(4)){canvas.Text(c.Name,1050,row);canvas.Text(c.Career+" / "+c.Potential,1050,row+19,Muted);if(Btn($"HIRE {c.Cost} GOLD",1050,row+38,275))Command("hire",c.Id);row+=113;}
 }
@@ -181,16 +181,16 @@ var worker=c.Troops.FirstOrDefault(t=>RecoverySystem.EligibleAttendant(c,t));
 // While the attendant's ability is cooling down the bonus falls to zero, which matches the
 // cooldown pause in the medical workshop. Otherwise it is 0.4 HP/s × multiplier × (1 + attendance
 // clamped to 0..1).
-double bonus=worker is not null&&worker.Abilities.ActionReadyTick<=ticks?0.4*(double)SupplySystem.ProductionMultiplier(worker)*(1+Math.Clamp(AbilitySystem.Value(c,worker,"attendance",ticks),0,1)):0;
+double bonus=worker is not null&&worker.Abilities.ActionReadyTick<=ticks?RecoveryContent.AttendantBonusHealthPerSecond*(double)SupplySystem.ProductionMultiplier(worker)*(1+Math.Clamp(AbilitySystem.Value(c,worker,"attendance",ticks),0,1)):0;
 // Recovery efficiency can cut at most 25% off the 0.02 medical per HP, so the lowest value is
 // 0.015.
-var medicalPerHealth=0.02m*(1-(decimal)(worker is not null&&worker.Abilities.ActionReadyTick<=ticks?Math.Clamp(AbilitySystem.Value(c,worker,"recovery-efficiency",ticks),0,.25):0));
+var medicalPerHealth=RecoveryContent.MedicalPerBonusHealth*(1-(decimal)(worker is not null&&worker.Abilities.ActionReadyTick<=ticks?Math.Clamp(AbilitySystem.Value(c,worker,"recovery-efficiency",ticks),0,.25):0));
 string bonusText=worker is not null?$"{worker.Name} / {bonus:0.00} TOTAL BONUS HP/S SHARED ACROSS PATIENTS":c.Troops.Any(t=>t.Alive&&t.Assignment=="recovery")?"ASSIGNED STAFF UNAVAILABLE / CHECK TOOLS AND OTHER DUTIES":"UNSTAFFED / ASSIGN ONE TRAINED MEDICAL ATTENDANT WITH A FUNCTIONAL NURSING KIT";
 canvas.Text("ATTENDANT: "+bonusText,353,510,worker is not null&&tentBlocker is null?Green:Muted,1,155);
-canvas.Text($"BASE HP/S: NATURAL {0.3:0.0} + TENT {0.5:0.0} PER PATIENT / ATTENDANT {0.4:0.0} TOTAL",353,534,Ink,1,155);
+canvas.Text($"BASE HP/S: NATURAL {RecoveryContent.NaturalHealthPerSecond:0.0} + TENT {RecoveryContent.TentBonusHealthPerSecond:0.0} PER PATIENT / ATTENDANT {RecoveryContent.AttendantBonusHealthPerSecond:0.0} TOTAL",353,534,Ink,1,155);
 // The discounted medical cost applies only with a tent in zone 0; otherwise the full 0.02 is
 // shown.
-canvas.Text($"COST / HP RESTORED: {0.01m:0.00} FOOD / BONUS HP ALSO COSTS {(tent&&c.Zone==0?medicalPerHealth:0.02m):0.000} MEDICAL",353,558,Muted,1,155);
+canvas.Text($"COST / HP RESTORED: {RecoveryContent.FoodPerHealth:0.00} FOOD / BONUS HP ALSO COSTS {(tent&&c.Zone==0?medicalPerHealth:RecoveryContent.MedicalPerBonusHealth):0.000} MEDICAL",353,558,Muted,1,155);
 canvas.Text("REST AFTER 10 QUIET SECONDS. SAFE OFF-LANE TROOPS NEED NO PATIENT ASSIGNMENT.\nLANE HEALTH RECOVERY WAITS UNTIL ALL LIVING ENEMIES ARE CLEARED. RATES ARE SUPPLY-LIMITED.",353,582,Muted,1,155);
 }
 long? EvacuationDeadline(CompanyState c){
@@ -205,7 +205,7 @@ return null;
 void DrawReport(){
 var c=company;
 var report=ReportSystem.Build(c,ticks,EvacuationDeadline(c));
-canvas.Fill(0,75,1360,752,new Color(6,10,12,235));canvas.Panel(48,ReportY,ReportW,ReportH,true);
+canvas.Fill(0,75,1360,752,new Color(6,10,12,235));canvas.Panel(ReportX,ReportY,ReportW,ReportH,true);
 int x=72,y=108;
 canvas.Text("COMPANY RETURN REPORT",x,y,Gold,3);
 canvas.Text(report.EverAcknowledged?"SINCE YOUR LAST ACKNOWLEDGEMENT "+ReportSystem.Duration(ticks-report.SinceTick)+" AGO (WORLD TIME)":"SINCE THE COMPANY WAS FOUNDED",x,y+36,Ink,1);

@@ -82,7 +82,7 @@ internal sealed partial class MarchGame : Game
   canvas.Text(JobName(troop.JobId) + " / " + (troop.Progression.Discipline ?? "UNCOMMITTED"), 353, 260, Muted, 1, 85);
   if (canvas.Button("TECHNIQUES", 997, 223, 153, 34, true, !progressionView)) progressionView = false;
   if (canvas.Button("PROGRESSION", 1162, 223, 165, 34, true, progressionView)) progressionView = true;
-  canvas.Text($"STAMINA {troop.Abilities.Stamina:0}/{100:0}  MANA {troop.Abilities.Mana:0}/{100:0}  ACTION {(troop.Abilities.ActionReadyTick > ticks ? Remaining(troop.Abilities.ActionReadyTick) : "READY")}", 353, 282, Ink, 1, 155);
+  canvas.Text($"STAMINA {troop.Abilities.Stamina:0}/{AbilitySystem.MaxStamina:0}  MANA {troop.Abilities.Mana:0}/{AbilitySystem.MaxMana:0}  ACTION {(troop.Abilities.ActionReadyTick > ticks ? Remaining(troop.Abilities.ActionReadyTick) : "READY")}", 353, 282, Ink, 1, 155);
   if (progressionView) { DrawProgression(troop); return; }
   var unlocked = AbilityContent.Abilities.Values.Where(a => a.JobId == troop.JobId || troop.Progression.HeldJobs.Contains(a.JobId) || troop.Abilities.Known.Contains(a.Id)).OrderBy(a => a.JobId).ThenBy(a => a.Kind).ThenBy(a => a.Name).ToArray();
   // Pages hold five abilities each; (Length - 1) / 5 is the last page index, so 11 abilities give
@@ -119,7 +119,7 @@ internal sealed partial class MarchGame : Game
    bool safe = troop.Cell < 0 || !company.Enemies.Any(e => e.Health > 0);
    if (Btn(equipped ? "UNEQUIP" : "EQUIP", 588, 752, 230, learned && troop.Alive && safe && troop.TourUntilTick == 0 && data.Supported)) Command(equipped ? "unequip-ability" : "equip-ability", troop.Id, data.Id);
    if (!data.Supported) DrawDeferredReason(data.DeferredReason ?? "This technique is deferred.");
-   if (!learned && data.Supported) canvas.Text(company.Phase == "Preparation" ? "EXTRA INSTRUCTION BEGINS AFTER DEFENSE" : $"COURSE {15:0} GOLD / 15-30 MIN BY INSTRUCTION", 853, 762, Muted);
+   if (!learned && data.Supported) canvas.Text(company.Phase == "Preparation" ? "EXTRA INSTRUCTION BEGINS AFTER DEFENSE" : $"COURSE {ProgressionSystem.AbilityCourseGold:0} GOLD / 15-30 MIN BY INSTRUCTION", 853, 762, Muted);
   }
   canvas.Text("LOADOUT / 3 ACTIVE + 2 PASSIVE", 853, 314, Gold);
   for (int slot = 0; slot < 5; slot++)
@@ -206,7 +206,7 @@ internal sealed partial class MarchGame : Game
    // three are listed.
    foreach (var job in candidates.OrderBy(o => o.Rank).ThenBy(o => o.JobId, StringComparer.Ordinal).Take(3))
    {
-    string prize = job.Rank >= 3 ? $" + {3} {job.Discipline.ToUpperInvariant()} TECHNIQUES ({ProgressionSystem.DisciplineTechniques(t,job.Discipline)} LEARNED)" : "";
+    string prize = job.Rank >= 3 ? $" + {ProgressionSystem.RankThreeTechniques} {job.Discipline.ToUpperInvariant()} TECHNIQUES ({ProgressionSystem.DisciplineTechniques(t,job.Discipline)} LEARNED)" : "";
     canvas.Text($"RANK {job.Rank}: {JobName(job.JobId)} / {job.RequiredExperience:0} {(t.Career == "Military" ? "COMBAT" : "WORK")} XP{prize}", 353, row, Ink, 1, 155);
     var blocked = ProgressionSystem.PromotionEligibility(t, job.JobId);
     string label = "BEGIN " + JobName(job.JobId);
