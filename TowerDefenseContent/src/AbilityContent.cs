@@ -109,8 +109,8 @@ public static class AbilityContent
 
         // Tuple fields are id, name, active, basic. All five supply-runner abilities share one
         // deferral reason, so this role has no supported ability.
-        foreach(var scheme in new[]{("rapid-refill","Rapid refill",true,true),("emergency-route","Emergency route",true,false),("batch-refill","Batch refill",true,false),("supply-awareness","Supply awareness",false,true),("reserved-satchel","Reserved satchel",false,false)})
-            yield return U("supply-runner",scheme.Item1,scheme.Item2,scheme.Item3,scheme.Item4,"Requires physical depot-to-medic refill orders, reserved carried doses and route permissions; exchange transport is not field refill.","carrying-frame");
+        foreach(var (id,name,active,basic) in new[]{("rapid-refill","Rapid refill",true,true),("emergency-route","Emergency route",true,false),("batch-refill","Batch refill",true,false),("supply-awareness","Supply awareness",false,true),("reserved-satchel","Reserved satchel",false,false)})
+            yield return U("supply-runner",id,name,active,basic,"Requires physical depot-to-medic refill orders, reserved carried doses and route permissions; exchange transport is not field refill.","carrying-frame");
 
         // The duration here and in the challenge line also comes from ExpectedSupportedActive.
         yield return A("sentinel","watchful-guard","Watchful guard","interpose",.2,"shield",12,8,80,ExpectedSupportedActive,2,"injured",true);
