@@ -203,7 +203,7 @@ public static class AbilitySystem
         if (!field.Alive || field.Cell < 0 || field.AttackReadyTick > world.ElapsedTicks || owner.Abilities.ActionReadyTick > world.ElapsedTicks) return false;
         foreach (var enemy in fieldCompany.Enemies) RemoveExpired(enemy.AbilityEffects, world.ElapsedTicks);
         // This is a cheap precheck that no technique can fire. Under CrossCheck the full path
-        // still runs, and line 176 throws if the precheck said skip but an action happened.
+        // still runs, and the check after it throws if the precheck said skip but an action happened.
         bool guaranteedSkip = NoTechniqueCanAct(field, owner, reachableEnemies);
         if (guaranteedSkip && !SimulationIndexes.CrossCheck) { SimulationIndexes.CombatTechniqueSkips++; return false; }
         var allies = Scratch<TroopState>.Rent();
