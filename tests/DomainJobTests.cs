@@ -208,6 +208,27 @@ public class DomainJobTests
         Assert.Equal(("Troop", k.T(2).Id, "armor"), (armor.Location, armor.TroopId, armor.Slot));
     }
 
+    /// <summary>In a field zone gear moves by runner, to an off-lane troop as well; a lane enemy that
+    /// meets the runner before it arrives turns the run back with its cargo.</summary>
+    [Fact]
+    public void EquipByRunnerInTheField()
+    {
+        var k = new Kit(atHome: false).Train((0, "shield-bearer"), (4, "supply-runner")).Defend();
+        var armor = k.Gear(k.T(2), "armor");
+        k.Ok("unequip", k.T(2).Id, "armor");
+        k.Run(61);
+        Assert.Equal("HomeDepot", armor.Location);
+        k.Ok("equip", armor.Id, $"{k.T(8).Id}:armor");
+        k.C.Enemies.Add(EnemyBehaviorSystem.Spawn("enemy-near", new("blightling"), 1, 40f, false, ""));
+        k.Run(61);
+        Assert.Equal((1, "HomeDepot", null), (k.C.Transport.Interceptions, armor.Location, armor.TroopId));
+        k.C.Enemies.Clear();
+        k.Ok("equip", armor.Id, $"{k.T(8).Id}:armor");
+        Assert.Equal("Transit", armor.Location);
+        k.Run(31);
+        Assert.Equal(("Troop", k.T(8).Id, "armor"), (armor.Location, armor.TroopId, armor.Slot));
+    }
+
     [Fact]
     public void CraftAndRepair()
     {
